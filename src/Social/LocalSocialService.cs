@@ -109,4 +109,27 @@ namespace TorreTor.Social
         public void ReplyToForumTopic(ForumTopic topic,string author,string text){if(topic==null||string.IsNullOrWhiteSpace(text))return;topic.posts??=new List<ForumPost>();topic.posts.Add(new ForumPost{author=string.IsNullOrWhiteSpace(author)?"Builder":author,text=text.Trim(),createdAt="Now"});topic.replies=topic.posts.Count-1;topic.lastActivity="Now";Save();}
     }
 
+    [Serializable] public sealed class ChatMessage { public string sender, text; public bool system; }
+    /// <summary>
+    /// id keys the direct-message threads, so a stored profile needs one.
+    /// </summary>
+    [Serializable] public sealed class FriendProfile { public string id, displayName, status; public bool online, requestPending; }
+    /// <summary>
+    /// posts stays null until first opened (e.g. the seeded topic); the service fills it with ??=.
+    /// </summary>
+    [Serializable] public sealed class ForumTopic { public string id, board, title, author, preview, lastActivity; public int replies, views; public bool pinned; public List<ForumPost> posts; }
+    [Serializable] public sealed class ForumPost { public string author, text, createdAt; }
+    /// <summary>
+    /// packId names the theme pack placed on purchase; blank for plain listings.
+    /// </summary>
+    [Serializable] public sealed class MarketListing { public string title, creator; public int diamondPrice; public string shapeCount, category, packId, description, thumbnailResource; }
+    [Serializable] public sealed class AdminDirectMessage { public string id, recipient, sender, text, createdAt; public bool read; }
+    /// <summary>
+    /// One direct-message thread as stored: JsonUtility cannot write the in-memory dictionary.
+    /// </summary>
+    [Serializable] public sealed class DirectThreadData { public string id; public List<ChatMessage> messages; }
+    /// <summary>
+    /// direct starts empty because Save() adds the threads right after building the rest.
+    /// </summary>
+    [Serializable] public sealed class SocialStoreData { public List<FriendProfile> friends, directory; public List<ChatMessage> community; public List<ForumTopic> forums; public List<AdminDirectMessage> adminMessages; public List<DirectThreadData> direct = new List<DirectThreadData>(); }
 }

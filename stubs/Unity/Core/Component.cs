@@ -37,7 +37,7 @@ namespace UnityEngine
         internal override void DestroyNow()
         {
             if (destroyed) return;
-            if (this is Transform && !gameObject.destroyed) { gameObject.DestroyNow(); return; }
+            if (this is Transform) { gameObject.DestroyNow(); return; }
             OnRemoved();
             destroyed = true;
             gameObjectRef?.RemoveComponent(this);

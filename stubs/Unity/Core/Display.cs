@@ -16,7 +16,7 @@ namespace UnityEngine.StandIn
         public object Element;
 
         public override string ToString() =>
-            $"{Kind} [{Rect.x:0} {Rect.y:0} {Rect.width:0} {Rect.height:0}] {Text}" +
+            $"{Kind} [{Rect.x:0} {Rect.y:0} {Rect.width:0} {Rect.height:0}] {Text?.Replace('\n', ' ')}" +
             (string.IsNullOrEmpty(Tooltip) ? "" : " | " + Tooltip) + (Enabled ? "" : " (disabled)");
     }
 

@@ -43,8 +43,7 @@ namespace UnityEngine.StandIn
         public static void Boot(Assembly game, string dataPath, int width = 1920, int height = 1080)
         {
             Reset();
-            Directory.CreateDirectory(dataPath);
-            Application.persistentDataPath = Path.GetFullPath(dataPath);
+            UseDataPath(dataPath);
             Screen.width = width;
             Screen.height = height;
             SynchronizationContext.SetSynchronizationContext(context);
@@ -59,6 +58,13 @@ namespace UnityEngine.StandIn
                 try { start.method.Invoke(null, null); }
                 catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
             }
+        }
+
+        /// <summary>The folder Application.persistentDataPath names (the player's --data option).</summary>
+        public static void UseDataPath(string dataPath)
+        {
+            Directory.CreateDirectory(dataPath);
+            Application.persistentDataPath = Path.GetFullPath(dataPath);
         }
 
         /// <summary>Empties the scene and the loop's state, so a test starts from nothing.</summary>
@@ -97,6 +103,7 @@ namespace UnityEngine.StandIn
                 if (c.owner == null || !c.owner.gameObject.activeInHierarchy) c.done = true;
                 else if (!c.done) Step(c);
             }
+            Physics.Step(FrameStep);
             foreach (MonoBehaviour b in LiveBehaviours()) if (b.started && b.isActiveAndEnabled) b.Send("Update");
             foreach (MonoBehaviour b in LiveBehaviours()) if (b.started && b.isActiveAndEnabled) b.Send("LateUpdate");
             context.Drain();

@@ -49,6 +49,8 @@ namespace UnityEngine
         public Component AddComponent(Type type)
         {
             Component c = AddComponentInternal(type);
+            foreach (RequireComponent r in type.GetCustomAttributes(typeof(RequireComponent), true))
+                if (GetComponent(r.m_Type0) == null) AddComponent(r.m_Type0);
             if (c is Behaviour b && activeInHierarchy) b.Enabled();
             return c;
         }
@@ -114,9 +116,9 @@ namespace UnityEngine
         {
             if (destroyed) return;
             foreach (Transform child in transform.Children.ToList()) child.gameObject.DestroyNow();
-            foreach (Component c in components.ToList()) c.DestroyNow();
-            destroyed = true;
+            foreach (Component c in components.Skip(1).ToList()) c.DestroyNow();
             transform.SetParentInternal(null);
+            destroyed = transform.destroyed = true;
             Engine.Unregister(this);
         }
 

@@ -15,7 +15,7 @@ namespace UnityEngine
         {
             protected override List<MemberInfo> GetSerializableMembers(Type objectType) =>
                 objectType.GetFields(BindingFlags.Instance | BindingFlags.Public)
-                    .Where(f => !f.IsNotSerialized && !f.IsInitOnly)
+                    .Where(f => !f.IsDefined(typeof(NonSerializedAttribute)) && !f.IsInitOnly)
                     .Cast<MemberInfo>().ToList();
 
             protected override JsonProperty CreateProperty(MemberInfo member, MemberSerialization memberSerialization)

@@ -22,6 +22,8 @@ namespace UnityEngine
     public class Texture2D : Texture
     {
         Color[] pixels;
+        /// <summary>An RGB24 texture has no alpha channel: every pixel is stored fully opaque.</summary>
+        readonly bool opaque;
         static Texture2D white;
 
         /// <summary>A 4x4 white texture, as Unity's.</summary>
@@ -43,7 +45,11 @@ namespace UnityEngine
             this.width = Math.Max(1, width);
             this.height = Math.Max(1, height);
             pixels = new Color[this.width * this.height];
+            opaque = textureFormat == TextureFormat.RGB24;
+            if (opaque) Array.Fill(pixels, Color.black);
         }
+
+        Color Stored(Color c) => opaque ? new Color(c.r, c.g, c.b, 1f) : c;
 
         /// <summary>Row 0 is the bottom row, as in Unity.</summary>
         public Color GetPixel(int x, int y)
@@ -70,13 +76,27 @@ namespace UnityEngine
         public void SetPixel(int x, int y, Color color)
         {
             if (x < 0 || y < 0 || x >= width || y >= height) return;
-            pixels[y * width + x] = color;
+            pixels[y * width + x] = Stored(color);
         }
 
         public void SetPixels(Color[] colors)
         {
             if (colors.Length != pixels.Length) throw new ArgumentException("Array size must be at least width*height");
-            Array.Copy(colors, pixels, pixels.Length);
+            for (int i = 0; i < pixels.Length; i++) pixels[i] = Stored(colors[i]);
+        }
+
+        /// <summary>Copies the source rectangle of RenderTexture.active (or the screen) here. Nothing is drawn, so both are one plain colour.</summary>
+        public void ReadPixels(Rect source, int destX, int destY)
+        {
+            Color c = RenderTexture.active != null ? RenderTexture.active.color : Camera.ScreenColor();
+            Fill(destX, destY, (int)source.width, (int)source.height, c);
+        }
+
+        internal void Fill(int x0, int y0, int w, int h, Color c)
+        {
+            c = Stored(c);
+            for (int y = Math.Max(0, y0); y < Math.Min(height, y0 + h); y++)
+                for (int x = Math.Max(0, x0); x < Math.Min(width, x0 + w); x++) pixels[y * width + x] = c;
         }
 
         /// <summary>Pixels are used as they are set; there is no GPU copy to upload.</summary>

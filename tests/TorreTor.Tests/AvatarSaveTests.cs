@@ -1,0 +1,29 @@
+using TorreTor.World;
+using UnityEngine;
+using Xunit;
+
+namespace TorreTor.Tests
+{
+    public class AvatarSaveTests : DataFolderTest
+    {
+        [Fact]
+        public void LooksAreSavedListedAndDeleted()
+        {
+            var saves = new AvatarSaveService();
+            var look = new AvatarAppearance { hairStyle = AvatarHairStyle.RoundBob, hairColor = Color.red, height = 1.2f };
+            saves.Save("Party", look);
+            look.height = 0.8f;
+            saves.Save("  ", look);
+
+            var listed = new AvatarSaveService().List();
+            Assert.Equal(new[] { "My Look", "Party" }, listed.ConvertAll(l => l.name));
+            Assert.Equal(1.2f, listed[1].appearance.height);
+            Assert.Equal(Color.red, listed[1].appearance.hairColor);
+
+            saves.Delete(listed[0].id);
+            var left = saves.List();
+            Assert.Single(left);
+            Assert.Equal("Party", left[0].name);
+        }
+    }
+}

@@ -1,0 +1,40 @@
+using System;
+using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
+using UnityEngine;
+using UnityEngine.StandIn;
+
+namespace TorreTor.Tests
+{
+    /// <summary>
+    /// Gives each test an empty engine and its own data folder; the services folder sits beside it,
+    /// inside the same temporary root.
+    /// </summary>
+    public abstract class DataFolderTest : IDisposable
+    {
+        protected readonly string Root = Path.Combine(Path.GetTempPath(), "torretor-tests", Guid.NewGuid().ToString("N"));
+
+        protected DataFolderTest()
+        {
+            Engine.Reset();
+            Engine.UseDataPath(Path.Combine(Root, "data"));
+        }
+
+        protected string DataPath(params string[] parts) => Path.Combine(Application.persistentDataPath, Path.Combine(parts));
+
+        /// <summary>Starts the call inside the frame loop and runs frames until it is done, as the game awaits it.</summary>
+        protected static T RunFrames<T>(Func<Task<T>> start)
+        {
+            Engine.Frame();
+            Task<T> task = start();
+            for (DateTime until = DateTime.UtcNow.AddSeconds(20); !task.IsCompleted && DateTime.UtcNow < until; Thread.Sleep(1)) Engine.Frame();
+            return task.GetAwaiter().GetResult();
+        }
+
+        public virtual void Dispose()
+        {
+            try { Directory.Delete(Root, true); } catch (IOException) { }
+        }
+    }
+}
