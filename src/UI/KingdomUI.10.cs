@@ -29,12 +29,12 @@ namespace TorreTor.UI
             GUI.backgroundColor=sandbox.MeshMode==MeshSelectionMode.Face?new Color(.25f,.85f,1):oldBg;
             if(GUI.Button(new Rect(x+170,182,80,36),"FACE"))sandbox.SetMeshSelectionMode(MeshSelectionMode.Face);
             GUI.backgroundColor=oldBg;
-            // Clicking the active region tool again turns it off and falls back to Click. Clicking
+            // Clicking the active region tool again turns it off and falls back to Pointer. Clicking
             // a different tool switches straight to it, so at most one of Rect, Circle and Lasso
             // is ever marked with a tick.
-            if(GUI.Button(new Rect(x+16,228,70,34),sandbox.SelectionTool==RegionSelectionTool.Rectangle?"✓ RECT":"▱ RECT"))sandbox.SetRegionSelectionTool(sandbox.SelectionTool==RegionSelectionTool.Rectangle?RegionSelectionTool.Click:RegionSelectionTool.Rectangle);
-            if(GUI.Button(new Rect(x+LeftPanelShift,228,70,34),sandbox.SelectionTool==RegionSelectionTool.Circle?"✓ CIRCLE":"○ CIRCLE"))sandbox.SetRegionSelectionTool(sandbox.SelectionTool==RegionSelectionTool.Circle?RegionSelectionTool.Click:RegionSelectionTool.Circle);
-            if(GUI.Button(new Rect(x+168,228,82,34),sandbox.SelectionTool==RegionSelectionTool.Lasso?"✓ LASSO":"⌁ LASSO"))sandbox.SetRegionSelectionTool(sandbox.SelectionTool==RegionSelectionTool.Lasso?RegionSelectionTool.Click:RegionSelectionTool.Lasso);
+            if(GUI.Button(new Rect(x+16,228,70,34),sandbox.SelectionTool==RegionSelectionTool.Rectangle?"✓ RECT":"▱ RECT"))sandbox.SetRegionSelectionTool(sandbox.SelectionTool==RegionSelectionTool.Rectangle?RegionSelectionTool.Pointer:RegionSelectionTool.Rectangle);
+            if(GUI.Button(new Rect(x+LeftPanelShift,228,70,34),sandbox.SelectionTool==RegionSelectionTool.Circle?"✓ CIRCLE":"○ CIRCLE"))sandbox.SetRegionSelectionTool(sandbox.SelectionTool==RegionSelectionTool.Circle?RegionSelectionTool.Pointer:RegionSelectionTool.Circle);
+            if(GUI.Button(new Rect(x+168,228,82,34),sandbox.SelectionTool==RegionSelectionTool.Lasso?"✓ LASSO":"⌁ LASSO"))sandbox.SetRegionSelectionTool(sandbox.SelectionTool==RegionSelectionTool.Lasso?RegionSelectionTool.Pointer:RegionSelectionTool.Lasso);
             // Loop and Ring are enabled only in Edge mode with an element selected, which means an
             // index of 0 or more. GUI.enabled is global, so it is set back to true before CLEAR,
             // keeping CLEAR always usable.

@@ -1,13 +1,8 @@
 using UnityEngine;
-using UnityEngine.SceneManagement;
 using TorreTor.World;
 using UnityEngine.Rendering;
 using UnityEngine.Rendering.Universal;
-using TorreTor.Cloud;
-using TorreTor.Moderation;
-using TorreTor.Multiplayer;
 using TorreTor.Social;
-using TorreTor.Time;
 namespace TorreTor.UI {
     public sealed partial class KingdomUI : MonoBehaviour {
         void DrawEnvironmentPanel() {
@@ -22,7 +17,7 @@ namespace TorreTor.UI {
             environmentScroll=GUI.BeginScrollView(new Rect(left+12,top+52,446,Screen.height-top-62),environmentScroll,new Rect(0,0,422,1450));
             float w=404f;float y=4f;
             GUI.Label(new Rect(10,y,w,22),"SKY & LIGHTING",small);y+=28;
-            string skyLabel=sandbox.Sky==SkyMode.None?"ADD DAY SKY":sandbox.Sky==SkyMode.Day?"SWITCH TO NIGHT SKY":"HIDE SKY";
+            string skyLabel=sandbox.Sky==SkyMode.Off?"ADD DAY SKY":sandbox.Sky==SkyMode.Day?"SWITCH TO NIGHT SKY":"HIDE SKY";
             if(GUI.Button(new Rect(10,y,w,40),skyLabel))sandbox.ToggleSkyDome();y+=50;
             GUI.Label(new Rect(10,y,w,22),"SKYBOX PRESETS",small);y+=26;
             if(GUI.Button(new Rect(10,y,w,34),"FLAT SKY / NO SKYBOX"))sandbox.ClearSkybox();y+=42;
@@ -150,8 +145,8 @@ namespace TorreTor.UI {
             GUI.Label(new Rect(8,944,212,22),"GROW YOUR WORLD",small);
             GUI.Box(new Rect(8,970,212,50),$"Ground size  {sandbox.WorldWidth:0} × {sandbox.WorldDepth:0}",card);
             if(GUI.Button(new Rect(8,1030,212,40),new GUIContent("+ EXPAND GROUND 20m","Expand Ground — grows the world's ground plane by 20 meters."))) sandbox.ExpandWorld();
-            string sky=sandbox.Sky==SkyMode.None?"☀ ADD SKYDOME + SUN":sandbox.Sky==SkyMode.Day?"🌙 SWITCH TO NIGHT SKY":"☁ HIDE SKYDOME";
-            string skyTip=sandbox.Sky==SkyMode.None?"Add Sky — adds a skydome with a sun and daytime lighting.":sandbox.Sky==SkyMode.Day?"Switch to Night — swaps the skydome to a nighttime look.":"Hide Sky — removes the skydome.";
+            string sky=sandbox.Sky==SkyMode.Off?"☀ ADD SKYDOME + SUN":sandbox.Sky==SkyMode.Day?"🌙 SWITCH TO NIGHT SKY":"☁ HIDE SKYDOME";
+            string skyTip=sandbox.Sky==SkyMode.Off?"Add Sky — adds a skydome with a sun and daytime lighting.":sandbox.Sky==SkyMode.Day?"Switch to Night — swaps the skydome to a nighttime look.":"Hide Sky — removes the skydome.";
             if(GUI.Button(new Rect(8,1080,212,40),new GUIContent(sky,skyTip))) sandbox.ToggleSkyDome();
             string ocean=sandbox.OceanEnabled?"🌊 HIDE OCEAN":"🌊 ADD OCEAN";
             string oceanTip=sandbox.OceanEnabled?"Hide Ocean — removes the ocean. Pick a WATER STYLE below any time to bring it back with that look.":"Add Ocean — adds an animated ocean at the world's edge. Pick a look under WATER STYLE below.";

@@ -1,6 +1,3 @@
-using TorreTor.Avatars;
-using TorreTor.Core;
-using TorreTor.Rpg;
 using TorreTor.Social;
 using TorreTor.World;
 using UnityEngine;
@@ -232,6 +229,10 @@ namespace TorreTor.UI
                 new GUIContent(label, tooltip), wheelButton);
         }
 
+        // Like ChooseModelFile: no file dialog on every platform, so the toast says where to type.
+        private void ChooseTextureFile() =>
+            ShowToast("No file picker on this platform: type the PNG or JPG file's full path in the box left of Browse.");
+
         private void HandleColorPickerInput(Rect wheelRect, Rect squareRect)
         {
             if ((Event.current.type != EventType.MouseDown && Event.current.type != EventType.MouseDrag)
@@ -391,6 +392,54 @@ namespace TorreTor.UI
                 socialTab = SocialTab.Friends;
                 rightPanelOpen = true;
             }
+        }
+
+        /// <summary>
+        /// A picture card of the Game panel. A press on it arms the behaviour, as ShapeDragButton
+        /// arms a shape: HandlePaletteDrag then places it where the press is released over the
+        /// world, or where the world is tapped next ("Tap a picture. Then tap the world!").
+        /// </summary>
+        private void DrawBehaviorCard(Rect rect, GameBehavior behavior, string title, string rule, string tooltip)
+        {
+            // The armed card is drawn in the selected style, so it shows what the next tap places.
+            GUI.Box(rect, new GUIContent("", tooltip), draggingBehavior == behavior ? selectedButton : card);
+            GUI.Label(new Rect(rect.x + 12f, rect.y + 8f, rect.width - 24f, 26f), title, new GUIStyle(this.title) { fontSize = 16 });
+            GUI.Label(new Rect(rect.x + 12f, rect.y + 36f, rect.width - 24f, 22f), rule, small);
+            if (Event.current.type != EventType.MouseDown || Event.current.button != 0 || !rect.Contains(Event.current.mousePosition)) return;
+            draggingBehavior = behavior;
+            // Consumed so the world below doesn't also treat this press as a selection.
+            Event.current.Use();
+        }
+
+        /// <summary>
+        /// The picture of a card, shown again beside the pointer and in the pickup box.
+        /// </summary>
+        private static string BehaviorPicture(GameBehavior behavior) => behavior switch
+        {
+            GameBehavior.PlayerSpawn => "🏁",
+            GameBehavior.Collectible => "⭐",
+            GameBehavior.Hazard => "🔥",
+            GameBehavior.Goal => "🏆",
+            GameBehavior.MovingPlatform => "↔",
+            _ => "✦"
+        };
+
+        /// <summary>
+        /// The Color Studio square for one hue: saturation grows left to right and value bottom to
+        /// top. Texture rows count up from the bottom, so the top row on screen is full value, as
+        /// HandleColorPickerInput reads it.
+        /// </summary>
+        private static Texture2D SaturationValueSquare(float hue)
+        {
+            const int size = 64;
+            Texture2D texture = new Texture2D(size, size, TextureFormat.RGB24, false) { wrapMode = TextureWrapMode.Clamp };
+            Color[] pixels = new Color[size * size];
+            for (int y = 0; y < size; y++)
+                for (int x = 0; x < size; x++)
+                    pixels[y * size + x] = Color.HSVToRGB(hue, x / (size - 1f), y / (size - 1f));
+            texture.SetPixels(pixels);
+            texture.Apply();
+            return texture;
         }
     }
 }

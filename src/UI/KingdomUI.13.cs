@@ -4,13 +4,16 @@ using System.Linq;
 using TorreTor.World;
 using UnityEngine;
 using UnityEngine.InputSystem;
-using UnityEngine.SceneManagement;
-using UnityEngine.UI;
 
 namespace TorreTor.UI
 {
     public sealed partial class KingdomUI : MonoBehaviour
     {
+        // The Avatar Creator's candy palette: magic violet, gold and pink button tints, and the
+        // light text drawn straight over the 3D view (also under the pie menu).
+        private static readonly Color AvatarMagic = new Color(0.56f, 0.42f, 1f), AvatarGold = new Color(1f, 0.78f, 0.18f),
+            AvatarPrimary = new Color(1f, 0.4f, 0.68f), AvatarTextLight = new Color(0.96f, 0.98f, 1f);
+
         void DrawAvatarPanel()
         {
             if (avatarPreviewDirty)
@@ -501,6 +504,178 @@ namespace TorreTor.UI
 
             // Each slider row uses 56 units: a 20-high label, slider at 24, then spacing.
             return y + 56f;
+        }
+
+        /// <summary>
+        /// Steps through every value of one appearance enum with ◀ / ▶, wrapping at both ends.
+        /// switchesToCustomBody is false only for BODY TYPE: cycling it keeps the premade model
+        /// (Mira or the boy scout, as the BODY notice says); any other option switches to the
+        /// custom body, as the sliders do.
+        /// </summary>
+        float DrawAvatarCycleRow<T>(float y, float w, string label, ref T value, bool switchesToCustomBody) where T : struct, Enum
+        {
+            T[] options = (T[])Enum.GetValues(typeof(T));
+            GUI.Label(new Rect(0, y, w, 20f), label, small);
+            int step = 0;
+            if (AvatarCandyButton(new Rect(0, y + 24f, 44f, 34f), "◀", AvatarMagic, avatarPillButtonAccent, $"{label} — previous option.")) step = -1;
+            // Enum names are shown as words, e.g. RoundBob as ROUND BOB.
+            GUI.Box(new Rect(52f, y + 24f, w - 104f, 34f), System.Text.RegularExpressions.Regex.Replace(value.ToString(), "(?<=[a-z0-9])(?=[A-Z])", " ").ToUpperInvariant(), card);
+            if (AvatarCandyButton(new Rect(w - 44f, y + 24f, 44f, 34f), "▶", AvatarMagic, avatarPillButtonAccent, $"{label} — next option.")) step = 1;
+            if (step != 0)
+            {
+                value = options[(Array.IndexOf(options, value) + step + options.Length) % options.Length];
+                avatarPreviewDirty = true;
+                if (switchesToCustomBody) avatarDraft.useImportedModel = false;
+            }
+            // A 20-high label, the 34-high buttons at 24, then spacing.
+            return y + 66f;
+        }
+
+        // Skin and hair tones first, then bright colours.
+        static readonly Color[] AvatarSwatches =
+        {
+            new Color(1f, 0.86f, 0.72f), new Color(0.87f, 0.63f, 0.45f), new Color(0.45f, 0.28f, 0.18f), new Color(0.22f, 0.1f, 0.05f),
+            new Color(0.95f, 0.8f, 0.45f), new Color(0.08f, 0.08f, 0.1f), Color.white, new Color(0.9f, 0.2f, 0.25f),
+            new Color(1f, 0.45f, 0.7f), new Color(0.55f, 0.3f, 0.95f), new Color(0.25f, 0.62f, 1f), new Color(0.25f, 0.75f, 0.4f)
+        };
+
+        /// <summary>
+        /// The current colour of one slot and a row of swatches. The row last touched
+        /// (avatarColorSlot) also opens hue, saturation and brightness sliders for any other colour.
+        /// A colour edit switches to the custom body, as the BODY notice says.
+        /// </summary>
+        float DrawAvatarColorRow(float y, float w, string label, AvatarColorSlot slot)
+        {
+            ref Color color = ref AvatarSlotColor(slot);
+            GUI.Label(new Rect(0, y, w, 20f), label, small);
+            Color previous = GUI.backgroundColor, chosen = color;
+            GUI.backgroundColor = color;
+            if (GUI.Button(new Rect(0, y + 24f, 44f, 30f), new GUIContent(avatarColorSlot == slot ? "▾" : "▸", $"{label} — show the fine color sliders."))) avatarColorSlot = slot;
+            float swatchStep = (w - 52f) / AvatarSwatches.Length;
+            for (int i = 0; i < AvatarSwatches.Length; i++)
+            {
+                GUI.backgroundColor = AvatarSwatches[i];
+                if (GUI.Button(new Rect(52f + i * swatchStep, y + 24f, swatchStep - 6f, 30f), new GUIContent("", $"{label} — use this color.")))
+                {
+                    chosen = AvatarSwatches[i];
+                    avatarColorSlot = slot;
+                }
+            }
+            GUI.backgroundColor = previous;
+            float next = y + 62f;
+            if (avatarColorSlot == slot)
+            {
+                Color.RGBToHSV(color, out float hue, out float saturation, out float brightness);
+                string[] names = { "HUE", "SATURATION", "BRIGHTNESS" };
+                float[] values = { hue, saturation, brightness };
+                for (int i = 0; i < 3; i++)
+                {
+                    GUI.Label(new Rect(0, next + i * 24f, 96f, 20f), names[i], small);
+                    values[i] = GUI.HorizontalSlider(new Rect(104f, next + i * 24f + 4f, w - 104f, 18f), values[i], 0f, 1f);
+                }
+                // The same tolerance as the slider rows, so float noise is not taken for an edit.
+                if (Mathf.Abs(values[0] - hue) + Mathf.Abs(values[1] - saturation) + Mathf.Abs(values[2] - brightness) > 0.0005f)
+                    chosen = Color.HSVToRGB(values[0], values[1], values[2]);
+                next += 80f;
+            }
+            if (chosen != color)
+            {
+                color = chosen;
+                avatarPreviewDirty = true;
+                avatarDraft.useImportedModel = false;
+            }
+            return next;
+        }
+
+        /// <summary>
+        /// The field of avatarDraft that a colour slot edits.
+        /// </summary>
+        ref Color AvatarSlotColor(AvatarColorSlot slot)
+        {
+            switch (slot)
+            {
+                case AvatarColorSlot.Skin: return ref avatarDraft.skin;
+                case AvatarColorSlot.Eye: return ref avatarDraft.eyeColor;
+                case AvatarColorSlot.Eyebrow: return ref avatarDraft.eyebrowColor;
+                case AvatarColorSlot.Hair: return ref avatarDraft.hairColor;
+                case AvatarColorSlot.FacialHair: return ref avatarDraft.facialHairColor;
+                case AvatarColorSlot.Glasses: return ref avatarDraft.glassesColor;
+                case AvatarColorSlot.Hat: return ref avatarDraft.hatColor;
+                case AvatarColorSlot.Outfit: return ref avatarDraft.outfitColor;
+                case AvatarColorSlot.OutfitTrim: return ref avatarDraft.outfitTrimColor;
+                case AvatarColorSlot.Shoes: return ref avatarDraft.shoeColor;
+                case AvatarColorSlot.Earrings: return ref avatarDraft.earringsColor;
+                default: return ref avatarDraft.necklaceColor;
+            }
+        }
+
+        /// <summary>
+        /// Rolls every option and colour. Body type stops before Dinosaur, a premade model that
+        /// would hide every other roll; skin stays in a light-to-deep skin range, and eyebrows and
+        /// facial hair take the hair colour. The draft is overwritten in place, as LOAD does.
+        /// </summary>
+        void RandomizeAvatar()
+        {
+            Color hair = RandomAvatarColor();
+            AvatarAppearance look = new AvatarAppearance
+            {
+                bodyType = (AvatarBodyType)UnityEngine.Random.Range(0, (int)AvatarBodyType.Dinosaur),
+                headShape = RandomOption<AvatarHeadShape>(), eyeShape = RandomOption<AvatarEyeShape>(), eyebrowShape = RandomOption<AvatarEyebrowShape>(),
+                noseShape = RandomOption<AvatarNoseShape>(), mouthShape = RandomOption<AvatarMouthShape>(), hairStyle = RandomOption<AvatarHairStyle>(),
+                facialHair = RandomOption<AvatarFacialHair>(), glasses = RandomOption<AvatarGlasses>(), hat = RandomOption<AvatarHat>(),
+                outfit = RandomOption<AvatarOutfit>(), shoeStyle = RandomOption<AvatarShoeStyle>(), earrings = RandomOption<AvatarEarrings>(), necklace = RandomOption<AvatarNecklace>(),
+                height = UnityEngine.Random.Range(0.82f, 1.2f), build = UnityEngine.Random.Range(0.8f, 1.25f), eyeSize = UnityEngine.Random.Range(0.6f, 1.5f),
+                skin = Color.Lerp(new Color(0.36f, 0.22f, 0.14f), new Color(1f, 0.86f, 0.72f), UnityEngine.Random.value),
+                hairColor = hair, eyebrowColor = hair, facialHairColor = hair, eyeColor = RandomAvatarColor(), glassesColor = RandomAvatarColor(),
+                hatColor = RandomAvatarColor(), outfitColor = RandomAvatarColor(), outfitTrimColor = RandomAvatarColor(), shoeColor = RandomAvatarColor(),
+                earringsColor = RandomAvatarColor(), necklaceColor = RandomAvatarColor()
+            };
+            JsonUtility.FromJsonOverwrite(JsonUtility.ToJson(look), avatarDraft);
+            avatarPreviewDirty = true;
+        }
+
+        static T RandomOption<T>() where T : struct, Enum
+        {
+            T[] options = (T[])Enum.GetValues(typeof(T));
+            return options[UnityEngine.Random.Range(0, options.Length)];
+        }
+
+        static Color RandomAvatarColor() => Color.HSVToRGB(UnityEngine.Random.value, UnityEngine.Random.Range(0.3f, 0.9f), UnityEngine.Random.Range(0.25f, 1f));
+
+        /// <summary>
+        /// The quick presets of My Looks. Each starts from a fresh default look, so nothing of the
+        /// previous hero carries over; "adventurer" is the premade Adventurer model (Mira), the
+        /// others are custom bodies.
+        /// </summary>
+        void ApplyAvatarPreset(string id)
+        {
+            AvatarAppearance look = new AvatarAppearance();
+            switch (id)
+            {
+                case "adventurer":
+                    look.useImportedModel = true;
+                    look.bodyType = AvatarBodyType.Feminine;
+                    break;
+                case "sky":
+                    look.hairStyle = AvatarHairStyle.Ponytail; look.hairColor = new Color(0.95f, 0.8f, 0.45f);
+                    look.outfit = AvatarOutfit.Jacket; look.outfitColor = new Color(0.35f, 0.7f, 1f); look.outfitTrimColor = Color.white;
+                    look.hat = AvatarHat.Cap; look.hatColor = new Color(0.15f, 0.4f, 0.85f);
+                    look.glasses = AvatarGlasses.Round; look.shoeStyle = AvatarShoeStyle.Boots;
+                    break;
+                case "candy":
+                    look.hairStyle = AvatarHairStyle.TwinBuns; look.hairColor = new Color(1f, 0.45f, 0.7f); look.eyeShape = AvatarEyeShape.Sparkle;
+                    look.outfit = AvatarOutfit.Dress; look.outfitColor = new Color(1f, 0.55f, 0.78f); look.outfitTrimColor = new Color(0.55f, 0.85f, 1f);
+                    look.earrings = AvatarEarrings.Hoops; look.necklace = AvatarNecklace.Pendant; look.shoeColor = Color.white;
+                    break;
+                case "forest":
+                    look.hairStyle = AvatarHairStyle.Curly; look.hairColor = new Color(0.35f, 0.2f, 0.08f);
+                    look.outfit = AvatarOutfit.Overalls; look.outfitColor = new Color(0.25f, 0.55f, 0.3f); look.outfitTrimColor = new Color(0.6f, 0.45f, 0.25f);
+                    look.hat = AvatarHat.Beanie; look.hatColor = new Color(0.2f, 0.45f, 0.25f);
+                    look.shoeStyle = AvatarShoeStyle.Boots; look.shoeColor = new Color(0.35f, 0.22f, 0.12f);
+                    break;
+            }
+            JsonUtility.FromJsonOverwrite(JsonUtility.ToJson(look), avatarDraft);
+            avatarPreviewDirty = true;
         }
 
     }

@@ -8,6 +8,109 @@ namespace TorreTor.UI
 {
     public sealed partial class KingdomUI : MonoBehaviour
     {
+        /// <summary>
+        /// The logic board opened by 🧩 GAME LOGIC and F5: the block palette, the grid with its
+        /// wires and blocks, and the details of the selected block. IMGUI gives a press to the
+        /// first control drawn under it, and the chrome is drawn earlier in the frame, so the
+        /// board sits right of the 440 px Game panel, below the selection toolbar, left of the
+        /// view cube and above the status bar.
+        /// </summary>
+        private void DrawGameLogicEditor()
+        {
+            float width = Mathf.Max(900f, Screen.width - 656f);
+            Rect window = new Rect(Screen.width - 200f - width, 150f, width, Screen.height - 214f);
+            Color muted = new Color(0.62f, 0.68f, 0.74f);
+            DrawLogicFill(new Rect(window.x - 2, window.y - 2, window.width + 4, window.height + 4), new Color(0.02f, 0.025f, 0.035f));
+            DrawLogicFill(window, new Color(0.075f, 0.085f, 0.1f));
+            GUI.Label(new Rect(window.x + 16, window.y + 8, 400, 28), "🧩  GAME LOGIC", LogicText(18, Color.white, FontStyle.Bold));
+            GUI.Label(new Rect(window.x + 16, window.y + 34, window.width - 160, 20), "Drag a block onto the grid. Press OUT, then IN, to wire two blocks together.", LogicText(12, muted));
+            if (GUI.Button(new Rect(window.xMax - 120, window.y + 12, 104, 36), new GUIContent("✕  CLOSE", "Close the logic board — your blocks stay in the world.")))
+            {
+                logicEditorOpen = false;
+                draggingLogicKind = null;
+                draggingLogicNodeId = null;
+                connectingLogicNodeId = null;
+                return;
+            }
+            Rect palette = new Rect(window.x + 12, window.y + 60, 168, window.height - 72);
+            Rect canvas = new Rect(palette.xMax + 12, palette.y, window.width - 492, palette.height);
+            Rect details = new Rect(canvas.xMax + 12, palette.y, 276, palette.height);
+
+            DrawLogicFill(palette, new Color(0.105f, 0.115f, 0.135f));
+            GUI.Label(new Rect(palette.x + 12, palette.y + 10, 144, 22), "BLOCKS", LogicText(14, Color.white, FontStyle.Bold));
+            (GameLogicKind kind, string label, string tooltip, Color color)[] blocks =
+            {
+                (GameLogicKind.Timer, "T   TIMER", "Timer — drag onto the grid. It counts down from the time you choose, or up from zero, while the game plays.", new Color(0.72f, 0.38f, 0.035f)),
+                (GameLogicKind.Projectile, "●   PROJECTILE", "Projectile — drag onto the grid. During play the hero shoots a ball at each click.", new Color(0.055f, 0.36f, 0.65f))
+            };
+            GUIStyle tileText = LogicText(13, Color.white, FontStyle.Bold);
+            tileText.alignment = TextAnchor.MiddleCenter;
+            for (int i = 0; i < blocks.Length; i++)
+            {
+                Rect tile = new Rect(palette.x + 12, palette.y + 42 + i * 76, 144, 64);
+                DrawLogicFill(tile, blocks[i].color);
+                GUI.Box(tile, new GUIContent(blocks[i].label, blocks[i].tooltip), tileText);
+                // A press arms the kind; the block is added where the press is released over the
+                // grid, or where the grid is tapped next.
+                if (Event.current.type == EventType.MouseDown && Event.current.button == 0 && tile.Contains(Event.current.mousePosition))
+                {
+                    draggingLogicKind = blocks[i].kind;
+                    connectingLogicNodeId = null;
+                    Event.current.Use();
+                }
+            }
+            GUI.Label(new Rect(palette.x + 12, palette.y + 200, 144, 90), "Tap a block on the grid to change it. Drag it to move it.", LogicText(11, muted));
+
+            if (draggingLogicKind.HasValue && Event.current.type == EventType.MouseUp)
+            {
+                if (canvas.Contains(Event.current.mousePosition))
+                {
+                    // Centred under the pointer and held inside the bounds DrawLogicNode draws in.
+                    // A press that started on a block has its drag ended here, as this release is
+                    // used up before the block sees it.
+                    Vector2 at = Event.current.mousePosition - canvas.position - new Vector2(95, 54);
+                    editingLogicNode = sandbox.AddLogicNode(draggingLogicKind.Value,
+                        new Vector2(Mathf.Clamp(at.x, 8, canvas.width - 198), Mathf.Clamp(at.y, 34, canvas.height - 120))).Clone();
+                    draggingLogicKind = null;
+                    draggingLogicNodeId = null;
+                    Event.current.Use();
+                }
+                // A release back over the palette keeps the kind armed, for tap-then-tap.
+                else if (!palette.Contains(Event.current.mousePosition)) draggingLogicKind = null;
+            }
+
+            DrawLogicGrid(canvas);
+            GUI.Label(new Rect(canvas.x + 10, canvas.y + 6, canvas.width - 20, 22), sandbox.LogicNodes.Count == 0
+                ? "Drag TIMER or PROJECTILE here." : "OUT then IN makes a wire; doing it again removes it.", LogicText(12, muted));
+            // Port centres as DrawLogicNode places them: the block clamped inside the canvas, its
+            // ports 54 px down its left (IN) and right (OUT) edges.
+            Vector2 Port(GameLogicNode node, float side) => new Vector2(canvas.x + Mathf.Clamp(node.canvasPosition.x, 8, canvas.width - 198) + side,
+                canvas.y + Mathf.Clamp(node.canvasPosition.y, 34, canvas.height - 120) + 54);
+            foreach (GameLogicNode node in sandbox.LogicNodes)
+            {
+                GameLogicNode next = sandbox.LogicNodes.FirstOrDefault(item => item.id == node.nextNodeId);
+                if (next != null) DrawLogicWire(Port(node, 190), Port(next, 0), new Color(1f, 0.72f, 0.2f));
+            }
+            GameLogicNode source = sandbox.LogicNodes.FirstOrDefault(item => item.id == connectingLogicNodeId);
+            if (source != null) DrawLogicWire(Port(source, 190), Event.current.mousePosition, new Color(1f, 0.35f, 0.25f, 0.7f));
+            foreach (GameLogicNode node in sandbox.LogicNodes) DrawLogicNode(canvas, node);
+            // A press no block took lands on empty grid and drops a half-made wire.
+            if (Event.current.type == EventType.MouseDown && canvas.Contains(Event.current.mousePosition)) connectingLogicNodeId = null;
+
+            // The details edit a clone taken when the block was pressed. Its place and wire are
+            // copied from the live block each pass, so APPLY after a drag or a new wire does not
+            // put them back; a block gone from the world (REMOVE, undo) clears the selection.
+            GameLogicNode live = editingLogicNode == null ? null : sandbox.LogicNodes.FirstOrDefault(item => item.id == editingLogicNode.id);
+            if (live == null) editingLogicNode = null;
+            else { editingLogicNode.canvasPosition = live.canvasPosition; editingLogicNode.nextNodeId = live.nextNodeId; }
+            DrawLogicFill(details, new Color(0.105f, 0.115f, 0.135f));
+            DrawLogicProperties(details, editingLogicNode);
+
+            if (draggingLogicKind.HasValue)
+                GUI.Box(new Rect(Event.current.mousePosition.x + 12, Event.current.mousePosition.y + 12, 170, 36),
+                    (draggingLogicKind == GameLogicKind.Timer ? "T   TIMER" : "●   PROJECTILE") + "  → grid", selectedButton);
+        }
+
         private void DrawLogicNode(Rect canvas, GameLogicNode node)
         {
             // The clamps match the 190x108 block: 198 is the width plus an 8 px margin and 120 is
@@ -22,13 +125,13 @@ namespace TorreTor.UI
             DrawLogicFill(new Rect(block.x - 2, block.y - 2, block.width + 4, block.height + 4),
                 isSelected ? new Color(1f, 0.72f, 0.2f) : new Color(0.02f, 0.025f, 0.035f));
             DrawLogicFill(block, new Color(0.105f, 0.115f, 0.135f, 1));
-            DrawLogicFill(header, node.kind == GameLogicNode.Kind.Timer ? new Color(0.72f, 0.38f, 0.035f)
+            DrawLogicFill(header, node.kind == GameLogicKind.Timer ? new Color(0.72f, 0.38f, 0.035f)
                 : new Color(0.055f, 0.36f, 0.65f));
             GUI.Label(new Rect(block.x + 10, block.y + 3, 165, 24),
-                node.kind == GameLogicNode.Kind.Timer ? "T   TIMER" : "●   PROJECTILE",
+                node.kind == GameLogicKind.Timer ? "T   TIMER" : "●   PROJECTILE",
                 LogicText(13, Color.white, FontStyle.Bold));
 
-            string description = node.kind == GameLogicNode.Kind.Timer
+            string description = node.kind == GameLogicKind.Timer
                 ? node.timerCountsDown ? $"Countdown:  {node.timerSeconds:0} seconds" : "Count up from zero"
                 : $"Speed: {node.projectileSpeed:0}\nEvery {node.projectileDelay:0.00} seconds";
             GUI.Label(new Rect(block.x + 12, block.y + 40, 166, 54), description,
@@ -104,9 +207,9 @@ namespace TorreTor.UI
             }
 
             GUI.Label(new Rect(rect.x + 18, rect.y + 50, 238, 30),
-                node.kind == GameLogicNode.Kind.Timer ? "T  TIMER SETTINGS" : "●  PROJECTILE SETTINGS",
+                node.kind == GameLogicKind.Timer ? "T  TIMER SETTINGS" : "●  PROJECTILE SETTINGS",
                 LogicText(15, Color.white, FontStyle.Bold));
-            if (node.kind == GameLogicNode.Kind.Timer)
+            if (node.kind == GameLogicKind.Timer)
             {
                 GUI.Label(new Rect(rect.x + 18, rect.y + 94, 220, 22), "Which way should time go?", LogicText(12, new Color(0.7f, 0.75f, 0.8f)));
                 if (GUI.Button(new Rect(rect.x + 18, rect.y + 122, 112, 38), node.timerCountsDown ? "✓ DOWN" : "DOWN")) node.timerCountsDown = true;

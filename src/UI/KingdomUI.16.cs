@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using TorreTor.Social;
 using UnityEngine;
-using UnityEngine.UI;
 
 namespace TorreTor.UI
 {

@@ -1,10 +1,8 @@
 using System;
+using System.Collections.Generic;
 using TorreTor.Economy;
-using TorreTor.Multiplayer;
 using TorreTor.Social;
-using TorreTor.Servers;
 using TorreTor.World;
-using TorreTor.Avatars;
 using UnityEngine;
 using UnityEngine.InputSystem;
 
@@ -90,6 +88,28 @@ namespace TorreTor.UI
             /// </summary>
             public string image_url = "";
             public string error = "";
+        }
+        /// <summary>
+        /// Reply of the image-to-3D adapter: the address of the generated OBJ, under the same
+        /// key as the JSON.
+        /// </summary>
+        [System.Serializable]
+        private sealed class AiModelResponse { public string model_url = ""; }
+        /// <summary>
+        /// gallery.json: the photo index, newest first. Public fields only, so JsonUtility can
+        /// round-trip it.
+        /// </summary>
+        [System.Serializable]
+        private sealed class GalleryStore { public List<GalleryPhoto> photos = new List<GalleryPhoto>(); }
+        /// <summary>
+        /// One screenshot. The PNG and its thumbnail are named by file, relative to the gallery
+        /// folders; createdAt is a UTC round-trip ("O") string.
+        /// </summary>
+        [System.Serializable]
+        private sealed class GalleryPhoto
+        {
+            public string id, fileName, thumbnailFileName, worldName, createdAt, comment;
+            public bool includedUi;
         }
         enum Panel { Worlds, Build, ModelStudio, SceneManager, Environment, Lighting, Cinema, City, Game, Avatar, Social, Market, Help, Admin, Explore, ModelBrowser, Learning, Gallery }
         enum SocialTab { Friends, DirectMessages, Forums, Community, Multiplayer, Feedback, Polls }

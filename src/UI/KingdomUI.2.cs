@@ -163,7 +163,7 @@ namespace TorreTor.UI
                 if (GUI.Button(new Rect(contentX + 14f, contentY + 34f, 178f, IslandOverlayHeight), sandbox.OceanEnabled ? "HIDE OCEAN" : "ADD OCEAN")) sandbox.ToggleOcean();
                 // The sky cycles None → Day → Night → None, so each label names what the next
                 // ToggleSkyDome call leads to.
-                string skyLabel = sandbox.Sky == SkyMode.None ? "ADD DAY SKY" : sandbox.Sky == SkyMode.Day ? "SWITCH TO NIGHT" : "HIDE SKY";
+                string skyLabel = sandbox.Sky == SkyMode.Off ? "ADD DAY SKY" : sandbox.Sky == SkyMode.Day ? "SWITCH TO NIGHT" : "HIDE SKY";
                 if (GUI.Button(new Rect(contentX + 202f, contentY + 34f, 178f, IslandOverlayHeight), skyLabel)) sandbox.ToggleSkyDome();
                 if (GUI.Button(new Rect(contentX + 390f, contentY + 34f, 220f, IslandOverlayHeight), "MORE SKY & WATER STYLES"))
                 {

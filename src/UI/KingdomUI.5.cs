@@ -16,6 +16,15 @@ namespace TorreTor.UI
     {
         public bool PointerOverUi { get; private set; }
         public int Crystals => wallet.Balance;
+        // The active theme: loaded from PlayerPrefs with the toolkit chrome, changed by SetUiTheme.
+        // EnsureStyles follows it for the IMGUI palette.
+        public UiTheme CurrentUiTheme { get; private set; }
+        // Accents of the toolkit nav rail; those the IMGUI rail also has (DrawLeftRail) keep its
+        // colours, and Lights and Cinema, which only the toolkit rail offers, get their own.
+        private static readonly Color NavWorlds = new Color(0.29f, 0.56f, 0.85f), NavBuild = new Color(0.95f, 0.68f, 0.24f),
+            NavLighting = new Color(0.98f, 0.8f, 0.3f), NavCinema = new Color(0.86f, 0.38f, 0.3f), NavCity = new Color(0.95f, 0.58f, 0.24f),
+            NavGame = new Color(0.25f, 0.75f, 0.68f), NavAvatar = new Color(0.9f, 0.32f, 0.42f), NavSocial = new Color(0.55f, 0.4f, 0.78f),
+            NavStore = new Color(0.6f, 0.24f, 0.42f), NavLearn = new Color(0.32f, 0.72f, 0.46f), NavHelp = new Color(0.4f, 0.55f, 0.72f);
 
       private void EnsureToolkitChrome()
         {
@@ -73,7 +82,7 @@ namespace TorreTor.UI
 
                 // An integer stored in PlayerPrefs that matches no enum member passes through the
                 // cast unchecked.
-                CurrentUiTheme = (UiTheme)PlayerPrefs.GetInt("UiTheme", (int)UiTheme.CandyFluent);
+                CurrentUiTheme = (UiTheme)PlayerPrefs.GetInt("UiTheme", (int)UiTheme.Candy);
                 activeThemeStyleSheet = Resources.Load<StyleSheet>(ThemeResourcePath(CurrentUiTheme));
                 // The theme sheet is added after Layout, so its rules win over Layout where both
                 // have equal specificity. SetUiTheme swaps only this sheet.
@@ -383,6 +392,18 @@ namespace TorreTor.UI
             avatarSpawnsOpen = false;
         }
 
+        // The services are made here because their constructors read
+        // Application.persistentDataPath, which Unity refuses in field initialisers. AddComponent
+        // runs Awake at once, so they exist before the bootstrap calls Initialize.
+        private void Awake()
+        {
+            accounts = new LocalAccountService();
+            social = new LocalSocialService();
+            wallet = new CrystalWallet();
+            notifications = new NotificationCenter();
+            avatarSaves = new AvatarSaveService();
+        }
+
         public void Initialize(SandboxController controller, RelayMultiplayerService multiplayerService = null, AdminAnalyticsService analyticsService = null)
         {
             sandbox = controller;
@@ -457,7 +478,7 @@ private void Update()
                     if (PointerOverUi)
                     {
                         sandbox.CancelPrimitiveDrag();
-                        sandbox.Add(draggingPrimitive.Value, null, skipBuildingCheck: true);
+                        sandbox.Add(draggingPrimitive.Value, null);
                     }
                     else sandbox.CommitPrimitiveDrag();
                     // The drag ends on release whichever branch ran, so the next frame stops

@@ -9,8 +9,6 @@ namespace TorreTor.UI
 {
     public sealed partial class KingdomUI : MonoBehaviour
     {
-        private enum Panel { Worlds, Build, Game, Social, Avatar, Market, Admin, Explore, ModelBrowser, ModelStudio, SceneManager, Environment, Lighting, Cinema, Gallery, Help, Learning, City }
-
         private void OnGUI()
         {
             // Screenshot capture skips every IMGUI element, including the tooltip, which is
@@ -266,6 +264,191 @@ namespace TorreTor.UI
             // The tooltip is drawn last so it lies above every modal.
             DrawTooltip();
         }
+
+        /// <summary>
+        /// Builds every IMGUI style, and the textures behind them, in code from the current
+        /// theme's palette. It runs in OnGUI because GUI.skin is only reachable there, and
+        /// rebuilds only when CurrentStyleVersion or the theme changed since the last build. Art
+        /// the draws cope without (brand and company logos, sky backdrop, clouds, gift card,
+        /// avatar environment) stays null.
+        /// </summary>
+        private void EnsureStyles()
+        {
+            if (styleVersion == CurrentStyleVersion && styledTheme == CurrentUiTheme) return;
+            styleVersion = CurrentStyleVersion;
+            styledTheme = CurrentUiTheme;
+            // Unity textures are not garbage-collected, so the last build's are destroyed first.
+            foreach (Texture2D old in styleTextures) Destroy(old);
+            styleTextures.Clear();
+            ImguiPalette p = PaletteFor(CurrentUiTheme);
+            int r = p.PanelRadius, r2 = r * 2;
+            Color clear = new Color(1f, 1f, 1f, 0f), white = Color.white;
+
+            panelTexture = Rounded(p.PanelTop, p.PanelBottom, r, p.CardRim);
+            cardTexture = Rounded(p.CardTop, p.CardBottom, r, p.CardRim);
+            accentTexture = Rounded(p.AccentTop, p.AccentBottom, r, p.AccentBottom);
+            // The built-in skin takes the palette too: every panel is a GUI.skin.box and most
+            // buttons are plain GUI.Buttons.
+            GUISkin skin = GUI.skin;
+            Styled(skin.box, panelTexture, p.PanelText, r);
+            PaletteButton(skin.button, p, r);
+            Styled(skin.textField, cardTexture, p.CardText, r);
+            Styled(skin.textArea, cardTexture, p.CardText, r);
+            skin.label.normal.textColor = skin.toggle.normal.textColor = p.PanelText;
+
+            title = new GUIStyle { fontSize = 24, fontStyle = FontStyle.Bold, normal = { textColor = p.TitleText } };
+            small = new GUIStyle { fontSize = 13, normal = { textColor = p.CaptionText } };
+            helpBody = new GUIStyle { fontSize = 13, wordWrap = true, normal = { textColor = p.PanelText } };
+            card = Styled(new GUIStyle { padding = new RectOffset(12, 12, 10, 10), wordWrap = true }, cardTexture, p.CardText, r);
+            // Highlights, readouts and the toast: white bold text on the accent.
+            selectedButton = Styled(new GUIStyle { fontStyle = FontStyle.Bold, alignment = TextAnchor.MiddleCenter, wordWrap = true }, accentTexture, white, r);
+
+            // Title screen: a glass panel on a soft shadow with a shine across its top, candy
+            // buttons, and rimmed fields whose rim turns to the accent while focused.
+            candyButton = PaletteButton(new GUIStyle { fontSize = 17, fontStyle = FontStyle.Bold }, p, r2);
+            candySecondaryButton = Styled(new GUIStyle { fontSize = 14, fontStyle = FontStyle.Bold, alignment = TextAnchor.MiddleCenter },
+                Rounded(p.CardTop, p.CardBottom, r2, p.CardRim), p.TitleText, r2);
+            candyCard = Styled(new GUIStyle { padding = new RectOffset(16, 16, 14, 14), wordWrap = true }, Rounded(p.CardTop, p.CardBottom, r2, p.CardRim), p.CardText, r2);
+            candyShadow = Styled(new GUIStyle(), Rounded(new Color(0f, 0f, 0f, .3f), new Color(0f, 0f, 0f, .18f), r2, clear), clear, r2);
+            candyRim = Styled(new GUIStyle(), Rounded(clear, clear, r2, p.CardRim), clear, r2);
+            loginPanel = Styled(new GUIStyle(), loginGlassTexture = Rounded(Alpha(p.PanelTop, .95f), Alpha(p.PanelBottom, .92f), r2, p.CardRim), p.PanelText, r2);
+            loginPanelShadow = Styled(new GUIStyle(), loginShadowTexture = Rounded(new Color(0f, 0f, 0f, .32f), new Color(0f, 0f, 0f, .2f), r2, clear), clear, r2);
+            loginPanelShine = Styled(new GUIStyle(), loginShineTexture = Rounded(new Color(1f, 1f, 1f, .6f), new Color(1f, 1f, 1f, .05f), r, clear), clear, r);
+            loginField = Styled(new GUIStyle { fontSize = 17, alignment = TextAnchor.MiddleLeft, padding = new RectOffset(14, 14, 6, 6) },
+                loginRimTexture = Rounded(p.CardTop, p.CardBottom, r, p.CardRim), p.CardText, r);
+            loginField.focused.background = loginFocusedFieldTexture = Rounded(p.CardTop, p.CardTop, r, p.AccentTop);
+            loginField.focused.textColor = p.CardText;
+            loginLabel = new GUIStyle { fontSize = 12, fontStyle = FontStyle.Bold, normal = { textColor = p.CaptionText } };
+            loginAuraTexture = Paint(64, 64, (x, y) => new Color(1f, 1f, 1f, Mathf.Pow(Mathf.Clamp01(1f - Radius(x, y, 64)), 2f)));
+            skyGradientTexture = Paint(2, 64, (x, y) => Color.Lerp(new Color(.86f, .95f, 1f), new Color(.36f, .68f, 1f), y / 63f));
+            // About card: a grey frame, a blue title bar for its white text, a pale body for the
+            // dark text.
+            creditFrameTexture = Paint(1, 1, (x, y) => new Color(.35f, .38f, .44f));
+            creditTitleBarTexture = Paint(1, 1, (x, y) => new Color(.16f, .42f, .78f));
+            creditBodyTexture = Paint(1, 1, (x, y) => new Color(.97f, .97f, .98f));
+
+            // Pie menu: round buttons on a translucent ring, the accent in the middle.
+            wheelButton = PaletteButton(new GUIStyle { fontSize = 11, fontStyle = FontStyle.Bold, wordWrap = true }, p, 16);
+            wheelCenter = Styled(new GUIStyle { fontSize = 11, fontStyle = FontStyle.Bold, alignment = TextAnchor.MiddleCenter, wordWrap = true },
+                Rounded(p.AccentTop, p.AccentBottom, 16, p.CardRim), white, 16);
+            Color ring = Alpha(p.PanelTop, .82f);
+            wheelRingTexture = Paint(128, 128, (x, y) => { float d = Radius(x, y, 128); return d > .97f ? clear : d > .93f ? p.CardRim : d > .4f ? ring : clear; });
+            // The colour picker reads hue straight from these pixels (HandleColorPickerInput,
+            // FindHuePositionOnRenderedWheel), so every pixel carries the hue of its angle at full
+            // saturation and value; only the ring from half the radius out is opaque.
+            hueWheelTexture = Paint(128, 128, (x, y) =>
+            {
+                Color hue = Color.HSVToRGB(Mathf.Repeat(Mathf.Atan2(y + .5f - 64f, x + .5f - 64f) / (2f * Mathf.PI), 1f), 1f, 1f);
+                float d = Radius(x, y, 128);
+                hue.a = d >= .5f && d <= 1f ? 1f : 0f;
+                return hue;
+            });
+            // Picker markers: a white dot in a dark ring, visible on any colour.
+            sparkleTexture = Paint(16, 16, (x, y) => { float d = Radius(x, y, 16); return d < .55f ? white : d < .9f ? new Color(.1f, .12f, .2f, .85f) : clear; });
+            // The prompts' speech-bubble tail: a downward triangle in the box's bottom colour,
+            // full width along its top row.
+            vehicleBubbleTailTexture = Paint(26, 15, (x, y) => Mathf.Abs(x + .5f - 13f) <= 13f * (y + 1f) / 15f ? p.PanelBottom : clear);
+
+            // Avatar Creator: frosted panels, white pills the draws tint with GUI.backgroundColor,
+            // and rail buttons that take the accent when selected.
+            avatarLightBackdropTexture = Paint(2, 64, (x, y) => Color.Lerp(Color.Lerp(p.PanelBottom, p.AccentTop, .25f), p.PanelTop, y / 63f));
+            avatarFrostPanel = Styled(new GUIStyle(), avatarFrostPanelTexture = Rounded(Alpha(p.PanelTop, .86f), Alpha(p.PanelBottom, .8f), r2, Alpha(white, .9f)), p.PanelText, r2);
+            avatarGlassPanel = Styled(new GUIStyle(), avatarGlassPanelTexture = Rounded(Alpha(p.PanelTop, .6f), Alpha(p.PanelBottom, .5f), r2, p.CardRim), p.PanelText, r2);
+            avatarPillTexture = Rounded(white, new Color(.9f, .9f, .92f), 16, white);
+            avatarPillButton = Styled(new GUIStyle { fontSize = 13, fontStyle = FontStyle.Bold, alignment = TextAnchor.MiddleCenter }, avatarPillTexture, p.TitleText, 16);
+            avatarPillButtonAccent = Styled(new GUIStyle(avatarPillButton), avatarPillTexture, white, 16);
+            avatarRailButton = Styled(new GUIStyle { fontSize = 12, fontStyle = FontStyle.Bold, alignment = TextAnchor.MiddleCenter }, avatarRailTexture = cardTexture, p.CardText, r);
+            avatarRailButtonSelected = Styled(new GUIStyle(avatarRailButton), avatarRailSelectedTexture = accentTexture, white, r);
+            // Explore: the same glass and rail look over a backdrop that runs from the accent down
+            // to the panel colour.
+            exploreBackdropTexture = Paint(2, 64, (x, y) => Color.Lerp(p.PanelBottom, p.AccentBottom, y / 63f));
+            exploreGlassPanel = Styled(new GUIStyle(), exploreGlassPanelTexture = Rounded(Alpha(p.PanelTop, .9f), Alpha(p.PanelBottom, .85f), r2, p.CardRim), p.PanelText, r2);
+            exploreRailButton = Styled(new GUIStyle(avatarRailButton), exploreRailTexture = cardTexture, p.CardText, r);
+            exploreRailButtonSelected = Styled(new GUIStyle(avatarRailButton), exploreRailSelectedTexture = accentTexture, white, r);
+            exploreTextColor = p.PanelText;
+            exploreMutedTextColor = p.CaptionText;
+        }
+
+        // Sets a style's normal background and text colour, with a nine-slice border wide enough
+        // to keep the texture's rounded corners (radius + 2) unstretched.
+        private static GUIStyle Styled(GUIStyle style, Texture2D background, Color text, int radius)
+        {
+            style.normal.background = background;
+            style.normal.textColor = text;
+            style.border = new RectOffset(radius + 2, radius + 2, radius + 2, radius + 2);
+            return style;
+        }
+
+        // A three-state button in the palette's button colours.
+        private GUIStyle PaletteButton(GUIStyle style, ImguiPalette p, int radius)
+        {
+            Styled(style, Rounded(p.BtnTop, p.BtnBottom, radius, p.BtnActiveBottom), p.BtnInk, radius);
+            style.hover.background = Rounded(p.BtnHoverTop, p.BtnHoverBottom, radius, p.BtnActiveBottom);
+            style.active.background = Rounded(p.BtnActiveTop, p.BtnActiveBottom, radius, p.BtnActiveBottom);
+            style.hover.textColor = style.active.textColor = p.BtnHoverText;
+            style.alignment = TextAnchor.MiddleCenter;
+            return style;
+        }
+
+        // A vertical gradient in a rounded rectangle whose outermost pixel is the rim colour.
+        private Texture2D Rounded(Color top, Color bottom, int radius, Color rim)
+        {
+            int size = Mathf.Max(32, radius * 2 + 4);
+            return Paint(size, size, (x, y) =>
+            {
+                // How far the pixel lies inside the outline: from the nearest edge, or in a corner
+                // square from the corner's circle (negative outside it).
+                float dx = Mathf.Max(radius - x - .5f, x + .5f - (size - radius), 0f), dy = Mathf.Max(radius - y - .5f, y + .5f - (size - radius), 0f);
+                float inside = dx > 0f && dy > 0f ? radius - Mathf.Sqrt(dx * dx + dy * dy) : Mathf.Min(Mathf.Min(x, size - 1 - x), Mathf.Min(y, size - 1 - y)) + 1f;
+                Color color = inside < 1.5f ? rim : Color.Lerp(bottom, top, y / (size - 1f));
+                color.a *= Mathf.Clamp01(inside);
+                return color;
+            });
+        }
+
+        // Every style texture is painted here (row 0 is the bottom, as in Texture2D) and kept in
+        // styleTextures for the next rebuild to destroy.
+        private Texture2D Paint(int width, int height, Func<int, int, Color> pixel)
+        {
+            var texture = new Texture2D(width, height, TextureFormat.RGBA32, false) { wrapMode = TextureWrapMode.Clamp };
+            var pixels = new Color[width * height];
+            for (int y = 0; y < height; y++) for (int x = 0; x < width; x++) pixels[y * width + x] = pixel(x, y);
+            texture.SetPixels(pixels);
+            texture.Apply();
+            styleTextures.Add(texture);
+            return texture;
+        }
+
+        // A pixel's distance from the centre of a square texture, as a fraction of its half-width.
+        private static float Radius(int x, int y, int size) => new Vector2(x + .5f - size * .5f, y + .5f - size * .5f).magnitude / (size * .5f);
+        private static Color Alpha(Color color, float alpha) { color.a = alpha; return color; }
+        private static Color Hex(uint rgb) => new Color((rgb >> 16 & 255) / 255f, (rgb >> 8 & 255) / 255f, (rgb & 255) / 255f);
+
+        // The IMGUI palette of each theme, in ImguiPalette's order: panel top, bottom, text; card
+        // top, bottom, rim, text; button top, bottom, hover top, hover bottom, pressed top,
+        // pressed bottom, ink, hover text; accent top, bottom; title and caption text; radius.
+        private static ImguiPalette PaletteFor(UiTheme theme) => theme switch
+        {
+            UiTheme.Light => Palette(8, 0xFFFFFF, 0xF1F3F6, 0x202833, 0xFFFFFF, 0xF7F8FA, 0xD0D5DD, 0x202833, 0xF4F6F9, 0xE3E7ED,
+                0xFFFFFF, 0xEBEEF2, 0xD5DAE1, 0xC9CFD8, 0x202833, 0x0B5CAD, 0x4C9BFF, 0x2F7DE1, 0x111820, 0x5A6573),
+            UiTheme.Dark => Palette(8, 0x2A2F3A, 0x1D2129, 0xE6EAF0, 0x343A47, 0x2A2F3A, 0x4A5263, 0xE6EAF0, 0x3D4556, 0x313846,
+                0x4A5468, 0x3C4455, 0x262B35, 0x20242D, 0xE6EAF0, 0xFFFFFF, 0x5B8CFF, 0x3D6FE0, 0xFFFFFF, 0xA9B2C1),
+            UiTheme.Wii => Palette(16, 0xFFFFFF, 0xE9F4FB, 0x3A4A5A, 0xFFFFFF, 0xF2F9FD, 0x8FD3F5, 0x3A4A5A, 0xFFFFFF, 0xDDEFF9,
+                0xFFFFFF, 0xC9E8F8, 0xB8DDF2, 0xA3D1EC, 0x2B8ACB, 0x1C6FA8, 0x34BEED, 0x1A9FD6, 0x2B3A48, 0x7A8A99),
+            UiTheme.Pro => Palette(3, 0x3C3C3C, 0x323232, 0xD2D2D2, 0x454545, 0x3A3A3A, 0x2A2A2A, 0xD2D2D2, 0x585858, 0x4A4A4A,
+                0x656565, 0x555555, 0x2F2F2F, 0x2A2A2A, 0xE0E0E0, 0xFFFFFF, 0x3A72B0, 0x2C5D94, 0xEEEEEE, 0x9E9E9E),
+            UiTheme.Windows11 => Palette(6, 0xF3F3F3, 0xEDEDED, 0x1B1B1B, 0xFBFBFB, 0xF6F6F6, 0xE0E0E0, 0x1B1B1B, 0xFDFDFD, 0xF5F5F5,
+                0xF7F7F7, 0xEFEFEF, 0xEDEDED, 0xE6E6E6, 0x1B1B1B, 0x1B1B1B, 0x0067C0, 0x005BA8, 0x1B1B1B, 0x5F5F5F),
+            UiTheme.Windows95 => Palette(0, 0xC0C0C0, 0xC0C0C0, 0x000000, 0xC0C0C0, 0xC0C0C0, 0x808080, 0x000000, 0xC0C0C0, 0xC0C0C0,
+                0xD4D0C8, 0xC0C0C0, 0xA0A0A0, 0xA0A0A0, 0x000000, 0x000000, 0x000080, 0x1084D0, 0x000000, 0x404040),
+            // Candy, and any stored value that names no theme, as ThemeResourcePath does.
+            _ => Palette(12, 0xF7FBFF, 0xDCEBFF, 0x14385F, 0xFFFFFF, 0xEEF5FF, 0x9CC8F0, 0x14385F, 0xFF8FC8, 0xF0589E,
+                0xFFA6D6, 0xF66FB0, 0xD9417F, 0xC23570, 0xFFFFFF, 0xFFFFFF, 0x8B6CFF, 0x6A4CE6, 0x0D2A4F, 0x3A5878),
+        };
+
+        private static ImguiPalette Palette(int radius, params uint[] c) => new ImguiPalette(Hex(c[0]), Hex(c[1]), Hex(c[2]), Hex(c[3]),
+            Hex(c[4]), Hex(c[5]), Hex(c[6]), Hex(c[7]), Hex(c[8]), Hex(c[9]), Hex(c[10]), Hex(c[11]), Hex(c[12]), Hex(c[13]), Hex(c[14]),
+            Hex(c[15]), Hex(c[16]), Hex(c[17]), Hex(c[18]), radius);
 
         void DrawVehiclePrompt()
         {

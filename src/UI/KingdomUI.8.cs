@@ -1,10 +1,6 @@
 using System;
 using System.Linq;
 using TorreTor.Economy;
-using TorreTor.Game;
-using TorreTor.Population;
-using TorreTor.Resources;
-using TorreTor.Simulation;
 using TorreTor.Social;
 using TorreTor.World;
 using UnityEngine;

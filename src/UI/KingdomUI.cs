@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 using TorreTor.World;
 using TorreTor.Social;
+using TorreTor.Economy;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UIElements;
@@ -19,12 +20,29 @@ namespace TorreTor.UI
         private GalleryPhoto selectedGalleryPhoto;
         private Vector2 galleryGridScroll;
         private bool galleryCaptureBusy;
+        private string galleryCommentDraft = "";
+        // Loaded gallery textures by "thumb:<id>" and "full:<id>" (LoadGalleryTexture).
+        private readonly Dictionary<string, Texture2D> galleryTextures = new Dictionary<string, Texture2D>();
         private Vector2 modelBrowserScroll;
         private Texture2D aiModelPreview;
         private bool aiModelGenerating;
-        private AiTopologyMode ck3dTopology = AiTopologyMode.OrdinaryCube;
+        private AiTopologyMode ck3dTopology = AiTopologyMode.Quads;
         private Texture2D aiDesignPreview;
         private bool aiDesignGenerating;
+        // Text that IMGUI fields edit starts as "", never null: the draws call string methods
+        // on it (Trim, IndexOf, ToUpperInvariant) without checking.
+        private string modelBrowserSearch = "", modelBrowserCategory = "All";
+        private string aiModelPrompt = "", aiModelStatus = "", aiModelImagePath = "";
+        // The CK 3D AI form starts on the first house style, the middle detail level and a
+        // polygon target inside the 50..50,000 that GenerateNativeCrystalAsset accepts.
+        private string ck3dStyle = "Crystal Fantasy", ck3dPolygonText = "2000";
+        private int ck3dComplexity = 2;
+        private bool ck3dUnwrapUvs = true;
+        private readonly List<string> ck3dRecentJobs = new List<string>();
+        private string aiDesignPrompt = "", aiDesignStyle = "Concept Art", aiDesignAspect = "1:1", aiDesignSavedPath = "", aiDesignStatus = "";
+        // 3D text starts at Add3DText's own defaults.
+        private string text3DValue = "";
+        private float text3DSize = 5f, text3DDepth = 0.18f;
         private VisualElement helpPanelRoot;
         private VisualElement learningPanelRoot;
         private bool infoPanelsReady;
@@ -42,6 +60,11 @@ namespace TorreTor.UI
         private bool worldsPanelFloating;
         private bool worldsFloatingDragging;
         private Vector2 worldsFloatingDragOffset;
+        private string newWorldName = "";
+        // Starts dirty so the list is built the first time the panel shows: the marker below
+        // starts as Worlds, the opening panel, so it alone would not force that.
+        private bool worldsListDirty = true;
+        private Panel lastRefreshedWorldsPanelFor;
         private UIDocument toolkitDocument;
         private VisualElement toolkitRoot;
         private VisualElement tooltipBox;
@@ -61,6 +84,8 @@ namespace TorreTor.UI
         private bool toolkitChromeReady;
         private StyleSheet activeThemeStyleSheet;
         private bool toolkitChromeAttempted;
+        // The toolkit nav buttons by panel, so RefreshToolkitChrome can mark the open one.
+        private readonly Dictionary<Panel, Button> navButtons = new Dictionary<Panel, Button>();
         private const int CurrentStyleVersion = 16;
         private const float NavigationWidth = 156f;
         private const float LeftPanelShift = 92f;
@@ -70,21 +95,45 @@ namespace TorreTor.UI
         private SandboxController sandbox;
         private RelayMultiplayerService multiplayer;
         private AdminAnalyticsService analytics;
+        // Made in Awake, not here: their constructors read Application.persistentDataPath,
+        // which Unity refuses in field initialisers.
+        private LocalAccountService accounts;
+        private LocalSocialService social;
+        private CrystalWallet wallet;
+        private NotificationCenter notifications;
+        private AvatarSaveService avatarSaves;
         private Panel panel;
+        private Panel previousPanel;
         private FeedbackMessage selectedFeedback;
         private string editingPollId;
-        private PollType pollTypeSelection = PollType.BugVote;
+        private PollType pollTypeSelection = PollType.MultipleChoice;
         private Poll selectedAdminPoll;
         private Vector2 pollsScroll;
         private PlayerAccount selectedAdminUser;
         private string deleteArmedUsername;
+        private string adminUserSearch = "", adminBanReason = "", adminDirectText = "", adminReply = "", crystalValueText = "", costRateText = "";
+        // The poll form also goes back to these values after each create or update.
+        private string pollQuestionText = "", pollOption1 = "", pollOption2 = "", pollOption3 = "", pollOption4 = "", pollRatingMaxText = "5";
         private bool showPassword;
         private bool showConfirmPassword;
         private bool securitySignupOpen;
         private bool passwordRecoveryOpen;
         private bool recoveryQuestionsLoaded;
         private string[] recoveryQuestions;
+        private string authUsername = "", authDisplayName = "", authEmail = "", authPassword = "", authConfirm = "", authError = "";
+        private string recoveryUsername = "", recoveryPassword = "", recoveryConfirm = "", recoveryMessage = "";
+        // Each of the three sign-up questions cycles through these choices. The picks start on
+        // three different ones, because SignUp refuses a repeated question.
+        private readonly string[] securityQuestionChoices =
+        {
+            "What was the name of your first pet?", "In which city were you born?", "What is your favorite food?",
+            "What was the name of your first school?", "What is your favorite book?", "What street did you grow up on?"
+        };
+        private readonly int[] securityQuestionIndices = { 0, 1, 2 };
+        private readonly string[] securityAnswers = { "", "", "" };
         private ForumTopic selectedForumTopic;
+        private string friendSearch = "", directText = "", forumReply = "", forumSearch = "", newTopicTitle = "", communityText = "";
+        private string sessionAddress = "", sessionText = "", feedbackSubject = "", feedbackText = "";
         private Vector2 environmentScroll;
         private int explorePage;
         private bool publishFormOpen;
@@ -92,30 +141,47 @@ namespace TorreTor.UI
         private bool cloudSignUpMode;
         private bool cloudBusy;
         private bool cloudWorldsLoaded;
+        private string cloudUsername = "", cloudPassword = "", cloudConfirm = "", cloudAuthError = "", cloudStatus = "";
+        // World thumbnails by world id, null results included (GetWorldThumbnail).
+        private readonly Dictionary<string, Texture2D> thumbnailCache = new Dictionary<string, Texture2D>();
         private FriendProfile selectedFriend;
         private SocialTab socialTab;
         private bool signUpMode;
         private bool notificationPanel;
         private bool newTopicMode;
         private float toastUntil;
+        private string toast = "";
         private bool hidePlaytestHint;
         private bool hideStatusBar;
         private bool jukeboxPanelOpen;
         private bool bugReportOpen;
         private bool bugReportBusy;
+        private string bugTitle = "", bugSteps = "", bugExpected = "", bugReportMessage = "", bugScreenshotPath = "";
+        private bool bugIncludeScreenshot;
         private bool aboutModalOpen;
         private bool giftCardModalOpen;
+        // $25 starts selected, with the custom field showing it as SelectGiftCardAmount would.
+        private decimal giftCardAmount = 25m;
+        private string giftCardCustomAmount = "25";
         private bool walletModalOpen;
         private Vector2 walletHistoryScroll;
         private Vector2 cinemaScroll;
         private bool cinemaBusy;
         private int cinemaExportedFrames;
+        private readonly List<CinemaWaypoint> cinemaWaypoints = new List<CinemaWaypoint>();
+        private string cinemaDurationText = "8";
 
         private bool colorStudioOpen;
+        // Both side panels start open; the carets fold them and the panel buttons reopen them.
+        private bool toolPanelOpen = true;
+        private bool rightPanelOpen = true;
         private bool statsOverlayOpen;
         private bool hideUIForScreenshot; // captures the world WITHOUT the Kingdom Studio chrome
         private Vector2 chatScroll;
         private Vector2 marketScroll;
+        private string storeSearch = "", storeCategory = "Featured";
+        // Store thumbnails by resource path, null results included (GetStoreThumbnail).
+        private readonly Dictionary<string, Texture2D> storeThumbnailCache = new Dictionary<string, Texture2D>();
         private Vector2 socialScroll;
         private Vector2 helpScroll;
         private Vector2 learningScroll;
@@ -125,6 +191,7 @@ namespace TorreTor.UI
         private Vector2 adminScroll;
         private Vector2 lobbyScroll;
         private Vector2 sceneScroll;
+        private string sceneSearch = "";
         private string deleteArmedWorldId;
         private GameBehavior draggingBehavior;
         private bool logicEditorOpen;
@@ -135,6 +202,7 @@ namespace TorreTor.UI
         private GameLogicNode editingLogicNode;
         private BuildShape? draggingPrimitive;
         private bool draggingUploadedTexture;
+        private string modelPath = "", uploadedTexturePath = "";
         private GUIStyle title;
         private GUIStyle card;
         private GUIStyle small;
@@ -206,15 +274,28 @@ namespace TorreTor.UI
         private GUIStyle avatarFrostPanel;
         private float pickerHue;
         private float pickerSaturation = 0.55f;
+        private float pickerValue = 1f;
+        // The hue svPickerTexture was built for, and the piece the HSV fields were seeded from.
+        private float renderedPickerHue;
+        private string colorPickerPieceId;
         private bool draggingAvatarPreview;
         private AvatarColorSlot avatarColorSlot = AvatarColorSlot.Hair;
-        private AvatarCreatorCategory avatarCategory = AvatarCreatorCategory.Looks;
+        private AvatarCreatorCategory avatarCategory = AvatarCreatorCategory.Body;
         private bool avatarLooksOpen;
         private Vector2 avatarLooksScroll;
         private bool avatarSpawnsOpen;
         private Vector2 avatarSpawnsScroll;
         private bool avatarFullscreen;
+        // The look being edited. LOAD copies a saved look into it field by field, so it always
+        // exists; it starts dirty so the first Avatar draw builds the preview.
+        private AvatarAppearance avatarDraft = new AvatarAppearance();
+        private bool avatarPreviewDirty = true;
+        private string newLookName = "";
         private int styleVersion;
+        // The theme the IMGUI styles were built for, and every texture they were built from,
+        // so EnsureStyles can tell when to rebuild and destroy the old ones.
+        private UiTheme styledTheme;
+        private readonly List<Texture2D> styleTextures = new List<Texture2D>();
         private float statsFps;
         private static string GalleryFolder => Path.Combine(Application.persistentDataPath, "TorreTor", "Gallery");
         private static string GalleryThumbnailFolder => Path.Combine(GalleryFolder, "Thumbnails");
@@ -565,6 +646,22 @@ namespace TorreTor.UI
                 if (!File.Exists(path)) return path;
             }
         }
+
+        // Everyday words (lower case, as the query tokens are) and the catalog terms they stand
+        // for; the terms are looked for in the lower-cased name, category and publisher, and the
+        // words are also offered as search predictions.
+        private static readonly Dictionary<string, string[]> ModelSearchAliases = new Dictionary<string, string[]>
+        {
+            ["car"] = new[] { "roadster", "vehicles" }, ["vehicle"] = new[] { "roadster", "car" },
+            ["home"] = new[] { "house", "cottage" }, ["building"] = new[] { "house", "cottage", "shop", "tower", "architecture" },
+            ["castle"] = new[] { "tower", "stone" }, ["store"] = new[] { "shop" }, ["box"] = new[] { "crate" },
+            ["forest"] = new[] { "tree", "pine", "oak" }, ["plant"] = new[] { "tree", "flower", "grass" },
+            ["animal"] = new[] { "horse", "dinosaur" }, ["dino"] = new[] { "t-rex", "dinosaur" },
+            ["street"] = new[] { "road", "intersection", "lamp", "sign" }, ["train"] = new[] { "railroad" },
+            ["light"] = new[] { "lamp", "lantern" }, ["river"] = new[] { "water", "waterfall" }, ["lake"] = new[] { "water", "pier" },
+            ["dock"] = new[] { "pier" }, ["hill"] = new[] { "hills", "terrain" }, ["splash"] = new[] { "water", "bubble" },
+            ["fx"] = new[] { "effects", "splash", "explosion" }, ["ball"] = new[] { "pogo" }
+        };
 
         // Scores a catalog entry against a tokenized query: name hits weigh most, then any
         // field hit, plus a bonus for each alias of a token found in the entry's fields.

@@ -1,10 +1,8 @@
-using TorreTor.Media;
 using TorreTor.Social;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using System.Collections.Generic;
 using System.Linq;
-using TorreTor.Geometry;
 using System.Text.RegularExpressions;
 
 namespace TorreTor.World
@@ -263,6 +261,49 @@ namespace TorreTor.World
             PasteSelection();
             Status = "Duplicated the complete selected asset.";
         }
+        /// <summary>
+        /// Copies everything a transform would move (the selection with its group and
+        /// multi-selection) as piece data, Selected first, so the paste selects its copy.
+        /// </summary>
+        void CopySelection()
+        {
+            var pieces = ActiveTransformSelection();
+            if (pieces.Count == 0) { Status = "Select an object, then press Ctrl+C to copy it."; return; }
+            objectClipboard.Clear();
+            objectClipboard.AddRange(pieces.Select(piece => piece.Capture()));
+            Status = pieces.Count > 1 ? $"Copied {pieces.Count} pieces. Press Ctrl+V to paste them." : "Copied. Press Ctrl+V to paste it.";
+        }
+        /// <summary>
+        /// Re-creates the clipboard as new pieces in one undo step: fresh ids (Initialize makes
+        /// them for a blank id), one fresh group id per copied group so the copy is an asset of its
+        /// own, and a small offset so it does not hide inside the original. The clipboard entries
+        /// keep that offset, so pasting again steps on from the last copy instead of stacking.
+        /// </summary>
+        void PasteSelection()
+        {
+            if (objectClipboard.Count == 0) { Status = "Nothing to paste. Select an object and press Ctrl+C first."; return; }
+            RecordUndo();
+            var groups = new Dictionary<string, string>();
+            var pasted = new List<BuildPiece>();
+            suppressHistory = true;
+            foreach (var data in objectClipboard)
+            {
+                data.id = null;
+                data.position += new Vector3(1f, 0f, 1f);
+                if (!string.IsNullOrEmpty(data.groupId))
+                {
+                    if (!groups.TryGetValue(data.groupId, out string copyGroup)) groups[data.groupId] = copyGroup = System.Guid.NewGuid().ToString("N");
+                    data.groupId = copyGroup;
+                }
+                var piece = Add(data.shape, null, data, false);
+                if (piece != null) pasted.Add(piece);
+            }
+            suppressHistory = false;
+            if (pasted.Count == 0) return;
+            Select(pasted[0]);
+            if (pasted.Count > 1) multiSelection.AddRange(pasted);
+            Status = pasted.Count > 1 ? $"Pasted a copy of {pasted.Count} pieces." : "Pasted a copy.";
+        }
         public void SelectAndFramePiece(BuildPiece piece)
         {
             if (piece == null) return;
@@ -297,6 +338,25 @@ namespace TorreTor.World
             if (transformGizmo != null) Destroy(transformGizmo);
             Status = pieces.Count > 1 ? $"Removed grouped asset ({pieces.Count} pieces)." : "Object removed.";
         }
+        /// <summary>
+        /// Splits the selected piece's group into separate pieces, in one undo step. They stay
+        /// where they are, and the selected one stays selected, now on its own.
+        /// </summary>
+        public void UngroupSelected()
+        {
+            if (!CanUngroupSelected) return;
+            RecordUndo();
+            string group = Selected.GroupId;
+            var members = Pieces.Where(piece => piece != null && piece.GroupId == group).ToList();
+            foreach (var piece in members) piece.SetGroup(null);
+            Status = $"Ungrouped {members.Count} pieces. Each one now moves on its own.";
+        }
+
+        /// <summary>
+        /// What the stats overlay (KingdomUI.8) shows. TriangleCount is a uint because
+        /// Mesh.GetIndexCount counts in uint.
+        /// </summary>
+        public struct WorldStats { public int ObjectCount, GrassPatchCount, VertexCount; public uint TriangleCount; }
 
         public void Save(string creator = null, ApplicationIdentity identity = null)
         {
@@ -404,6 +464,86 @@ namespace TorreTor.World
                 return true;
             }
             catch (System.Exception) { return false; }
+        }
+
+        /// <summary>
+        /// Takes the undo snapshot before an edit: the whole world as it is now. A new edit makes
+        /// the redo steps meaningless, so they are dropped. Bulk builds set suppressHistory so that
+        /// their many Add calls make one step (or none, for a load).
+        /// </summary>
+        void RecordUndo()
+        {
+            if (suppressHistory) return;
+            // Every recorded edit is a new version of the world, which a shared session sends on.
+            WorldVersion++;
+            undoHistory.Push(CaptureWorldData(null));
+            redoHistory.Clear();
+            // Stack<T> only drops from the top, so past the cap the newest MaxUndoSnapshots are
+            // kept and pushed back oldest first, which lets the oldest step fall away.
+            if (undoHistory.Count > MaxUndoSnapshots)
+            {
+                var newest = undoHistory.Take(MaxUndoSnapshots).Reverse().ToList();
+                undoHistory.Clear();
+                newest.ForEach(undoHistory.Push);
+            }
+        }
+
+        public void Undo() { if (StepHistory(undoHistory, redoHistory)) Status = "Undid the last change. Ctrl+Y redoes it."; }
+
+        public void Redo() { if (StepHistory(redoHistory, undoHistory)) Status = "Redid the change. Ctrl+Z undoes it again."; }
+
+        /// <summary>
+        /// Moves the world one step through history: the current world goes onto the other stack
+        /// and the popped snapshot is rebuilt. A playtest is refused, because it moves, hides and
+        /// carries pieces, and rebuilding under it would bake that play state into history.
+        /// </summary>
+        bool StepHistory(Stack<WorldData> from, Stack<WorldData> to)
+        {
+            if (IsPlaytesting) { Status = "Stop the playtest before undoing or redoing."; return false; }
+            if (from.Count == 0) { Status = from == undoHistory ? "Nothing to undo yet." : "Nothing to redo."; return false; }
+            to.Push(CaptureWorldData(null));
+            RestoreWorldSnapshot(from.Pop());
+            WorldVersion++;
+            return true;
+        }
+
+        /// <summary>
+        /// Rebuilds the ground, logic and pieces of a snapshot the way ApplyRemoteWorldSync does,
+        /// keeping the world's id, name, environment and camera. Visibility is view state, not an
+        /// edit: pieces hidden now (Scene Manager eye, Isolated Modelling) stay hidden. A rebuilt
+        /// piece keeps its id, so the selection and Edit Poly come back on the same piece.
+        /// </summary>
+        void RestoreWorldSnapshot(WorldData data)
+        {
+            string selectedId = Selected != null ? Selected.Id : null;
+            bool editPoly = EditPolyEnabled, fourViews = FourViewportMode;
+            var hidden = new HashSet<string>(Pieces.Where(p => p != null && !p.gameObject.activeSelf).Select(p => p.Id));
+            var isolated = modellingVisibility.Where(item => item.Key != null).ToDictionary(item => item.Key.Id, item => item.Value);
+            Clear(); GroundCenter = data.groundCenter; groundStyle = data.groundStyle; SetWorldDimensions(SavedWidth(data), SavedDepth(data));
+            LogicNodes.Clear(); LogicNodes.AddRange(data.logicNodes.Select(node => node.Clone()));
+            suppressHistory = true; foreach (var pieceData in data.pieces) Add(pieceData.shape, null, pieceData, false); suppressHistory = false;
+            modellingVisibility.Clear();
+            foreach (var piece in Pieces.Where(p => p != null))
+            {
+                if (isolated.TryGetValue(piece.Id, out bool visible)) modellingVisibility[piece] = visible;
+                if (hidden.Contains(piece.Id)) piece.gameObject.SetActive(false);
+            }
+            Select(Pieces.FirstOrDefault(p => p != null && p.Id == selectedId));
+            if (editPoly && Selected != null) { SetEditPoly(true); if (fourViews) SetFourViewportMode(true); }
+        }
+
+        /// <summary>
+        /// Empties the world before a load, a new world or an undo step: every piece is destroyed,
+        /// and the selection, multi-selection and the grass blades kept per piece go with them. A
+        /// gizmo drag ends too, since its start poses belong to the old pieces.
+        /// </summary>
+        void Clear()
+        {
+            Select(null);
+            gizmoAxisDragging = false;
+            foreach (var piece in Pieces) if (piece != null) Destroy(piece.gameObject);
+            Pieces.Clear();
+            grassBladeCache.Clear();
         }
     }
 }

@@ -1,14 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using TorreTor.Core;
 using TorreTor.Social;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.UI;
-using UnityEngine.ParticleSystemJobs;
-using UnityEngine.SceneManagement;
 using Random = UnityEngine.Random;
 
 namespace TorreTor.World

@@ -223,6 +223,34 @@ namespace TorreTor.World
             var tipRenderer = tip.AddComponent<MeshRenderer>(); if (material != null) tipRenderer.material = material;
         }
 
+        /// <summary>
+        /// A 12-sided cone one unit tall and wide, centred on its origin with the point at +Y.
+        /// Centred, the tip placed at .85 and stretched 1.5 spans .1 to 1.6, overlapping the
+        /// stem's end at .6 and staying inside the handle's 3.6 collider like the stem's -1.6.
+        /// </summary>
+        static Mesh CreateArrowheadMesh()
+        {
+            const int sides = 12;
+            var vertices = new Vector3[sides + 2];
+            var triangles = new int[sides * 6];
+            vertices[sides] = Vector3.up * .5f;
+            vertices[sides + 1] = Vector3.down * .5f;
+            for (var i = 0; i < sides; i++)
+            {
+                var angle = i * Mathf.PI * 2f / sides;
+                vertices[i] = new Vector3(Mathf.Sin(angle) * .5f, -.5f, Mathf.Cos(angle) * .5f);
+                // A side face up to the point and the base slice under it, wound as
+                // CreatePrismMesh winds its sides and bottom cap.
+                var next = (i + 1) % sides;
+                triangles[i * 6] = i; triangles[i * 6 + 1] = next; triangles[i * 6 + 2] = sides;
+                triangles[i * 6 + 3] = sides + 1; triangles[i * 6 + 4] = next; triangles[i * 6 + 5] = i;
+            }
+            var mesh = new Mesh { name = "Expand Arrowhead", vertices = vertices, triangles = triangles };
+            mesh.RecalculateNormals();
+            mesh.RecalculateBounds();
+            return mesh;
+        }
+
         void UpdateWorldExpandHandles()
         {
             if (worldExpandHandles == null) return;
@@ -342,6 +370,30 @@ namespace TorreTor.World
             RenderSettings.ambientGroundColor = new Color(.22f, .24f, .26f);
             RenderSettings.ambientIntensity = .55f;
             return light;
+        }
+
+        /// <summary>
+        /// Lighting Studio lights are scene lights, not pieces. They share one root, and each new
+        /// one takes the next of five places on a ring round the camera focus so they don't stack.
+        /// </summary>
+        public void AddCreatorLight(CreatorLightKind kind, Color color, float intensity, float range)
+        {
+            var root = GameObject.Find("Creator Lights") ?? new GameObject("Creator Lights");
+            var angle = root.transform.childCount * 72f * Mathf.Deg2Rad;
+            var host = new GameObject("Creator " + kind + " Light");
+            host.transform.SetParent(root.transform);
+            // Point and neon lights glow where they stand; sun, spot and softbox sit higher and
+            // aim at the focus.
+            var aimed = kind is CreatorLightKind.Sun or CreatorLightKind.Spot or CreatorLightKind.Softbox;
+            host.transform.position = cameraFocus + new Vector3(Mathf.Sin(angle) * 4f, aimed ? 6f : kind == CreatorLightKind.Point ? 2.5f : 1.2f, Mathf.Cos(angle) * 4f);
+            if (aimed) host.transform.rotation = Quaternion.LookRotation(cameraFocus - host.transform.position);
+            var light = host.AddComponent<Light>();
+            light.type = kind == CreatorLightKind.Sun ? LightType.Directional : aimed ? LightType.Spot : LightType.Point;
+            light.color = color; light.intensity = intensity; light.range = range;
+            // Unity's area lights only bake, so the softbox is a broad spot instead.
+            light.spotAngle = kind == CreatorLightKind.Softbox ? 120f : 45f;
+            light.shadows = kind == CreatorLightKind.Neon ? LightShadows.None : LightShadows.Soft;
+            Status = $"{kind} light added near the camera focus.";
         }
 
         public void ToggleSkyDome()

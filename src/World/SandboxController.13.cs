@@ -2,20 +2,12 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using TorreTor.City;
-using TorreTor.Creatures;
-using TorreTor.Data;
-using TorreTor.InputSystem;
-using TorreTor.Roguelike;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.UI;
 using UnityEngine.Networking;
 using UnityEngine.Rendering;
-using UnityEngine.UI;
-using UnityEngine.SceneManagement;
-using UnityInput = UnityEngine.Input;
 
 namespace TorreTor.World
 {
@@ -156,6 +148,12 @@ namespace TorreTor.World
         // ---------------------------------------------
         // Ocean & Water
         // ---------------------------------------------
+
+        /// <summary>
+        /// The WATER STYLE looks; Ocean is the turquoise look every preset without a case of its
+        /// own falls back to.
+        /// </summary>
+        public enum WaterPreset { Ocean, Tropical, Lagoon, Murky, Moonlit, OpenSea, RoughSea }
 
         private Material BuildWaterMaterial(float waveScale, WaterPreset preset = WaterPreset.Tropical)
         {
@@ -392,8 +390,8 @@ namespace TorreTor.World
 
         public void ToggleOcean()
         {
-            // Any visible mode counts as shown, so this toggles between Hidden and Ocean.
-            Ocean = Ocean != OceanMode.Hidden ? OceanMode.Hidden : OceanMode.Ocean;
+            // Any visible mode counts as shown, so this toggles between Off and Ocean.
+            Ocean = Ocean != OceanMode.Off ? OceanMode.Off : OceanMode.Ocean;
             if (Ocean == OceanMode.Ocean)
             {
                 EnsureOceanPlane();

@@ -15,9 +15,9 @@ namespace TorreTor.World
             suppressHistory = true;
             Vector3 origin = GroundedOrigin(cameraFocus);
             // One group id shared by every part of this placement so they can be selected and
-            // moved together. The inline cases below do not pass it, so only the helper-built
-            // assets get grouped.
+            // moved together. The inline cases below get it through this local Add.
             string groupId = Guid.NewGuid().ToString("N");
+            BuildPiece Add(BuildShape shape, Vector3 position, Vector3 scale, Color color, Vector3? rotation = null) => MakePart(shape, position, scale, color, rotation, groupId);
             // Compared after the switch so the status line changes only when something was
             // actually added; an unknown asset or a failed load leaves it untouched.
             int before = Pieces.Count;
@@ -104,20 +104,83 @@ namespace TorreTor.World
             }
             if (Pieces.Count > before) Status = string.Format("Added {0}. Select any part and use W / E / R to customize it.", asset);
         }
+
+        /// <summary>
+        /// Places a store theme pack ("amusement", "halloween", "christmas") on the ground at the
+        /// camera focus, built and undone as one grouped asset like AddCityAsset's. Any other id
+        /// places nothing and answers false.
+        /// </summary>
+        public bool AddThemePack(string packId)
+        {
+            if (packId != "amusement" && packId != "halloween" && packId != "christmas") return false;
+            RecordUndo();
+            suppressHistory = true;
+            Vector3 origin = GroundedOrigin(cameraFocus);
+            string groupId = Guid.NewGuid().ToString("N");
+            int before = Pieces.Count;
+            void Part(BuildShape shape, Vector3 position, Vector3 scale, Color color, Vector3? rotation = null) => MakePart(shape, origin + position, scale, color, rotation, groupId);
+            Color[] candy = { new Color(1,.45f,.7f), new Color(.4f,.9f,.75f), new Color(1,.85f,.25f), new Color(.9f,.2f,.25f), new Color(.35f,.6f,1) };
+            try
+            {
+                switch (packId)
+                {
+                case "amusement":
+                    // A midway path with lamp posts; the Ferris wheel turns in the plane beside it
+                    // on the left, the coaster's hump and three booths stand on the right.
+                    Part(BuildShape.Cube, new Vector3(0,.05f,0), new Vector3(3,.1f,16), new Color(.86f,.78f,.6f));
+                    for (int z=-6;z<=6;z+=4) { Part(BuildShape.Cylinder, new Vector3(-1.8f,1,z), new Vector3(.1f,1,.1f), new Color(.2f,.2f,.25f)); Part(BuildShape.Sphere, new Vector3(-1.8f,2.1f,z), Vector3.one*.35f, new Color(1,.9f,.55f)); }
+                    Part(BuildShape.Cylinder, new Vector3(-5,2,0), new Vector3(.35f,2,.35f), new Color(.75f,.78f,.85f));
+                    for (int a=0;a<180;a+=45) Part(BuildShape.Cube, new Vector3(-5,4,0), new Vector3(.12f,6,.12f), Color.white, new Vector3(a,0,0));
+                    for (int k=0;k<8;k++) { float r=k*Mathf.PI/4; Part(BuildShape.Cube, new Vector3(-5,4+Mathf.Cos(r)*3,Mathf.Sin(r)*3), new Vector3(.7f,.6f,.7f), candy[k%candy.Length]); }
+                    // The track follows half a sine wave, 3 high, each segment tilted to its slope
+                    // and held up by a post.
+                    for (int i=0;i<=10;i++) { float t=i/10f, y=.8f+Mathf.Sin(t*Mathf.PI)*3; Part(BuildShape.Cube, new Vector3(5,y,-6+t*12), new Vector3(1.2f,.15f,1.4f), new Color(.9f,.2f,.25f), new Vector3(-Mathf.Atan2(Mathf.Cos(t*Mathf.PI)*Mathf.PI,4)*Mathf.Rad2Deg,0,0)); Part(BuildShape.Cylinder, new Vector3(5,y*.5f,-6+t*12), new Vector3(.15f,y*.5f,.15f), new Color(.85f,.85f,.9f)); }
+                    for (int i=-1;i<=1;i++) { Part(BuildShape.Cube, new Vector3(2.6f,.7f,i*5), Vector3.one*1.4f, candy[i+1]); Part(BuildShape.Cube, new Vector3(2.6f,1.55f,i*5), new Vector3(1.7f,.3f,1.7f), Color.white); }
+                    break;
+                case "halloween":
+                    // The haunted house has a diamond roof, half sunk into its body, and lit windows;
+                    // pumpkins line the front and friendly ghosts float before them.
+                    Part(BuildShape.Cube, new Vector3(0,1.5f,3), new Vector3(4,3,3), new Color(.32f,.26f,.4f));
+                    Part(BuildShape.Cube, new Vector3(0,3,3), new Vector3(2.9f,2.9f,3.2f), new Color(.16f,.12f,.2f), new Vector3(0,0,45));
+                    Part(BuildShape.Cube, new Vector3(0,.8f,1.45f), new Vector3(.9f,1.6f,.12f), new Color(.3f,.18f,.1f));
+                    for (int s=-1;s<=1;s+=2) Part(BuildShape.Cube, new Vector3(s*1.2f,2,1.45f), new Vector3(.6f,.6f,.1f), new Color(1,.85f,.3f));
+                    for (int i=0;i<5;i++) { Part(BuildShape.Sphere, new Vector3(-3+i*1.5f,.3f,-1), new Vector3(.8f,.6f,.8f), new Color(1,.5f,.08f)); Part(BuildShape.Cylinder, new Vector3(-3+i*1.5f,.7f,-1), new Vector3(.1f,.12f,.1f), new Color(.25f,.5f,.2f)); }
+                    for (int i=0;i<3;i++) { Part(BuildShape.Capsule, new Vector3(-2.5f+i*2.5f,1.8f+i%2*.4f,-3.5f), new Vector3(.8f,1,.8f), new Color(.95f,.97f,1)); for (int s=-1;s<=1;s+=2) Part(BuildShape.Sphere, new Vector3(-2.5f+i*2.5f+s*.15f,2.2f+i%2*.4f,-3.9f), Vector3.one*.12f, Color.black); }
+                    break;
+                case "christmas":
+                    // A snowy plaza: the tree of shrinking tiers with a star and a spiral of lights,
+                    // gifts in front of it and a snow friend on each side.
+                    Part(BuildShape.Cube, new Vector3(0,.05f,0), new Vector3(12,.1f,10), new Color(.93f,.96f,1));
+                    Part(BuildShape.Cylinder, new Vector3(0,.6f,1), new Vector3(.4f,.5f,.4f), new Color(.45f,.25f,.12f));
+                    for (int i=0;i<4;i++) Part(BuildShape.Cylinder, new Vector3(0,1.3f+i*.9f,1), new Vector3(3-i*.7f,.45f,3-i*.7f), new Color(.12f,.5f,.22f));
+                    Part(BuildShape.Sphere, new Vector3(0,4.5f,1), Vector3.one*.5f, new Color(1,.85f,.2f));
+                    for (int k=0;k<8;k++) { float r=k*1.9f; Part(BuildShape.Sphere, new Vector3(Mathf.Sin(r)*(1.45f-k*.12f),1.4f+k*.35f,1+Mathf.Cos(r)*(1.45f-k*.12f)), Vector3.one*.2f, candy[k%candy.Length]); }
+                    for (int i=0;i<4;i++) { Part(BuildShape.Cube, new Vector3(-2+i*1.3f,.4f,-1), Vector3.one*.6f, candy[i]); Part(BuildShape.Cube, new Vector3(-2+i*1.3f,.41f,-1), new Vector3(.62f,.62f,.12f), Color.white); }
+                    for (int s=-1;s<=1;s+=2) { Part(BuildShape.Sphere, new Vector3(s*4,.5f,-2), Vector3.one, Color.white); Part(BuildShape.Sphere, new Vector3(s*4,1.3f,-2), Vector3.one*.75f, Color.white); Part(BuildShape.Sphere, new Vector3(s*4,1.9f,-2), Vector3.one*.5f, Color.white); Part(BuildShape.Cylinder, new Vector3(s*4,1.9f,-2.3f), new Vector3(.06f,.15f,.06f), new Color(1,.5f,.1f), new Vector3(90,0,0)); }
+                    break;
+                }
+            }
+            finally
+            {
+                suppressHistory = false;
+            }
+            Status = $"Placed the {packId} theme pack ({Pieces.Count - before} pieces). Select any part and use W / E / R to customize it.";
+            return true;
+        }
         BuildPiece AddCartoonTreePiece(Vector3 position, string groupId)
         {
             // Random size between 0.8 and 1.25 times the base height, so neighbouring trees vary.
             float scale = 3.2f * UnityEngine.Random.Range(0.8f, 1.25f);
             return AddResourceModelPiece(
                 CartoonTreeResourcePath, position, groupId, scale,
-                normalizeToScale: true, addCollider: true);
+                randomizeYaw: true, autoOrient: true);
         }
         BuildPiece AddCartoonTree2Piece(Vector3 position, string groupId)
         {
             float scale = 3.2f * UnityEngine.Random.Range(0.8f, 1.25f);
             return AddResourceModelPiece(
                 CartoonTree2ResourcePath, position, groupId, scale,
-                normalizeToScale: true, addCollider: true);
+                randomizeYaw: true, autoOrient: true);
         }
 
         BuildPiece AddPineTreePiece(Vector3 position, string groupId)
@@ -125,7 +188,7 @@ namespace TorreTor.World
             float scale = 3.4f * UnityEngine.Random.Range(0.85f, 1.2f);
             return AddResourceModelPiece(
                 PineTreeResourcePath, position, groupId, scale,
-                normalizeToScale: true, addCollider: true);
+                randomizeYaw: true, autoOrient: true);
         }
 
         BuildPiece AddPalmTreePiece(Vector3 position, string groupId)
@@ -133,21 +196,21 @@ namespace TorreTor.World
             float scale = 4.0f * UnityEngine.Random.Range(0.85f, 1.2f);
             return AddResourceModelPiece(
                 PalmTreeResourcePath, position, groupId, scale,
-                normalizeToScale: true, addCollider: true);
+                randomizeYaw: true, autoOrient: true);
         }
 
         BuildPiece AddCratePiece(Vector3 position, string groupId)
         {
             return AddResourceModelPiece(
                 CrateResourcePath, position, groupId, 1.1f,
-                normalizeToScale: true, addCollider: true);
+                randomizeYaw: true, autoOrient: true);
         }
 
         BuildPiece AddRoadsterCarPiece(Vector3 position, string groupId)
         {
             return AddResourceModelPiece(
                 RoadsterCarResourcePath, position, groupId, 1.6f,
-                normalizeToScale: false, addCollider: false,
+                randomizeYaw: false, autoOrient: false,
                 definitionId: "vehicle.roadster_car");
         }
 
@@ -155,28 +218,28 @@ namespace TorreTor.World
         {
             return AddResourceModelPiece(
                 StreetLampResourcePath, position, groupId, 3.2f,
-                normalizeToScale: false, addCollider: true);
+                randomizeYaw: false, autoOrient: true);
         }
 
         BuildPiece AddStopSignPiece(Vector3 position, string groupId)
         {
             return AddResourceModelPiece(
                 StopSignResourcePath, position, groupId, 3.15f,
-                normalizeToScale: false, addCollider: true);
+                randomizeYaw: false, autoOrient: true);
         }
 
         BuildPiece AddCottagePiece(Vector3 position, string groupId)
         {
             return AddResourceModelPiece(
                 CottageResourcePath, position, groupId, 4.4f,
-                normalizeToScale: false, addCollider: true);
+                randomizeYaw: false, autoOrient: true);
         }
 
         BuildPiece AddEnglishTowerPiece(Vector3 position, string groupId)
         {
             return AddResourceModelPiece(
                 EnglishTowerResourcePath, position, groupId, 8.5f,
-                normalizeToScale: false, addCollider: true);
+                randomizeYaw: false, autoOrient: true);
         }
 
         BuildPiece AddPierPiece(Vector3 position, string groupId)

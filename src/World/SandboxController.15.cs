@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using TorreTor.Multiplayer;
-using TorreTor.Showcase;
 using TorreTor.Social;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -204,6 +202,27 @@ namespace TorreTor.World
             Status = $"Added {behavior}. Pick another picture or press Play!";
             return piece;
         }
+
+        /// <summary>
+        /// Each game role gets its own tint so it reads at a glance; the spawn's is replaced by
+        /// its humanoid decoration.
+        /// </summary>
+        static Color BehaviorColor(GameBehavior behavior) => behavior switch
+        {
+            GameBehavior.Collectible => new Color(1f, .84f, .16f),
+            GameBehavior.Hazard => new Color(.95f, .22f, .16f),
+            GameBehavior.Goal => new Color(.26f, .86f, .38f),
+            GameBehavior.MovingPlatform => new Color(.3f, .56f, 1f),
+            GameBehavior.SmokeEffect => new Color(.58f, .6f, .64f),
+            GameBehavior.FireEffect => new Color(1f, .5f, .12f),
+            _ => Color.white
+        };
+
+        /// <summary>
+        /// The Smoke and Fire buttons: the effect piece stands on the ground at the camera focus;
+        /// its particles come from the enter hook.
+        /// </summary>
+        public void AddParticleEffect(GameBehavior effect) => CreateGameBehaviorAt(effect, GroundedOrigin(cameraFocus) + Vector3.up * .6f);
 
         public void CreateEasyStarterGame()
         {

@@ -9,7 +9,6 @@ using UnityEditor;
 using UnityEditor.SceneManagement;
 #endif
 using UnityEngine.InputSystem;
-using UnityEngine.UI;
 
 public sealed partial class SandboxController : MonoBehaviour {
     private static void ConfigureUnlitTransparent(Material material) {
@@ -336,14 +335,14 @@ public sealed partial class SandboxController : MonoBehaviour {
     private static void BuildAvatarBody(Transform root, AvatarAppearance a, bool marker) {
         RemoveAvatarDecoration(root);
         if (a.bodyType == AvatarBodyType.Dinosaur) {
-            BuildImportedAvatarBody(root, a, "Models/Fun/Dinosaurs/Trex/Meshy_AI_Tyrant_Stare_0822182316_texture", "Models/Fun/Dinosaurs/Trex/Meshy_AI_Tyrant_Stare_0822182316_texture", null, null, uniformScale: true, flipFacing: false, targetHeight: 2.35f, feetCenterOffset: default);
+            BuildImportedAvatarBody(root, a, "Models/Fun/Dinosaurs/Trex/Meshy_AI_Tyrant_Stare_0822182316_texture", "Models/Fun/Dinosaurs/Trex/Meshy_AI_Tyrant_Stare_0822182316_texture", null, null, baseTargetHeight: 2.35f);
             return;
         }
         if (a.useImportedModel) {
             if (a.bodyType == AvatarBodyType.Masculine) {
-                BuildImportedAvatarBody(root, a, "Models/Avatar/Boy001/Meshy_AI_Adventure_Scout_biped_Animation_Running_withSkin", BoyAvatarTexturePath, null, "Models/Avatar/Boy001/Meshy_AI_Adventure_Scout_biped_Animation_Running_withSkin", uniformScale: true, flipFacing: true, targetHeight: 2.05f, feetCenterOffset: default);
+                BuildImportedAvatarBody(root, a, "Models/Avatar/Boy001/Meshy_AI_Adventure_Scout_biped_Animation_Running_withSkin", BoyAvatarTexturePath, null, "Models/Avatar/Boy001/Meshy_AI_Adventure_Scout_biped_Animation_Running_withSkin", baseTargetHeight: 2.05f);
             } else {
-                BuildImportedAvatarBody(root, a, SandboxController.GirlAvatarResourcePath, GirlAvatarTexturePath, SandboxController.GirlAvatarHappySwayAnimationPath, GirlAvatarRunAnimationPath, uniformScale: false, flipFacing: true, targetHeight: 2.05f, feetCenterOffset: default);
+                BuildImportedAvatarBody(root, a, SandboxController.GirlAvatarResourcePath, GirlAvatarTexturePath, SandboxController.GirlAvatarHappySwayAnimationPath, GirlAvatarRunAnimationPath, baseTargetHeight: 2.05f);
             }
             return;
         }

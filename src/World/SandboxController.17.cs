@@ -1,11 +1,9 @@
 using System;
 using System.Linq;
-using TorreTor.Player;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.UI;
-using UnityEngine.UI;
 
 namespace TorreTor.World
 {
@@ -322,7 +320,7 @@ namespace TorreTor.World
             Vector3 S(float x, float y, float z) => new(x * w, y * h, z * w);
             switch (a.outfit)
             {
-                case AvatarOutfit.T_Shirt:
+                case AvatarOutfit.Shirt:
                     break;
                 case AvatarOutfit.Hoodie:
                     MakeAvatarPart(root, PrimitiveType.Cylinder, "Avatar Outfit Collar", P(0f, 1.28f, 0f), S(0.5f, 0.07f, 0.5f), a.outfitTrimColor);

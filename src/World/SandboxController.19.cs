@@ -5,7 +5,6 @@ using System.Linq;
 using TMPro;
 using UnityEngine;
 using UnityEngine.InputSystem;
-using UnityEngine.UI;
 
 namespace TorreTor.World
 {
@@ -40,6 +39,9 @@ namespace TorreTor.World
             Vector3 origin = new(cameraFocus.x, 0, cameraFocus.z);
             string groupId = Guid.NewGuid().ToString("N");
             List<BuildPiece> created = new();
+            // Parts are given relative to origin; each joins the group and is kept for the
+            // retopology pass and the count.
+            void Add(BuildShape shape, Vector3 localPosition, Vector3 scale, Color color, Vector3? rotation = null) => created.Add(MakePart(shape, origin + localPosition, scale, color, rotation, groupId));
             // The seed is derived from the prompt's characters, so the same prompt always places
             // the random accents the same way. Integer overflow simply wraps.
             System.Random random = new(prompt.Aggregate(17, (hash, c) => hash * 31 + c));
@@ -202,8 +204,8 @@ namespace TorreTor.World
         private int SmartRetopologize(List<BuildPiece> pieces, int targetPolygons, AiTopologyMode topology, bool unwrapUvs)
         {
             targetPolygons = Mathf.Clamp(targetPolygons, 50, 50000);
-            // QuadFirst doubles the triangle budget, which allows two triangles per quad.
-            int budget = topology == AiTopologyMode.QuadFirst ? targetPolygons * 2 : targetPolygons;
+            // Quads doubles the triangle budget, which allows two triangles per quad.
+            int budget = topology == AiTopologyMode.Quads ? targetPolygons * 2 : targetPolygons;
             List<MeshFilter> filters = pieces.Select(piece => piece.GetComponent<MeshFilter>())
                 .Where(filter => filter != null && filter.sharedMesh != null).ToList();
             // The total is at least 1, so the share computed below never divides by zero.

@@ -14,8 +14,6 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.UI;
 using UnityEngine.Rendering.Universal;
-using UnityEngine.SceneManagement;
-using UnityEngine.UI;
 using Random = UnityEngine.Random;
 
 namespace TorreTor.World
@@ -174,7 +172,7 @@ namespace TorreTor.World
         {
             Environment.weather = mode;
             RebuildWeather();
-            Status = mode == WeatherMode.None ? "Weather cleared." : $"{mode} weather enabled.";
+            Status = mode == WeatherMode.Clear ? "Weather cleared." : $"{mode} weather enabled.";
         }
 
         public void SetHaze(bool enabled)
@@ -235,7 +233,7 @@ namespace TorreTor.World
             // never carries over old particle settings.
             if (weatherRoot != null) Destroy(weatherRoot);
             weatherRoot = null;
-            if (Environment.weather == WeatherMode.None) return;
+            if (Environment.weather == WeatherMode.Clear) return;
             weatherRoot = new GameObject("Environment Weather — " + Environment.weather);
             // This needs worldCamera. Unlike TickEnvironment, there is no null check here.
             weatherRoot.transform.position = worldCamera.transform.position + Vector3.up * 12f;
@@ -362,7 +360,7 @@ namespace TorreTor.World
             islandPenPoints.Clear();
             DestroyIslandPenPreview();
 
-            BuildPiece created = CreateImportedPiece(mesh, IslandMeshMarker, data, groundMat, save: true);
+            BuildPiece created = CreateImportedPiece(mesh, IslandMeshMarker, data, groundMat, select: true);
             if (created != null)
             {
                 // Grass already lying under the new island is cleared before any new grass is
@@ -407,9 +405,9 @@ namespace TorreTor.World
                     float sx = x + Random.Range(-0.91f, 0.91f);
                     float sz = z + Random.Range(-0.91f, 0.91f);
                     if (!PointInPolygonXZ(outline, sx, sz, 0.6f)) continue;
-                    // save: false, because the island itself was saved and the undo snapshot was
+                    // select: false, because the island itself was saved and the undo snapshot was
                     // taken before this point. Each patch is not recorded separately.
-                    AddStylizedGrassPiece(new Vector3(sx, surfaceY, sz), null, save: false);
+                    AddStylizedGrassPiece(new Vector3(sx, surfaceY, sz), null, select: false);
                     count++;
                 }
             }

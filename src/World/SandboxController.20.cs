@@ -11,8 +11,6 @@ using Unity.Services.Relay.Models;
 using UnityEngine;
 using UnityEngine.Networking;
 using UnityEngine.InputSystem.UI;
-using UnityEngine.SceneManagement;
-using UnityEngine.UI;
 
 namespace TorreTor.World
 {
@@ -39,6 +37,34 @@ namespace TorreTor.World
             // The modelling viewports are refreshed after the main camera moves, so they are
             // updated from this frame's focus and distance rather than the previous one.
             UpdateModellingViewCameras();
+        }
+
+        /// <summary>
+        /// Places the three extra four-view cameras round the main orbit's focus: TOP, SIDE (the
+        /// right view) and the fourth view's preset, with the yaw and pitch SetCameraView gives
+        /// each, orthographic at the main camera's zoom. Nothing to do while the four views are off.
+        /// </summary>
+        void UpdateModellingViewCameras()
+        {
+            if (!FourViewportMode) return;
+            CameraViewPreset[] views = { CameraViewPreset.Top, CameraViewPreset.Right, FourthViewportView };
+            for (int i = 0; i < modellingViewCameras.Length; i++)
+            {
+                if (modellingViewCameras[i] == null) continue;
+                Quaternion rotation = views[i] switch
+                {
+                    CameraViewPreset.Top => Quaternion.Euler(89.9f, 0, 0),
+                    CameraViewPreset.Bottom => Quaternion.Euler(-89.9f, 180, 0),
+                    CameraViewPreset.Back => Quaternion.Euler(0, 180, 0),
+                    CameraViewPreset.Left => Quaternion.Euler(0, -90, 0),
+                    CameraViewPreset.Right => Quaternion.Euler(0, 90, 0),
+                    _ => Quaternion.identity
+                };
+                // Backed off 50 past the orbit distance: a flat view's size does not depend on it,
+                // and a model larger than the zoom is then not cut by the near plane.
+                modellingViewCameras[i].transform.SetPositionAndRotation(cameraFocus - rotation * Vector3.forward * (distance + 50f), rotation);
+                modellingViewCameras[i].orthographicSize = Mathf.Clamp(distance * .48f, 1, 60);
+            }
         }
         public EnvironmentSettings Environment { get; private set; } = new EnvironmentSettings();
         public bool IslandPenIncludeGrass { get; set; } = true;
@@ -199,6 +225,7 @@ namespace TorreTor.World
         readonly Dictionary<string, Vector3> movingPlatformLastPositions = new Dictionary<string, Vector3>();
         readonly Dictionary<string, (Vector3 position, Quaternion rotation)> cratePlaytestOrigins = new Dictionary<string, (Vector3 position, Quaternion rotation)>();
         readonly List<BuildPiece> multiSelection = new List<BuildPiece>();
+        readonly List<LineRenderer> multiSelectionOutlines = new List<LineRenderer>();
         readonly List<Vector2> lassoPoints = new List<Vector2>();
         readonly List<BuildPieceData> objectClipboard = new List<BuildPieceData>();
         /// <summary>
@@ -268,6 +295,12 @@ namespace TorreTor.World
         /// </summary>
         BuildPiece MakeGroupPart(BuildShape shape, Vector3 position, Vector3 scale, Color color, Vector3? rotation, ref bg group)
             => MakePart(shape, position, scale, color, rotation, group.groupId);
+        /// <summary>
+        /// What the helpers above share with their callers: CatalogPlaceholder's row-major
+        /// 128x128 pixels, and the group id of the asset AddCityAsset is placing.
+        /// </summary>
+        struct bf { public Color[] pixels; }
+        struct bg { public string groupId; }
         public sealed class SkyboxOption
         {
             public string Name;

@@ -2,11 +2,8 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.InputSystem;
-using UnityEngine.UI;
 using Unity.Collections;
 using TMPro;
-using TorreTor.App;
-using TorreTor.AI;
 #if UNITY_EDITOR
 using UnityEditor;
 #endif
@@ -464,6 +461,25 @@ namespace TorreTor.World
             return material;
         }
 
+        /// <summary>
+        /// Smoke or fire rising from a SmokeEffect / FireEffect piece. A primitive reaches this
+        /// twice (its enter hook and Add), so an effect that is already there is kept.
+        /// </summary>
+        void AttachParticleEffect(BuildPiece piece)
+        {
+            bool fire = piece.Behavior == GameBehavior.FireEffect;
+            string name = fire ? "Fire Effect" : "Smoke Effect";
+            if (piece.transform.Find(name) != null) return;
+            // Fire is short-lived, dense and fast; smoke is slow, large and drifts longer.
+            AddMistLayer(piece.transform, name, Vector3.up * .4f, new Vector3(.5f, .1f, .5f), fire ? 60f : 24f,
+                fire ? new Vector2(.4f, .9f) : new Vector2(2f, 3.5f), fire ? new Vector2(.25f, .55f) : new Vector2(.5f, 1.1f),
+                fire ? new Color(1f, .55f, .12f, .85f) : new Color(.55f, .55f, .58f, .5f), new Vector3(0f, fire ? 1.6f : 1.1f, 0f), fire ? .3f : .6f);
+            // One soft round sprite, shared by every effect, so particles read as puffs and
+            // flames instead of squares.
+            if (effectParticleTexture == null) effectParticleTexture = BuildGlowTexture(Color.white);
+            piece.transform.Find(name).GetComponent<ParticleSystemRenderer>().material.mainTexture = effectParticleTexture;
+        }
+
         public BuildPiece Selected { get; private set; }
         public TransformTool Tool { get; set; } = TransformTool.Move;
         public string CurrentWorldId { get; private set; }
@@ -499,13 +515,13 @@ namespace TorreTor.World
         // ---- Context menu / visibility / region selection / vertices ----
         public bool ContextMenuOpen { get; private set; }
         public Vector2 ContextMenuPosition { get; private set; }
-        public WorldVisibility Visibility { get; private set; } = WorldVisibility.EveryoneCanJoin;
+        public WorldVisibility Visibility { get; private set; } = WorldVisibility.Public;
         public bool EditPolyEnabled { get; private set; }
         public MeshSelectionMode MeshMode { get; private set; } = MeshSelectionMode.Vertex;
         public int SelectedMeshVertexCount => selectedMeshVertices.Count;
         public int SelectedMeshEdgeCount => selectedMeshEdges.Count;
         public int SelectedMeshFaceCount => selectedMeshFaces.Count;
-        public RegionSelectionTool SelectionTool { get; private set; } = RegionSelectionTool.Normal;
+        public RegionSelectionTool SelectionTool { get; private set; } = RegionSelectionTool.Pointer;
         public bool IsRegionSelecting { get; private set; }
         public Vector2 RegionStart { get; private set; }
         public Vector2 RegionEnd { get; private set; }

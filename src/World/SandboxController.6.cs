@@ -4,7 +4,6 @@ using UnityEngine;
 using System.Collections.Generic;
 using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.UI;
-using TorreTor.Cloud;
 
 namespace TorreTor.World
 {
@@ -366,7 +365,7 @@ namespace TorreTor.World
             }
 
             // --- Area drag-selection (lasso / circle) ---
-            if (SelectionTool != RegionSelectionTool.None)
+            if (SelectionTool != RegionSelectionTool.Pointer)
             {
                 // A click on a gizmo axis or ring takes priority over starting a region selection.
                 if (!pointerOverUi && mouse.leftButton.wasPressedThisFrame && TryBeginGizmoAxisDrag(mouse.position.ReadValue()))
@@ -592,6 +591,120 @@ namespace TorreTor.World
             Status = reason;
         }
 
+        /// <summary>
+        /// One playtest frame: the player drives, rides or walks; logic timers and projectiles run;
+        /// then every active piece's rules are evaluated at the player's position.
+        /// </summary>
+        void TickPlaytest(Keyboard keyboard)
+        {
+            var mouse = Mouse.current;
+            var controller = previewPlayer.GetComponent<CharacterController>();
+            // Holding the right mouse button swings the follow camera; TickDriving stops easing it
+            // behind the car while the button is held.
+            if (mouse.rightButton.isPressed)
+            {
+                var delta = mouse.delta.ReadValue();
+                yaw += delta.x * 0.18f;
+                pitch = Mathf.Clamp(pitch - delta.y * 0.18f, 5f, 75f);
+            }
+            if (keyboard.rKey.wasPressedThisFrame)
+                RespawnPlayer();
+
+            if (drivingVehicle != null)
+            {
+                TickDriving(keyboard);
+                // The hidden player rides along, so the rules and projectiles start from the car.
+                // TickDriving drops a car hidden mid-drive without stepping out of it.
+                if (drivingVehicle != null)
+                    previewPlayer.transform.position = drivingVehicle.transform.position;
+                else if (!previewPlayer.activeSelf)
+                    ExitVehicle();
+            }
+            else
+            {
+                // WASD is turned by the camera's heading, so W always walks away from the camera.
+                var input = new Vector3((keyboard.dKey.isPressed ? 1f : 0f) - (keyboard.aKey.isPressed ? 1f : 0f), 0f,
+                    (keyboard.wKey.isPressed ? 1f : 0f) - (keyboard.sKey.isPressed ? 1f : 0f));
+                var move = Quaternion.Euler(0f, yaw, 0f) * input.normalized * 5f;
+                // On the pogo ball Space queues a big hop for the next landing; on foot it jumps
+                // from the ground. A small downward pull while grounded keeps the controller on
+                // the ground for the next Move.
+                if (ridingPogoBall != null)
+                {
+                    if (keyboard.spaceKey.wasPressedThisFrame) pogoBoostQueued = true;
+                }
+                else if (controller.isGrounded)
+                {
+                    if (previewVerticalVelocity < 0f) previewVerticalVelocity = -1f;
+                    if (keyboard.spaceKey.wasPressedThisFrame) previewVerticalVelocity = 6.5f;
+                }
+                previewVerticalVelocity += Physics.gravity.y * Time.deltaTime;
+                controller.Move((move + Vector3.up * previewVerticalVelocity) * Time.deltaTime);
+                if (move.sqrMagnitude > 0.01f)
+                    previewPlayer.transform.rotation = Quaternion.Slerp(previewPlayer.transform.rotation, Quaternion.LookRotation(move), Time.deltaTime * 12f);
+                if (ridingPogoBall != null)
+                {
+                    // The ball touches its ground when the feet are one ride height above it; it
+                    // springs back up, higher when a hop was queued.
+                    var rise = pogoBallGroundY + pogoBallRideHeight - previewPlayer.transform.position.y;
+                    if (previewVerticalVelocity <= 0f && rise >= 0f)
+                    {
+                        controller.Move(Vector3.up * rise);
+                        previewVerticalVelocity = pogoBoostQueued ? PogoBounceVelocity : PogoIdleBounceVelocity;
+                        pogoBoostQueued = false;
+                    }
+                    UpdatePogoBallRide(move);
+                }
+                if (keyboard.fKey.wasPressedThisFrame)
+                {
+                    if (ridingPogoBall != null)
+                    {
+                        // The ball is left standing on its ground, not hanging where the hop ended.
+                        var ball = ridingPogoBall.transform;
+                        ball.position = new Vector3(ball.position.x, pogoBallGroundY, ball.position.z);
+                        DismountPogoBall();
+                    }
+                    else if (nearbyVehicle != null) EnterVehicle(nearbyVehicle);
+                    else if (nearbyPogoBall != null) MountPogoBall(nearbyPogoBall);
+                }
+                // A fall off the edge of the world ends back at the spawn.
+                if (previewPlayer.transform.position.y < -30f)
+                    RespawnPlayer("You fell off the world. Back to spawn!");
+                cameraFocus = previewPlayer.transform.position + Vector3.up * 1.15f;
+                UpdateCamera();
+            }
+            TickRuntimeLogic(mouse);
+
+            // The near car and pogo ball are found again every frame; they feed the F prompts.
+            nearbyVehicle = null;
+            nearbyPogoBall = null;
+            var patrol = false;
+            foreach (var piece in Pieces.Where(piece => piece != null))
+            {
+                switch (RuleCatalog.Evaluate(piece, new RuleContext(previewPlayer.transform.position, collected.Count)))
+                {
+                    case RuleAction.Collect:
+                        // Hidden, not destroyed: RestoreCollectibles shows it again at the end.
+                        piece.gameObject.SetActive(false);
+                        collected.Add(piece.Id);
+                        Status = $"⭐ Collected {collected.Count} of {collected.Count + Pieces.Count(p => p != null && p.IsActive && p.Behavior == GameBehavior.Collectible)}!";
+                        break;
+                    case RuleAction.Respawn:
+                        RespawnPlayer("Ouch! A hazard sent you back to spawn.");
+                        return;
+                    case RuleAction.CompleteGoal:
+                        Status = $"🏆 GOAL! You win with {collected.Count} collected! Press ■ STOP to keep building.";
+                        break;
+                    case RuleAction.Patrol: patrol = true; break;
+                    case RuleAction.EnterVehicle: nearbyVehicle = piece; break;
+                    case RuleAction.MountRideable: nearbyPogoBall = piece; break;
+                }
+            }
+            // UpdateMovingPlatforms moves every patrol piece at once, so it runs once a frame.
+            if (patrol)
+                UpdateMovingPlatforms(controller);
+        }
+
         public void PlayAsNewAvatar(AvatarAppearance appearance)
         {
             BuildPiece character;
@@ -665,7 +778,7 @@ namespace TorreTor.World
             SelectionTool = tool;
             IsRegionSelecting = false;
             lassoPoints.Clear();
-            Status = tool == RegionSelectionTool.None
+            Status = tool == RegionSelectionTool.Pointer
                 ? "Pointer selection. Click an object."
                 : $"{tool} selection. Drag across the objects you want.";
         }
@@ -687,6 +800,103 @@ namespace TorreTor.World
             // Sample the lasso path as the cursor moves so it traces the loop, not just start/end.
             if (SelectionTool == RegionSelectionTool.Lasso && (lassoPoints.Count == 0 || Vector2.Distance(lassoPoints[lassoPoints.Count - 1], point) > 5f))
                 lassoPoints.Add(point);
+        }
+
+        /// <summary>
+        /// Ends a region drag and selects what lies inside it, tested in the bottom-left pixel
+        /// space the overlay draws it in (KingdomUI.7): pieces by the screen point of their
+        /// renderer's centre or, in Edit Poly, the welded vertices, edges or faces of the selected
+        /// mesh (by MeshMode) whose corners all fall inside.
+        /// </summary>
+        void CompleteRegionSelection(Vector2 point)
+        {
+            UpdateRegionSelection(point);
+            IsRegionSelecting = false;
+            Vector2 a = RegionStart, b = RegionEnd;
+            bool Inside(Vector3 world)
+            {
+                Vector3 s = worldCamera.WorldToScreenPoint(world);
+                // A point behind the camera projects mirrored, so it never counts.
+                if (s.z <= 0f) return false;
+                if (SelectionTool == RegionSelectionTool.Rectangle) return s.x >= Mathf.Min(a.x, b.x) && s.x <= Mathf.Max(a.x, b.x) && s.y >= Mathf.Min(a.y, b.y) && s.y <= Mathf.Max(a.y, b.y);
+                if (SelectionTool == RegionSelectionTool.Circle) return Vector2.Distance(s, a) <= Vector2.Distance(a, b);
+                // Lasso, even-odd rule: inside when a ray to the right crosses the loop an odd
+                // number of times; the loop closes from the last sample back to the first.
+                bool inside = false;
+                for (int i = 0, j = lassoPoints.Count - 1; i < lassoPoints.Count; j = i++)
+                {
+                    Vector2 p = lassoPoints[i], q = lassoPoints[j];
+                    if ((p.y > s.y) != (q.y > s.y) && s.x < (q.x - p.x) * (s.y - p.y) / (q.y - p.y) + p.x) inside = !inside;
+                }
+                return inside;
+            }
+
+            var mesh = EditPolyEnabled && Selected != null ? Selected.GetComponent<MeshFilter>()?.sharedMesh : null;
+            if (mesh != null)
+            {
+                // The welded graph counts a cube corner once (not once per face copy) and has no
+                // quad diagonals; each element is stored in the ids the mesh tools read.
+                var topology = EditableMeshTopology.Build(mesh);
+                int[] tris = mesh.triangles;
+                bool In(int vertex) => Inside(Selected.transform.TransformPoint(topology.Vertices[vertex].Position));
+                selectedMeshVertices.Clear(); selectedMeshEdges.Clear(); selectedMeshFaces.Clear();
+                HashSet<int> chosen = MeshMode == MeshSelectionMode.Vertex ? selectedMeshVertices : MeshMode == MeshSelectionMode.Edge ? selectedMeshEdges : selectedMeshFaces;
+                if (MeshMode == MeshSelectionMode.Vertex)
+                    for (int i = 0; i < topology.Vertices.Count; i++) { if (In(i)) chosen.Add(topology.Vertices[i].RawIndices[0]); }
+                else if (MeshMode == MeshSelectionMode.Face)
+                    foreach (var face in topology.Faces) { if (face.VertexIndices.All(In)) chosen.Add(face.TriangleStarts[0] / 3); }
+                else
+                {
+                    // An edge id is a triangle-array position; the first position that draws a
+                    // welded edge stands for it, so the loop runs backward and earlier ones win.
+                    var firstPosition = new Dictionary<(int, int), int>();
+                    for (int e = tris.Length - 1; e >= 0; e--)
+                    {
+                        int p = topology.RawToTopoVertex[tris[e]], q = topology.RawToTopoVertex[tris[e - e % 3 + (e % 3 + 1) % 3]];
+                        firstPosition[(Mathf.Min(p, q), Mathf.Max(p, q))] = e;
+                    }
+                    foreach (var edge in topology.Edges) if (In(edge.A) && In(edge.B)) chosen.Add(firstPosition[(Mathf.Min(edge.A, edge.B), Mathf.Max(edge.A, edge.B))]);
+                }
+                SelectedMeshElement = chosen.Count > 0 ? chosen.First() : -1;
+                BuildTopologyOverlay();
+                Status = chosen.Count > 0 ? $"Selected {chosen.Count} {MeshMode.ToString().ToLowerInvariant()} element(s)." : "Nothing inside the selection.";
+                return;
+            }
+
+            var pieces = Pieces.Where(piece => piece != null && piece.gameObject.activeInHierarchy && Inside(piece.GetComponentInChildren<Renderer>() is Renderer renderer ? renderer.bounds.center : piece.transform.position)).ToList();
+            Select(pieces.FirstOrDefault());
+            if (pieces.Count > 1) multiSelection.AddRange(pieces);
+            Status = pieces.Count > 0 ? $"Selected {pieces.Count} object(s). Drag one to move them together." : "Nothing inside the selection.";
+        }
+
+        /// <summary>
+        /// Makes one piece the selection; null clears it. Choosing a different piece ends Edit Poly
+        /// first, because its element selection, picking collider and overlay belong to the old
+        /// piece's mesh.
+        /// </summary>
+        void Select(BuildPiece piece)
+        {
+            if (EditPolyEnabled && piece != Selected) SetEditPoly(false);
+            ClearMultiSelectionVisuals(); multiSelection.Clear();
+            Selected = piece;
+        }
+
+        /// <summary>
+        /// Picks the piece under a screen point (Input System pixels, bottom-left origin): the
+        /// nearest hit that belongs to a piece, so gizmo handles, ground arrows and the plot are
+        /// looked through. A plain click selects it, or clears the selection on a miss. Ctrl
+        /// toggles it in the multi-selection, which starts from the current selection; the piece
+        /// last added becomes Selected, the pivot every transform turns about.
+        /// </summary>
+        void SelectAt(Vector2 screenPoint, bool additive)
+        {
+            BuildPiece hit = Physics.RaycastAll(worldCamera.ScreenPointToRay(screenPoint), 2000f).OrderBy(h => h.distance)
+                .Select(h => h.collider.GetComponentInParent<BuildPiece>()).FirstOrDefault(piece => piece != null);
+            if (!additive) { Select(hit); return; }
+            if (hit == null) return;
+            if (multiSelection.Count == 0 && Selected != null) multiSelection.Add(Selected);
+            if (!multiSelection.Remove(hit)) multiSelection.Add(hit);
+            Selected = multiSelection.Contains(hit) ? hit : multiSelection.LastOrDefault();
         }
     }
 }

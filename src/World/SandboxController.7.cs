@@ -127,6 +127,61 @@ namespace TorreTor.World
             UpdateCamera();
         }
 
+        /// <summary>Get into a car: the player is hidden while TickDriving moves the car.</summary>
+        private void EnterVehicle(BuildPiece vehicle)
+        {
+            drivingVehicle = vehicle;
+            drivingSpeed = 0f;
+            drivingVerticalVelocity = 0f;
+            // The pivot's height above the car's lowest point, so TickDriving's ground snap keeps
+            // the wheels on the ground instead of sinking the pivot into it.
+            var carRenderer = vehicle.GetComponentInChildren<Renderer>();
+            drivingGroundClearance = carRenderer != null ? vehicle.transform.position.y - carRenderer.bounds.min.y : 0f;
+            // One looping engine sound per car, reused on its next drive; TickDriving sets its
+            // pitch and volume from the speed.
+            drivingAudioSource = vehicle.GetComponent<AudioSource>();
+            if (drivingAudioSource == null) drivingAudioSource = vehicle.gameObject.AddComponent<AudioSource>();
+            drivingAudioSource.clip = DrivingCarClip();
+            drivingAudioSource.loop = true;
+            drivingAudioSource.Play();
+            // Hidden, the player is out of the way of the car's ground ray; ExitVehicle and
+            // RespawnPlayer show it again.
+            previewPlayer.SetActive(false);
+            Status = "Driving! W / S for gas and reverse, A / D to steer, Space to hop, F to get out.";
+        }
+
+        /// <summary>
+        /// Get out of the car: the engine stops and the player reappears on the ground at the
+        /// car's left. Also reached when the car leaves the world mid-drive (HandlePieceExit).
+        /// </summary>
+        private void ExitVehicle()
+        {
+            var car = drivingVehicle;
+            drivingVehicle = null;
+            drivingSpeed = 0f;
+            if (drivingAudioSource != null) { drivingAudioSource.Stop(); drivingAudioSource = null; }
+            if (previewPlayer == null) return;
+            if (car != null)
+            {
+                var carRenderer = car.GetComponentInChildren<Renderer>();
+                var extents = carRenderer != null ? carRenderer.bounds.extents : Vector3.one;
+                var left = -car.transform.right;
+                // The car's half-width on that side, the player's radius and a small gap, so the
+                // player does not start inside the car's collider.
+                var reach = Mathf.Abs(left.x) * extents.x + Mathf.Abs(left.z) * extents.z + previewPlayer.GetComponent<CharacterController>().radius + 0.2f;
+                previewPlayer.transform.position = car.transform.position + left * reach - Vector3.up * drivingGroundClearance;
+            }
+            previewPlayer.SetActive(true);
+            previewVerticalVelocity = 0f;
+            Status = "Out of the car. WASD to walk, F near the car to drive again.";
+        }
+
+        /// <summary>
+        /// The car's direction of travel: its own forward. The roadster's nose is its +Z, which is
+        /// why the Racecar template turns it 90 degrees to face along the start line.
+        /// </summary>
+        private static Vector3 DrivingForward(Transform vehicle) => vehicle.forward;
+
         /// <summary>Climb onto a pogo ball: springy hops while you steer and drop freely after.</summary>
         private void MountPogoBall(BuildPiece ball)
         {
@@ -258,6 +313,225 @@ namespace TorreTor.World
             }
         }
 
+        /// <summary>
+        /// Keeps the transform gizmo on the selection for the current Tool: arrows (Move), rings
+        /// (Rotate) or cube-tipped axes with a centre cube (Scale), rebuilt when the tool changes.
+        /// It sits on the pivot DragSelected turns about, or in Edit Poly on the selected
+        /// elements, and is hidden with no selection, in Edit Poly with no element, and in a
+        /// playtest; the next editor frame shows it again.
+        /// </summary>
+        private void UpdateTransformGizmo()
+        {
+            if (Selected == null || IsPlaytesting || (EditPolyEnabled && SelectedMeshElement < 0))
+            {
+                if (transformGizmo != null) transformGizmo.SetActive(false);
+                return;
+            }
+            if (transformGizmo == null || renderedGizmoTool != Tool) BuildTransformGizmo();
+            transformGizmo.SetActive(true);
+            var pivot = Selected.transform.position;
+            var mesh = EditPolyEnabled ? Selected.GetComponent<MeshFilter>()?.sharedMesh : null;
+            if (mesh != null)
+            {
+                var vertices = mesh.vertices;
+                var chosen = SelectedVertexIndices(mesh).ToArray();
+                if (chosen.Length > 0) pivot = Selected.transform.TransformPoint(chosen.Aggregate(Vector3.zero, (sum, i) => sum + vertices[i]) / chosen.Length);
+            }
+            // Scale handles follow the piece's own axes, because localScale stretches along them;
+            // Move and Rotate work on the world axes, as the arrow keys do.
+            transformGizmo.transform.SetPositionAndRotation(pivot, Tool == TransformTool.Scale && !EditPolyEnabled ? Selected.transform.rotation : Quaternion.identity);
+            // The size stays put during a drag, because the scale drag is measured against it.
+            if (gizmoAxisDragging)
+            {
+                return;
+            }
+            // An eighth of the camera distance keeps the handles one size on screen. Outside Edit
+            // Poly they also reach past the selection, so their ends stick out to be clicked.
+            var bounds = ActiveSelectionBounds();
+            var reach = EditPolyEnabled ? 0f : Vector3.Distance(pivot, bounds.center) + bounds.extents.magnitude;
+            transformGizmo.transform.localScale = Vector3.one * Mathf.Max(Vector3.Distance(worldCamera.transform.position, pivot) * 0.12f, reach * 1.15f);
+        }
+
+        private void BuildTransformGizmo()
+        {
+            if (transformGizmo != null) Destroy(transformGizmo);
+            transformGizmo = new GameObject("Transform Gizmo");
+            renderedGizmoTool = Tool;
+            var shader = Shader.Find("Universal Render Pipeline/Unlit") ?? Shader.Find("Sprites/Default");
+            Vector3[] axes = { Vector3.right, Vector3.up, Vector3.forward };
+            Color[] colors = { new Color(1f, 0.3f, 0.3f), new Color(0.35f, 1f, 0.35f), new Color(0.3f, 0.55f, 1f), new Color(1f, 0.9f, 0.4f) };
+            var ring = Tool == TransformTool.Rotate ? GizmoRingMesh() : null;
+            var arrowhead = Tool == TransformTool.Move ? CreateArrowheadMesh() : null;
+            for (var i = 0; i < (Tool == TransformTool.Scale ? 4 : 3); i++)
+            {
+                var handle = new GameObject("Gizmo Handle " + "XYZ*"[i]).AddComponent<GizmoAxisHandle>();
+                handle.transform.SetParent(transformGizmo.transform, false);
+                var material = new Material(shader) { color = colors[i] };
+                if (i == 3)
+                {
+                    handle.Uniform = true;
+                    AddGizmoPart(handle.transform, PrimitiveType.Cube, null, material, Vector3.zero, Vector3.one * 0.22f);
+                    continue;
+                }
+                handle.Axis = axes[i];
+                // Parts are laid along +Y and the handle is turned onto its axis; a ring round +Y
+                // then lies across that axis, as a rotation ring should.
+                handle.transform.localRotation = Quaternion.FromToRotation(Vector3.up, axes[i]);
+                if (ring != null)
+                {
+                    AddGizmoPart(handle.transform, PrimitiveType.Cylinder, ring, material, Vector3.zero, Vector3.one);
+                    continue;
+                }
+                // A Unity cylinder is 2 units tall, so a Y scale of .5 makes the shaft run 0 to 1.
+                AddGizmoPart(handle.transform, PrimitiveType.Cylinder, null, material, Vector3.up * 0.5f, new Vector3(0.05f, 0.5f, 0.05f));
+                if (arrowhead != null) AddGizmoPart(handle.transform, PrimitiveType.Cylinder, arrowhead, material, Vector3.up * 1f, new Vector3(0.16f, 0.3f, 0.16f));
+                else AddGizmoPart(handle.transform, PrimitiveType.Cube, null, material, Vector3.up * 1.05f, Vector3.one * 0.16f);
+            }
+        }
+
+        private static void AddGizmoPart(Transform handle, PrimitiveType type, Mesh mesh, Material material, Vector3 position, Vector3 scale)
+        {
+            var part = GameObject.CreatePrimitive(type);
+            part.transform.SetParent(handle, false);
+            part.transform.localPosition = position;
+            part.transform.localScale = scale;
+            var renderer = part.GetComponent<Renderer>();
+            renderer.sharedMaterial = material;
+            renderer.shadowCastingMode = ShadowCastingMode.Off;
+            if (mesh == null)
+            {
+                return;
+            }
+            // A custom shape replaces the primitive's mesh and its collider too, so the click ray
+            // meets what is drawn. The old collider goes at once, not at the end of the frame.
+            part.GetComponent<MeshFilter>().sharedMesh = mesh;
+            DestroyImmediate(part.GetComponent<Collider>());
+            part.AddComponent<MeshCollider>().sharedMesh = mesh;
+        }
+
+        /// <summary>
+        /// A thin torus of radius 1 round +Y, 48 steps round the ring and 6 round the tube, wound
+        /// so Cross(b - a, c - a) points out of the tube.
+        /// </summary>
+        private static Mesh GizmoRingMesh()
+        {
+            const int around = 48, tube = 6;
+            var vertices = new Vector3[around * tube];
+            var triangles = new int[around * tube * 6];
+            for (var i = 0; i < around; i++)
+            {
+                for (var j = 0; j < tube; j++)
+                {
+                    float a = i * Mathf.PI * 2f / around, b = j * Mathf.PI * 2f / tube, radius = 1f + 0.04f * Mathf.Cos(b);
+                    vertices[i * tube + j] = new Vector3(Mathf.Cos(a) * radius, 0.04f * Mathf.Sin(b), Mathf.Sin(a) * radius);
+                    int here = i * tube, next = (i + 1) % around * tube, nextJ = (j + 1) % tube, k = (here + j) * 6;
+                    triangles[k] = here + j; triangles[k + 1] = here + nextJ; triangles[k + 2] = next + j;
+                    triangles[k + 3] = here + nextJ; triangles[k + 4] = next + nextJ; triangles[k + 5] = next + j;
+                }
+            }
+            var mesh = new Mesh { name = "Gizmo Ring", vertices = vertices, triangles = triangles };
+            mesh.RecalculateNormals();
+            mesh.RecalculateBounds();
+            return mesh;
+        }
+
+        /// <summary>
+        /// Starts a drag when the nearest thing under the point is a gizmo handle; a piece in front
+        /// wins, so a handle end buried in the selection cannot steal a click meant for it. The
+        /// drag runs in a plane through the pivot: the ring's own plane for Rotate, otherwise the
+        /// plane that holds the axis and faces the camera most. The start poses (or, in Edit Poly,
+        /// the mesh's vertices) are kept so each frame re-applies the whole drag from them, and the
+        /// drag's one undo step is taken here.
+        /// </summary>
+        private bool TryBeginGizmoAxisDrag(Vector2 screenPoint)
+        {
+            if (transformGizmo == null || !transformGizmo.activeSelf || Selected == null) return false;
+            var ray = worldCamera.ScreenPointToRay(screenPoint);
+            if (!Physics.Raycast(ray, out var hit, 2000f)) return false;
+            var handle = hit.collider.GetComponentInParent<GizmoAxisHandle>();
+            if (handle == null) return false;
+            Vector3 pivot = transformGizmo.transform.position, view = worldCamera.transform.forward;
+            gizmoDragUniform = handle.Uniform;
+            gizmoDragAxis = transformGizmo.transform.rotation * handle.Axis;
+            var normal = Tool == TransformTool.Rotate ? gizmoDragAxis : Vector3.Cross(gizmoDragAxis, Vector3.Cross(view, gizmoDragAxis));
+            // The centre cube (no axis), or an axis seen end-on, drags in the plane facing the camera.
+            if (normal.sqrMagnitude < 1e-4f) normal = view;
+            gizmoDragPlane = new Plane(normal, pivot);
+            if (!gizmoDragPlane.Raycast(ray, out var enter)) return false;
+            gizmoDragStartPoint = ray.GetPoint(enter);
+            gizmoDragStartPosition = pivot;
+            RecordUndo();
+            gizmoDragGroupPositions.Clear(); gizmoDragGroupRotations.Clear(); gizmoDragGroupScales.Clear();
+            foreach (var piece in ActiveTransformSelection())
+            {
+                gizmoDragGroupPositions[piece] = piece.transform.position;
+                gizmoDragGroupRotations[piece] = piece.transform.rotation;
+                gizmoDragGroupScales[piece] = piece.transform.localScale;
+            }
+            var mesh = EditPolyEnabled ? Selected.GetComponent<MeshFilter>()?.sharedMesh : null;
+            if (mesh != null)
+            {
+                gizmoDragMeshVertices = mesh.vertices;
+                // Seam copies of the chosen vertices move with them, so the surface does not tear.
+                gizmoDragMeshIndices = ConnectedSelectedVertexIndices(mesh);
+                gizmoDragMeshPivotLocal = Selected.transform.InverseTransformPoint(pivot);
+            }
+            gizmoAxisDragging = true;
+            return true;
+        }
+
+        /// <summary>
+        /// Re-applies the running drag from its start: Move slides along the axis (Ctrl: half-unit
+        /// steps, DragSelected's grid), Rotate turns by the angle swept round the ring (Ctrl: 15°,
+        /// the arrow keys' step), Scale stretches by how far the handle is pulled against the
+        /// gizmo's length, along its axis or, from the centre cube, evenly (Ctrl: quarter steps).
+        /// In Edit Poly the same change moves the selected vertices in the mesh's own space.
+        /// </summary>
+        private void UpdateGizmoAxisDrag(Vector2 screenPoint, bool snap)
+        {
+            var ray = worldCamera.ScreenPointToRay(screenPoint);
+            if (transformGizmo == null || !gizmoDragPlane.Raycast(ray, out var enter)) return;
+            Vector3 point = ray.GetPoint(enter), pivot = gizmoDragStartPosition, dragged = point - gizmoDragStartPoint;
+            var along = Vector3.Dot(dragged, gizmoDragAxis);
+            var move = snap ? Mathf.Round(along * 2f) / 2f : along;
+            var angle = Vector3.SignedAngle(gizmoDragStartPoint - pivot, point - pivot, gizmoDragAxis);
+            if (snap) angle = Mathf.Round(angle / 15f) * 15f;
+            // Dragging right or up grows the centre cube's even scale.
+            var factor = Mathf.Max(0.05f, 1f + (gizmoDragUniform ? Vector3.Dot(dragged, worldCamera.transform.right + worldCamera.transform.up) : along) / transformGizmo.transform.localScale.x);
+            if (snap) factor = Mathf.Max(0.25f, Mathf.Round(factor * 4f) / 4f);
+            // One change of a point about a pivot and axis, for pieces (world space) and vertices
+            // (the mesh's local space) alike.
+            Vector3 Change(Vector3 p, Vector3 about, Vector3 axis, Vector3 offset) => Tool == TransformTool.Move ? p + offset
+                : Tool == TransformTool.Rotate ? about + Quaternion.AngleAxis(angle, axis) * (p - about)
+                : about + (gizmoDragUniform ? (p - about) * factor : p - about + axis * (Vector3.Dot(p - about, axis) * (factor - 1f)));
+            if (EditPolyEnabled)
+            {
+                var mesh = Selected != null ? Selected.GetComponent<MeshFilter>()?.sharedMesh : null;
+                if (mesh == null || gizmoDragMeshVertices == null || mesh.vertexCount != gizmoDragMeshVertices.Length) return;
+                var local = Selected.transform;
+                var vertices = (Vector3[])gizmoDragMeshVertices.Clone();
+                foreach (var i in gizmoDragMeshIndices) vertices[i] = Change(vertices[i], gizmoDragMeshPivotLocal, local.InverseTransformDirection(gizmoDragAxis), local.InverseTransformVector(gizmoDragAxis * move));
+                mesh.vertices = vertices;
+                mesh.RecalculateBounds();
+                return;
+            }
+            foreach (var start in gizmoDragGroupPositions)
+            {
+                var piece = start.Key;
+                if (piece == null) continue;
+                piece.transform.position = Change(start.Value, pivot, gizmoDragAxis, gizmoDragAxis * move);
+                if (Tool == TransformTool.Rotate) piece.transform.rotation = Quaternion.AngleAxis(angle, gizmoDragAxis) * gizmoDragGroupRotations[piece];
+                else if (Tool == TransformTool.Scale)
+                {
+                    // Each piece stretches along its own axes, by how much of the drag axis each
+                    // one carries, so a group member turned differently still stretches the right way.
+                    var share = Quaternion.Inverse(gizmoDragGroupRotations[piece]) * gizmoDragAxis;
+                    piece.transform.localScale = gizmoDragUniform ? gizmoDragGroupScales[piece] * factor
+                        : Vector3.Scale(gizmoDragGroupScales[piece], Vector3.one + new Vector3(Mathf.Abs(share.x), Mathf.Abs(share.y), Mathf.Abs(share.z)) * (factor - 1f));
+                }
+            }
+        }
+
         private void RestoreCollectibles()
         {
             foreach (var piece in Pieces.Where(p => p != null))
@@ -308,7 +582,7 @@ namespace TorreTor.World
 
                 // Carry only the player, and only while they are standing on this platform.
                 var bounds = piece.GetComponent<Renderer>().bounds;
-                var playerGroundY = previewPlayer.transform.position.y - controller.height * 0.5f;
+                var playerGroundY = previewPlayer.transform.position.y;
                 // The player counts as on the platform when their feet are within 0.35 of its top
                 // and within 0.35 of its horizontal footprint.
                 var onPlatform = Mathf.Abs(playerGroundY - bounds.max.y) < 0.35f;

@@ -5,10 +5,8 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.Controls;
-using UnityEngine.SceneManagement;
 using UnityEngine.Rendering;
 using UnityEngine.EventSystems;
-using UnityEngine.UI;
 
 namespace TorreTor.World
 {
@@ -40,7 +38,7 @@ namespace TorreTor.World
                 float broad = Mathf.PerlinNoise(seedX + u * 2.1f, seedY + v * 2.1f);
                 float small = Mathf.PerlinNoise(seedX + u * 6.4f, seedY + v * 6.4f);
                 float y;
-                if (preset == TerrainPreset.FlatMeadow) y = (broad - .48f) * h * .34f + (small - .5f) * h * .07f;
+                if (preset == TerrainPreset.ZeldaGrass) y = (broad - .48f) * h * .34f + (small - .5f) * h * .07f;
                 else if (preset == TerrainPreset.RollingHills) y = (broad - .38f) * h * .72f + (small - .5f) * h * .14f;
                 else
                 {
@@ -172,6 +170,11 @@ namespace TorreTor.World
             mat.SetFloat("_Cutoff", 0.35f);
             return mat;
         }
+        /// <summary>
+        /// One blade of a clump: base offset in the clump, lean direction, size, wind phase and
+        /// bend. Kept per clump so the blades under a new piece can be cleared and the rest rebuilt.
+        /// </summary>
+        struct GrassBladeInfo { public float BaseX, BaseZ, DirX, DirZ, Height, Width, Phase, CurveAmount; }
         static List<GrassBladeInfo> GenerateGrassBladeInfos(int bladeCount, float footprintRadius)
         {
             List<GrassBladeInfo> blades = new List<GrassBladeInfo>(bladeCount);

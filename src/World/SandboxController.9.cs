@@ -1,10 +1,8 @@
-using TorreTor.Multiplayer;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.EventSystems;
-using UnityEngine.UI;
 namespace TorreTor.World
 {
     public sealed partial class SandboxController : MonoBehaviour
@@ -76,6 +74,108 @@ namespace TorreTor.World
             foreach (var piece in selectedPieces) piece.transform.position += Vector3.up * delta;
             UpdateSelectionOutline(); UpdateTransformGizmo();
             Status = $"Dropped selected object to ground level ({groundY:0.00}m). Undo is available.";
+        }
+
+        /// <summary>
+        /// What a transform, drop, copy or delete acts on: Selected first (it is the pivot), then
+        /// the multi-selection, then every other piece sharing a non-empty group with one of them,
+        /// so a grouped asset always moves as a whole. Empty with no selection.
+        /// </summary>
+        List<BuildPiece> ActiveTransformSelection()
+        {
+            var chosen = new List<BuildPiece>();
+            if (Selected == null) return chosen;
+            chosen.Add(Selected);
+            chosen.AddRange(multiSelection.Where(piece => piece != null && piece != Selected));
+            var groups = new HashSet<string>(chosen.Select(piece => piece.GroupId).Where(group => !string.IsNullOrEmpty(group)));
+            chosen.AddRange(Pieces.Where(piece => piece != null && !chosen.Contains(piece) && groups.Contains(piece.GroupId)).ToList());
+            return chosen;
+        }
+
+        Bounds ActiveSelectionBounds() => PiecesBounds(ActiveTransformSelection());
+
+        /// <summary>
+        /// The world bounds of all the pieces' renderers together, each measured by its own mesh
+        /// (RendererWorldBounds); a piece with no renderer counts as its position.
+        /// </summary>
+        static Bounds PiecesBounds(IEnumerable<BuildPiece> pieces)
+        {
+            Bounds? total = null;
+            foreach (var piece in pieces.Where(piece => piece != null))
+                foreach (var bounds in piece.GetComponentsInChildren<Renderer>().Select(RendererWorldBounds).DefaultIfEmpty(new Bounds(piece.transform.position, Vector3.zero)))
+                {
+                    if (total is Bounds sum) { sum.Encapsulate(bounds); total = sum; }
+                    else total = bounds;
+                }
+            return total ?? new Bounds();
+        }
+
+        /// <summary>
+        /// Keeps the selection visuals on the selection every frame: an amber box round everything
+        /// a transform would move, a soft light above it, and a thinner box round each
+        /// multi-selected piece. They are made on first use (DeleteSelected destroys them), and are
+        /// hidden without a selection and in a playtest; the next editor frame shows them again.
+        /// </summary>
+        void UpdateSelectionOutline()
+        {
+            if (Selected == null || IsPlaytesting)
+            {
+                if (selectionOutline != null) selectionOutline.gameObject.SetActive(false);
+                if (selectionLight != null) selectionLight.gameObject.SetActive(false);
+                ClearMultiSelectionVisuals();
+                return;
+            }
+            var amber = new Color(1f, .72f, .16f);
+            if (selectionOutline == null) selectionOutline = NewSelectionBox("Selection Outline", .06f, amber);
+            if (selectionLight == null)
+            {
+                selectionLight = new GameObject("Selection Light").AddComponent<Light>();
+                selectionLight.type = LightType.Point; selectionLight.color = amber; selectionLight.intensity = 1.4f;
+            }
+            Bounds bounds = ActiveSelectionBounds();
+            selectionOutline.gameObject.SetActive(true);
+            FitSelectionBox(selectionOutline, bounds);
+            selectionLight.gameObject.SetActive(true);
+            selectionLight.transform.position = bounds.center + Vector3.up * (bounds.extents.y + 1f);
+            selectionLight.range = bounds.extents.magnitude * 2f + 3f;
+            // One thin box per multi-selected piece, matched by index and refitted every frame.
+            while (multiSelectionOutlines.Count > multiSelection.Count) { Destroy(multiSelectionOutlines[multiSelectionOutlines.Count - 1].gameObject); multiSelectionOutlines.RemoveAt(multiSelectionOutlines.Count - 1); }
+            while (multiSelectionOutlines.Count < multiSelection.Count) multiSelectionOutlines.Add(NewSelectionBox("Multi-Selection Outline", .03f, Color.white));
+            for (int i = 0; i < multiSelection.Count; i++) if (multiSelection[i] != null) FitSelectionBox(multiSelectionOutlines[i], PiecesBounds(new[] { multiSelection[i] }));
+        }
+
+        void ClearMultiSelectionVisuals()
+        {
+            foreach (var outline in multiSelectionOutlines) if (outline != null) Destroy(outline.gameObject);
+            multiSelectionOutlines.Clear();
+        }
+
+        static LineRenderer NewSelectionBox(string name, float width, Color color)
+        {
+            var line = new GameObject(name).AddComponent<LineRenderer>();
+            line.useWorldSpace = true;
+            line.widthMultiplier = width;
+            line.numCapVertices = 2;
+            line.material = new Material(Shader.Find("Universal Render Pipeline/Unlit") ?? Shader.Find("Sprites/Default")) { color = color };
+            line.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
+            return line;
+        }
+
+        /// <summary>
+        /// Draws a box's twelve edges as one unbroken line: bottom loop, up, top loop, then the
+        /// other three uprights, retracing a top or bottom edge between them. Corners 0-3 run round
+        /// the bottom, 4-7 round the top above them.
+        /// </summary>
+        static void FitSelectionBox(LineRenderer line, Bounds bounds)
+        {
+            int[] path = { 0, 1, 2, 3, 0, 4, 5, 6, 7, 4, 5, 1, 2, 6, 7, 3 };
+            Vector3 min = bounds.min, max = bounds.max;
+            line.positionCount = path.Length;
+            for (int i = 0; i < path.Length; i++)
+            {
+                int corner = path[i] % 4;
+                line.SetPosition(i, new Vector3(corner == 1 || corner == 2 ? max.x : min.x, path[i] < 4 ? min.y : max.y, corner >= 2 ? max.z : min.z));
+            }
         }
 
         /// <summary>
@@ -205,6 +305,155 @@ namespace TorreTor.World
             SelectionTool = RegionSelectionTool.Pointer;
             if (EditPolyEnabled) BuildTopologyOverlay();
             Status = $"{mode} selection active. Click directly on the mesh.";
+        }
+
+        /// <summary>
+        /// Picks the vertex, edge or face (by MeshMode) of the selected mesh under a screen point,
+        /// through the Edit Poly picking collider: the hit triangle's corner nearest the hit, its
+        /// edge nearest the hit (never a quad's hidden diagonal), or its face. Each is stored as the
+        /// lowest id drawing that spot, so a seam copy or the other half of a quad toggles the same
+        /// element. Ctrl/Shift toggles it; a plain click off the mesh clears the selection.
+        /// </summary>
+        void SelectMeshElement(Vector2 screenPoint, bool additive)
+        {
+            var mesh = Selected.GetComponent<MeshFilter>()?.sharedMesh;
+            if (mesh == null || editPolyPickingCollider == null) return;
+            if (!editPolyPickingCollider.Raycast(worldCamera.ScreenPointToRay(screenPoint), out RaycastHit hit, 2000f))
+            {
+                if (!additive) ClearMeshElementSelection();
+                return;
+            }
+            int[] tris = mesh.triangles; Vector3[] v = mesh.vertices; int t = hit.triangleIndex * 3;
+            Vector3 local = Selected.transform.InverseTransformPoint(hit.point);
+            int[] face = LogicalFaceTriangles(mesh, hit.triangleIndex);
+            int Next(int e) => e - e % 3 + (e % 3 + 1) % 3;
+            bool Same(Vector3 p, Vector3 q) => (p - q).sqrMagnitude < 1e-6f;
+            // A corner index the quad's other triangle also uses lies on the shared diagonal.
+            bool OnDiagonal(int index) => face.Length == 2 && (tris[face[1] * 3] == index || tris[face[1] * 3 + 1] == index || tris[face[1] * 3 + 2] == index);
+            int best = 0; float bestDistance = float.MaxValue;
+            for (int j = 0; j < 3; j++)
+            {
+                int a = tris[t + j], b = tris[t + (j + 1) % 3];
+                float d = MeshMode == MeshSelectionMode.Vertex ? Vector3.Distance(local, v[a]) : OnDiagonal(a) && OnDiagonal(b) ? float.MaxValue : DistanceToSegment(local, v[a], v[b]);
+                if (d < bestDistance) { bestDistance = d; best = j; }
+            }
+            Vector3 from = v[tris[t + best]], to = v[tris[Next(t + best)]];
+            int element = MeshMode == MeshSelectionMode.Vertex ? Enumerable.Range(0, v.Length).First(i => Same(v[i], from))
+                : MeshMode == MeshSelectionMode.Edge ? Enumerable.Range(0, tris.Length).First(e => Same(v[tris[e]], from) && Same(v[tris[Next(e)]], to) || Same(v[tris[e]], to) && Same(v[tris[Next(e)]], from))
+                : face.Min();
+            var chosen = MeshMode == MeshSelectionMode.Vertex ? selectedMeshVertices : MeshMode == MeshSelectionMode.Edge ? selectedMeshEdges : selectedMeshFaces;
+            if (!additive) { selectedMeshVertices.Clear(); selectedMeshEdges.Clear(); selectedMeshFaces.Clear(); }
+            if (!chosen.Remove(element)) chosen.Add(element);
+            SelectedMeshElement = chosen.Contains(element) ? element : chosen.Count > 0 ? chosen.First() : -1;
+            BuildTopologyOverlay();
+            Status = SelectedMeshElement < 0 ? "Mesh selection cleared." : $"{chosen.Count} {MeshMode.ToString().ToLowerInvariant()}(s) selected. Drag the gizmo or use the mesh tools.";
+        }
+
+        /// <summary>
+        /// Draws the Edit Poly overlay as a child of the selected piece, so it follows every move:
+        /// the welded edges of EditableMeshTopology (quads without their diagonals) and its
+        /// vertices as points, then in amber the selected edges, a small cross on each selected
+        /// vertex, and the selected faces lifted just off the surface. Nothing outside Edit Poly.
+        /// </summary>
+        void BuildTopologyOverlay()
+        {
+            ClearTopologyOverlay();
+            var mesh = Selected != null ? Selected.GetComponent<MeshFilter>()?.sharedMesh : null;
+            if (!EditPolyEnabled || mesh == null) return;
+            var topology = EditableMeshTopology.Build(mesh);
+            int[] tris = mesh.triangles; Vector3[] raw = mesh.vertices;
+            var points = topology.Vertices.Select(vertex => vertex.Position).ToList();
+            var marks = new List<int>(); var faces = new List<int>();
+            int Point(Vector3 p) { points.Add(p); return points.Count - 1; }
+            // The single SelectedMeshElement counts too, for code that sets only it.
+            IEnumerable<int> Chosen(HashSet<int> set, MeshSelectionMode mode, int count) => (MeshMode == mode && SelectedMeshElement >= 0 ? set.Append(SelectedMeshElement) : set).Where(i => i >= 0 && i < count).Distinct();
+            foreach (int e in Chosen(selectedMeshEdges, MeshSelectionMode.Edge, tris.Length))
+                marks.AddRange(new[] { topology.RawToTopoVertex[tris[e]], topology.RawToTopoVertex[tris[e - e % 3 + (e % 3 + 1) % 3]] });
+            float size = mesh.bounds.size.magnitude * .03f;
+            foreach (int i in Chosen(selectedMeshVertices, MeshSelectionMode.Vertex, raw.Length))
+                foreach (var axis in new[] { Vector3.right, Vector3.up, Vector3.forward }) { marks.Add(Point(raw[i] - axis * size)); marks.Add(Point(raw[i] + axis * size)); }
+            foreach (int tri in Chosen(selectedMeshFaces, MeshSelectionMode.Face, tris.Length / 3).SelectMany(f => LogicalFaceTriangles(mesh, f)).Distinct())
+            {
+                Vector3 a = raw[tris[tri * 3]], b = raw[tris[tri * 3 + 1]], c = raw[tris[tri * 3 + 2]];
+                // Lifted along the face normal so the highlight does not z-fight with the face.
+                Vector3 lift = Vector3.Cross(b - a, c - a).normalized * size * .2f;
+                faces.Add(Point(a + lift)); faces.Add(Point(b + lift)); faces.Add(Point(c + lift));
+            }
+            var overlay = new Mesh { name = "Edit Poly Overlay", indexFormat = UnityEngine.Rendering.IndexFormat.UInt32 };
+            overlay.SetVertices(points);
+            overlay.subMeshCount = 4;
+            overlay.SetIndices(topology.Edges.SelectMany(edge => new[] { edge.A, edge.B }).ToArray(), MeshTopology.Lines, 0);
+            overlay.SetIndices(Enumerable.Range(0, topology.Vertices.Count).ToArray(), MeshTopology.Points, 1);
+            overlay.SetIndices(marks.ToArray(), MeshTopology.Lines, 2);
+            overlay.SetIndices(faces.ToArray(), MeshTopology.Triangles, 3);
+            topologyOverlay = new GameObject("Edit Poly Overlay");
+            topologyOverlay.transform.SetParent(Selected.transform, false);
+            topologyOverlay.AddComponent<MeshFilter>().sharedMesh = overlay;
+            var renderer = topologyOverlay.AddComponent<MeshRenderer>();
+            var shader = Shader.Find("Universal Render Pipeline/Unlit") ?? Shader.Find("Sprites/Default");
+            var wire = new Color(.25f, .85f, 1f); var amber = new Color(1f, .72f, .16f);
+            renderer.sharedMaterials = new[] { wire, wire, amber, amber }.Select(color => new Material(shader) { color = color }).ToArray();
+            renderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
+        }
+
+        void ClearTopologyOverlay()
+        {
+            if (topologyOverlay == null) return;
+            // The overlay owns its mesh and materials, so they go with it instead of piling up
+            // over the rebuilds each click makes.
+            Destroy(topologyOverlay.GetComponent<MeshFilter>().sharedMesh);
+            foreach (var material in topologyOverlay.GetComponent<MeshRenderer>().sharedMaterials) Destroy(material);
+            Destroy(topologyOverlay);
+            topologyOverlay = null;
+        }
+
+        /// <summary>
+        /// Splits the screen into the four modelling views the Model Studio labels (KingdomUI.10):
+        /// TOP top-left, the main orbit camera (PERSPECTIVE) top-right, SIDE bottom-left and the
+        /// chosen fourth view bottom-right. The three extra cameras are made on first use with the
+        /// main camera's look; switched off, the main camera fills the screen again.
+        /// </summary>
+        void SetFourViewportMode(bool enabled)
+        {
+            if (worldCamera == null) return;
+            FourViewportMode = enabled;
+            worldCamera.rect = enabled ? new Rect(.5f, .5f, .5f, .5f) : new Rect(0f, 0f, 1f, 1f);
+            Rect[] quarters = { new Rect(0f, .5f, .5f, .5f), new Rect(0f, 0f, .5f, .5f), new Rect(.5f, 0f, .5f, .5f) };
+            for (int i = 0; i < modellingViewCameras.Length; i++)
+            {
+                if (modellingViewCameras[i] == null)
+                {
+                    if (!enabled) continue;
+                    var view = new GameObject("Modelling View Camera").AddComponent<Camera>();
+                    view.orthographic = true; view.rect = quarters[i]; view.cullingMask = worldCamera.cullingMask;
+                    view.clearFlags = worldCamera.clearFlags; view.backgroundColor = worldCamera.backgroundColor;
+                    modellingViewCameras[i] = view;
+                }
+                modellingViewCameras[i].enabled = enabled;
+            }
+            UpdateModellingViewCameras();
+        }
+
+        public void ToggleFourViewportMode()
+        {
+            SetFourViewportMode(!FourViewportMode);
+            Status = FourViewportMode ? "Four views: top, perspective, side and a fourth view. Press 4 for one view again." : "Back to one view.";
+        }
+
+        public void SetFourthViewportView(CameraViewPreset view)
+        {
+            FourthViewportView = view;
+            UpdateModellingViewCameras();
+            Status = $"The fourth view now looks from the {view.ToString().ToLowerInvariant()}.";
+        }
+
+        public void ClearModellingReferences()
+        {
+            // Every reference image lies under the root, so destroying it removes them all, and
+            // dropping the field makes ReferenceImageCount read 0 at once.
+            if (modellingReferenceRoot != null) Destroy(modellingReferenceRoot);
+            modellingReferenceRoot = null;
+            Status = "Reference images cleared.";
         }
 
         void MakeSelectedMeshEditable()

@@ -47,6 +47,7 @@ namespace TorreTor.World
     public enum MeshSelectionMode { Vertex, Edge, Face }
     public enum ModelCategory { Architecture, Nature, Grass, Signs, Environment, Hills, Mountains, Props, Vehicles, Effects, Roads, Water, Tools }
     public enum ObjectColliderMode { Default, None, Box, Mesh }
+    public enum OceanMode { Off, Ocean }
     public enum RegionSelectionTool { Pointer, Rectangle, Lasso, Circle }
     /// <summary>
     /// Outcome an object rule can return; None means no action.

@@ -47,6 +47,7 @@ namespace UnityEngine
 
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
         public Vector3 right => rotation * Vector3.right;
+        public Vector3 up => rotation * Vector3.up;
 
         public Matrix4x4 localToWorldMatrix
         {
@@ -77,6 +78,15 @@ namespace UnityEngine
         }
 
         static float Divide(float a, float b) => b == 0f ? 0f : a / b;
+
+        public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
+
+        public Vector3 InverseTransformVector(Vector3 vector)
+        {
+            Vector3 v = parentRef == null ? vector : parentRef.InverseTransformVector(vector);
+            v = Quaternion.Inverse(localRotation) * v;
+            return new Vector3(Divide(v.x, localScale.x), Divide(v.y, localScale.y), Divide(v.z, localScale.z));
+        }
 
         public Vector3 TransformVector(Vector3 vector)
         {

@@ -78,7 +78,7 @@ namespace UnityEngine
 
         public static void DrawTexture(Rect position, Texture image) { }
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend = true, float imageAspect = 0f) { }
-        public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords) { }
+        public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords, bool alphaBlend = true) { }
 
         /// <summary>A drawn control with text: it sets GUI.tooltip under the mouse and is recorded on Repaint.</summary>
         static void Show(string kind, Rect position, GUIContent content, string shownText = null)

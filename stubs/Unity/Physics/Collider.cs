@@ -15,6 +15,14 @@ namespace UnityEngine
         /// <summary>The ray (unit direction) against the shape within maxDistance; <c>hit.collider</c> is set by Physics.</summary>
         internal virtual bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, out RaycastHit hit) { hit = default; return false; }
 
+        /// <summary>The ray against this collider alone (enabled or not, as Unity's Collider.Raycast).</summary>
+        public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
+        {
+            if (!Raycast(ray.origin, ray.direction, maxDistance, out hitInfo)) return false;
+            hitInfo.collider = this;
+            return true;
+        }
+
         /// <summary>The world box around the shape (what Unity calls Collider.bounds).</summary>
         internal Bounds WorldBox()
         {

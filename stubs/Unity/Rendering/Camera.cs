@@ -16,6 +16,8 @@ namespace UnityEngine
         public Color backgroundColor { get; set; } = new Color(0.192f, 0.302f, 0.475f, 0f);
         public int cullingMask { get; set; } = -1;
         public RenderTexture targetTexture { get; set; }
+        /// <summary>The part of the target the camera draws to, in 0..1 of its width and height.</summary>
+        public Rect rect { get; set; } = new Rect(0f, 0f, 1f, 1f);
 
         /// <summary>The first enabled camera tagged "MainCamera".</summary>
         public static Camera main => FindObjectsByType<Camera>(FindObjectsSortMode.None).FirstOrDefault(c => c.isActiveAndEnabled && c.CompareTag("MainCamera"));
@@ -29,9 +31,13 @@ namespace UnityEngine
         /// <summary>What a read of the screen shows: the main camera's clear colour.</summary>
         internal static Color ScreenColor() => main != null ? main.backgroundColor : Color.black;
 
-        // The camera draws to its whole target: the render texture, or else the screen.
-        float PixelWidth => targetTexture != null ? targetTexture.width : Screen.width;
-        float PixelHeight => targetTexture != null ? targetTexture.height : Screen.height;
+        // The camera draws to its rect of its target: the render texture, or else the screen.
+        float TargetWidth => targetTexture != null ? targetTexture.width : Screen.width;
+        float TargetHeight => targetTexture != null ? targetTexture.height : Screen.height;
+        float PixelX => rect.x * TargetWidth;
+        float PixelY => rect.y * TargetHeight;
+        float PixelWidth => rect.width * TargetWidth;
+        float PixelHeight => rect.height * TargetHeight;
 
         /// <summary>Half the view's size at distance 1 (perspective) or in world units (orthographic).</summary>
         Vector2 HalfExtent()
@@ -49,14 +55,14 @@ namespace UnityEngine
             // A perspective view divides by the depth; a point behind the camera comes out mirrored, as in Unity.
             float divide = orthographic ? 1f : local.z;
             float nx = local.x / (divide * half.x), ny = local.y / (divide * half.y);
-            return new Vector3((nx + 1f) * 0.5f * PixelWidth, (ny + 1f) * 0.5f * PixelHeight, local.z);
+            return new Vector3(PixelX + (nx + 1f) * 0.5f * PixelWidth, PixelY + (ny + 1f) * 0.5f * PixelHeight, local.z);
         }
 
         /// <summary>The ray from the near plane through a screen pixel (bottom-left origin).</summary>
         public Ray ScreenPointToRay(Vector3 position)
         {
             Vector2 half = HalfExtent();
-            float nx = position.x / PixelWidth * 2f - 1f, ny = position.y / PixelHeight * 2f - 1f;
+            float nx = (position.x - PixelX) / PixelWidth * 2f - 1f, ny = (position.y - PixelY) / PixelHeight * 2f - 1f;
             Quaternion rotation = transform.rotation;
             if (orthographic)
                 return new Ray(transform.position + rotation * new Vector3(nx * half.x, ny * half.y, nearClipPlane), rotation * Vector3.forward);

@@ -6,6 +6,8 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
+    public enum MeshTopology { Triangles = 0, Lines = 3, Points = 5 }
+
     public sealed class Mesh : Object
     {
         Vector3[] vertexArray = Array.Empty<Vector3>();
@@ -13,6 +15,7 @@ namespace UnityEngine
         Color[] colorArray;
         Vector2[][] uvChannels = new Vector2[8][];
         List<int[]> subMeshes = new List<int[]> { Array.Empty<int>() };
+        List<MeshTopology> topologies = new List<MeshTopology> { MeshTopology.Triangles };
 
         public Mesh() { }
 
@@ -21,7 +24,15 @@ namespace UnityEngine
         /// <summary>Every mesh here keeps its data on the CPU.</summary>
         public bool isReadable => true;
         public int vertexCount => vertexArray.Length;
-        public int subMeshCount => subMeshes.Count;
+        public int subMeshCount
+        {
+            get => subMeshes.Count;
+            set
+            {
+                while (subMeshes.Count < value) { subMeshes.Add(Array.Empty<int>()); topologies.Add(MeshTopology.Triangles); }
+                if (subMeshes.Count > value) { subMeshes.RemoveRange(value, subMeshes.Count - value); topologies.RemoveRange(value, topologies.Count - value); }
+            }
+        }
 
         /// <summary>Like Unity, the getters hand out copies and a missing channel reads as an empty array.</summary>
         public Vector3[] vertices
@@ -34,12 +45,14 @@ namespace UnityEngine
         public Color[] colors { get => Channel(colorArray); set => Assign(ref colorArray, value, "colors"); }
         public Vector2[] uv { get => Channel(uvChannels[0]); set => Assign(ref uvChannels[0], value, "uv"); }
 
-        /// <summary>All submeshes' indices, one after the other; setting it makes a single submesh.</summary>
+        /// <summary>The triangle submeshes' indices, one after the other; setting it makes a single submesh.</summary>
         public int[] triangles
         {
-            get => subMeshes.SelectMany(s => s).ToArray();
-            set { subMeshes = new List<int[]> { (int[])(value ?? Array.Empty<int>()).Clone() }; RecalculateBounds(); }
+            get => TriangleSubmeshes().SelectMany(s => s).ToArray();
+            set { subMeshes = new List<int[]> { (int[])(value ?? Array.Empty<int>()).Clone() }; topologies = new List<MeshTopology> { MeshTopology.Triangles }; RecalculateBounds(); }
         }
+
+        IEnumerable<int[]> TriangleSubmeshes() => subMeshes.Where((_, i) => topologies[i] == MeshTopology.Triangles);
 
         static T[] Channel<T>(T[] data) => data == null ? Array.Empty<T>() : (T[])data.Clone();
 
@@ -76,9 +89,16 @@ namespace UnityEngine
 
         public void SetTriangles(int[] inTriangles, int submesh, bool calculateBounds = true)
         {
-            while (subMeshes.Count <= submesh) subMeshes.Add(Array.Empty<int>());
-            subMeshes[submesh] = (int[])inTriangles.Clone();
+            SetIndices(inTriangles, MeshTopology.Triangles, submesh);
             if (calculateBounds) RecalculateBounds();
+        }
+
+        /// <summary>Lines and points submeshes are kept for drawing; they are not triangles (normals, colliders).</summary>
+        public void SetIndices(int[] indices, MeshTopology topology, int submesh)
+        {
+            if (subMeshCount <= submesh) subMeshCount = submesh + 1;
+            subMeshes[submesh] = (int[])indices.Clone();
+            topologies[submesh] = topology;
         }
 
         public int[] GetTriangles(int submesh) => (int[])subMeshes[submesh].Clone();
@@ -91,6 +111,7 @@ namespace UnityEngine
             colorArray = null;
             uvChannels = new Vector2[8][];
             subMeshes = new List<int[]> { Array.Empty<int>() };
+            topologies = new List<MeshTopology> { MeshTopology.Triangles };
             bounds = default;
         }
 
@@ -108,7 +129,7 @@ namespace UnityEngine
         public void RecalculateNormals()
         {
             var sums = new Vector3[vertexArray.Length];
-            foreach (int[] tris in subMeshes)
+            foreach (int[] tris in TriangleSubmeshes())
                 for (int i = 0; i + 2 < tris.Length; i += 3)
                 {
                     int a = tris[i], b = tris[i + 1], c = tris[i + 2];
@@ -131,6 +152,7 @@ namespace UnityEngine
             copy.colorArray = (Color[])colorArray?.Clone();
             copy.uvChannels = uvChannels.Select(c => (Vector2[])c?.Clone()).ToArray();
             copy.subMeshes = subMeshes.Select(s => (int[])s.Clone()).ToList();
+            copy.topologies = topologies.ToList();
             return copy;
         }
     }

@@ -1,0 +1,100 @@
+using System;
+using System.Linq;
+using System.Threading;
+using TorreTor.Social;
+using TorreTor.World;
+using UnityEngine;
+using UnityEngine.StandIn;
+using Xunit;
+
+namespace TorreTor.Tests
+{
+    /// <summary>PLAY TOGETHER: two players in this one process, reaching each other over loopback.</summary>
+    public sealed class MultiplayerTests : DataFolderTest
+    {
+        /// <summary>A player as the bootstrap makes one, signed in to a cloud account of its own.</summary>
+        static (SandboxController world, RelayMultiplayerService session) NewPlayer(string name)
+        {
+            Assert.True(RunFrames(() => CloudWorldService.SignUpAsync(name, "Crystal#42")).ok);
+            var runtime = new GameObject(name + " Runtime");
+            var world = runtime.AddComponent<SandboxController>();
+            var session = runtime.AddComponent<RelayMultiplayerService>();
+            world.Initialize(new GameObject(name + " Camera").AddComponent<Camera>());
+            session.Initialize(world);
+            session.PlayerName = name;
+            return (world, session);
+        }
+
+        static void FramesUntil(Func<bool> done)
+        {
+            for (DateTime until = DateTime.UtcNow.AddSeconds(20); !done() && DateTime.UtcNow < until; Thread.Sleep(1)) Engine.Frame();
+            Assert.True(done());
+        }
+
+        /// <summary>Ada hosts; Bob finds her game in the public list and joins it.</summary>
+        static (SandboxController, RelayMultiplayerService, SandboxController, RelayMultiplayerService) HostAndJoin()
+        {
+            var (worldA, a) = NewPlayer("Ada");
+            Assert.True(a.Host(out _));
+            FramesUntil(() => a.IsConnected);
+            var (worldB, b) = NewPlayer("Bob");
+            b.RefreshLobbies();
+            FramesUntil(() => b.PublicLobbies.Count == 1);
+            Assert.Equal(worldA.CurrentWorldName, b.PublicLobbies[0].WorldName);
+            b.JoinLobby(b.PublicLobbies[0]);
+            FramesUntil(() => b.IsConnected && a.PlayerCount == 2 && b.PlayerCount == 2);
+            return (worldA, a, worldB, b);
+        }
+
+        [Fact]
+        public void TwoPlayersChatVisitEditTheSameWorldSeeEachOtherAndLeave()
+        {
+            var (worldA, a, worldB, b) = HostAndJoin();
+            Assert.Matches("join code [A-Z0-9]{6}$", a.Status);
+
+            b.SendChat("Hi Ada!");
+            FramesUntil(() => a.SessionMessages.Any(m => m.sender == "Bob" && m.text == "Hi Ada!"));
+
+            worldA.Add(BuildShape.Cube);
+            Assert.True(a.SendInvite(worldA.CurrentWorldName));
+            FramesUntil(() => worldB.CurrentWorldName == worldA.CurrentWorldName + " (Visit)" && worldB.Pieces.Count == 1);
+            // A live edit: the cube Ada adds next appears on Bob's side.
+            worldA.Add(BuildShape.Cube, new Vector3(4f, 0f, 0f));
+            FramesUntil(() => worldB.Pieces.Count == 2);
+            FramesUntil(() => GameObject.Find("Remote Player: Bob") is GameObject bob && bob.transform.position == worldB.LocalPlayerPosition);
+
+            b.StopSession();
+            FramesUntil(() => a.PlayerCount == 1);
+            Assert.False(b.IsConnected);
+            Assert.False(b.SendInvite(worldB.CurrentWorldName));
+        }
+
+        [Fact]
+        public void JoinRefusesABlankCodeOrASignedOutPlayerAndReportsAnUnknownCode()
+        {
+            var (_, b) = NewPlayer("Bob");
+            Assert.False(b.Join("   ", out string message));
+            Assert.Equal("Enter the host's join code first.", message);
+
+            Assert.True(b.Join("NOSUCH", out _));
+            FramesUntil(() => b.Status.StartsWith("Could not join"));
+            Assert.False(b.IsConnected);
+
+            CloudWorldService.SignOut();
+            Assert.False(b.Join("NOSUCH", out message));
+            Assert.StartsWith("Sign in to your cloud account", message);
+        }
+
+        [Fact]
+        public void AWorldLargerThanOnePacketArrivesWhole()
+        {
+            var (worldA, a, worldB, _) = HostAndJoin();
+            // Multi-byte letters make the pieces' edges fall inside characters.
+            worldA.NewWorld("Castillo " + string.Concat(Enumerable.Repeat("城堡🏰", 500)));
+            for (int i = 0; i < 12; i++) worldA.Add(BuildShape.Cube, new Vector3(i, 0f, 0f));
+            Assert.True(a.SendInvite(worldA.CurrentWorldName));
+            FramesUntil(() => worldB.CurrentWorldName == worldA.CurrentWorldName + " (Visit)");
+            Assert.Equal(worldA.Pieces.Select(p => p.transform.position), worldB.Pieces.Select(p => p.transform.position));
+        }
+    }
+}
