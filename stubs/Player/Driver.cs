@@ -71,16 +71,21 @@ namespace TorreTor.Player
 
         static bool Contains(string text, string what) => text != null && text.IndexOf(what, StringComparison.OrdinalIgnoreCase) >= 0;
 
-        bool Click(string what)
+        public bool Click(string what)
         {
             ShownControl control = Find(what);
             if (control == null) { output.WriteLine("no control: " + what); return false; }
-            if (control.Element != null) { Display.ClickToolkit(control); Frames(2); return true; }
-            ClickAt(control.Rect.center.x, control.Rect.center.y, 0);
+            Click(control);
             return true;
         }
 
-        void ClickAt(float x, float y, int button)
+        public void Click(ShownControl control)
+        {
+            if (control.Element != null) { Display.ClickToolkit(control); Frames(2); }
+            else ClickAt(control.Rect.center.x, control.Rect.center.y, 0);
+        }
+
+        public void ClickAt(float x, float y, int button = 0)
         {
             InputFeed.MoveMouse(x, y);
             InputFeed.PressButton(button);
@@ -89,7 +94,7 @@ namespace TorreTor.Player
             Frames(2);
         }
 
-        void Drag(float x1, float y1, float x2, float y2, int button)
+        public void Drag(float x1, float y1, float x2, float y2, int button = 0)
         {
             InputFeed.MoveMouse(x1, y1);
             Frames(1);
@@ -110,15 +115,19 @@ namespace TorreTor.Player
             string[] parts = rest.Split(' ', 2);
             ShownControl control = Find(parts[0]);
             if (control == null) { output.WriteLine("no control: " + parts[0]); return false; }
-            string text = parts.Length > 1 ? parts[1] : "";
-            if (control.Element != null) Display.TypeToolkit(control, text);
-            else GuiPump.Type(control.Rect, text);
-            Frames(1);
+            Type(control, parts.Length > 1 ? parts[1] : "");
             return true;
         }
 
+        public void Type(ShownControl control, string text)
+        {
+            if (control.Element != null) Display.TypeToolkit(control, text);
+            else GuiPump.Type(control.Rect, text);
+            Frames(1);
+        }
+
         /// <summary>"ctrl+z" presses the modifiers and the key together; key names as the player's README lists them.</summary>
-        bool Key(string combo, bool hold)
+        public bool Key(string combo, bool hold = false)
         {
             List<string> keys = KeyNames(combo);
             string unknown = keys.FirstOrDefault(k => !InputFeed.IsKnownKey(k));
