@@ -17,8 +17,20 @@ namespace TorreTor.Social
         /// non-empty.
         /// </summary>
         public readonly List<ChatMessage> CommunityMessages = new List<ChatMessage> { new ChatMessage{sender="CommunityBot", text="Welcome to the TorreTor community plaza!", system=true} };
-        public readonly List<FriendProfile> Friends = new List<FriendProfile>();
-        public readonly List<FriendProfile> Directory = new List<FriendProfile>();
+        /// <summary>
+        /// Sample friends and the sample player directory (the Find Friends tab's "SAMPLE PLAYER
+        /// DIRECTORY"), replaced like the other seeds when the saved file holds some.
+        /// </summary>
+        public readonly List<FriendProfile> Friends = new List<FriendProfile> {
+            new FriendProfile{id="pixelmason",displayName="PixelMason",status="Building a future street",online=true},
+            new FriendProfile{id="terrasprout",displayName="TerraSprout",status="Last seen yesterday"}
+        };
+        public readonly List<FriendProfile> Directory = new List<FriendProfile> {
+            new FriendProfile{id="novabuilder",displayName="NovaBuilder",status="Cozy cottages and castles",online=true},
+            new FriendProfile{id="skyarchitect",displayName="SkyArchitect",status="Crystal Castle creator"},
+            new FriendProfile{id="cozyfox",displayName="CozyFox",status="Tiny cafe builder",online=true},
+            new FriendProfile{id="robomayor",displayName="RoboMayor",status="Obstacle games all day"}
+        };
         public readonly Dictionary<string,List<ChatMessage>> DirectMessages = new Dictionary<string,List<ChatMessage>>();
         public readonly List<AdminDirectMessage> AdminMessages=new List<AdminDirectMessage>();
         /// <summary>

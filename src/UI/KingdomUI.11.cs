@@ -119,9 +119,10 @@ namespace TorreTor.UI {
             // The previous panel is remembered before switching, so the browser can go back to the
             // build tools.
             if(GUI.Button(new Rect(106,208,224,34),new GUIContent("SEARCH 3D ASSETS","Find models by name, category, publisher, or related everyday keywords."))) { previousPanel=panel; panel=Panel.ModelBrowser; }
-            // The content height of 1868 is fixed, while the water and pen rows below are placed
-            // from the skybox count, so a long catalog can run past the bottom.
-            cityScroll=GUI.BeginScrollView(new Rect(98,250,242,Screen.height-270),cityScroll,new Rect(0,0,222,1868));
+            // The content height of 1944 is fixed, while the water and pen rows below are placed
+            // from the skybox count: with the 16 skyboxes the pen button ends at 1934, so a
+            // longer catalog needs a taller content rect.
+            cityScroll=GUI.BeginScrollView(new Rect(98,250,242,Screen.height-270),cityScroll,new Rect(0,0,222,1944));
             // The assets, names and tips arrays are matched by index and must keep the same length
             // and order; a shorter names or tips array would throw.
             CityAsset[] assets={CityAsset.RoadIntersection,CityAsset.StopSign,CityAsset.DirectionSign,CityAsset.RailroadStraight,CityAsset.RailroadCrossing,CityAsset.House,CityAsset.Tower,CityAsset.Shop,CityAsset.Tree,CityAsset.Park,CityAsset.Water,CityAsset.Waterfall,CityAsset.CartoonWaterfall,CityAsset.PixelWaterfall,CityAsset.TieredWaterfall,CityAsset.FantasyWaterfall,CityAsset.JungleWaterfall,CityAsset.StreetLight,CityAsset.Crate,CityAsset.RoadsterCar,CityAsset.Pier,CityAsset.PogoBall};

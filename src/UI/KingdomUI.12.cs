@@ -205,8 +205,9 @@ namespace TorreTor.UI
             { sandbox.DeformSelectedMesh(MeshEditOperation.TaperTop); sandbox.CloseContextMenu(); }
             if (PieButton(x - 124f, y, 70f, "TWIST", "Twist — spirals the selected mesh along its height."))
             { sandbox.DeformSelectedMesh(MeshEditOperation.Twist); sandbox.CloseContextMenu(); }
+            // Nothing is selected after a delete, and the centre button below names the selection.
             if (PieButton(x - 89.28001f, y - 89.28001f, 70f, "DELETE", "Delete — permanently removes the selected object from the world."))
-            { sandbox.DeleteSelected(); sandbox.CloseContextMenu(); }
+            { sandbox.DeleteSelected(); sandbox.CloseContextMenu(); return; }
             if (GUI.Button(new Rect(x - 53f, y - 53f, 106f, 106f),
                 new GUIContent("EDIT\n" + sandbox.Selected.Shape.ToString().ToUpperInvariant() + "\n\nF  FRAME", "Frame (F) — centers the camera on the selected object."), wheelCenter))
             { sandbox.FrameSelected(); sandbox.CloseContextMenu(); }

@@ -147,18 +147,18 @@ namespace TorreTor.UI
             float previewWidth = availableWidth - optionsWidth - 16f;
             float previewX = sidebarX + 142f + 16f;
             Rect preview = new Rect(previewX, cardTop, previewWidth, cardHeight);
-            // Drawn before HandleAvatarPreviewDrag reads events, and the zoom buttons come
-            // afterwards in the same frame.
+            // Drawn before HandleAvatarPreviewDrag reads events, and so are the zoom buttons: a
+            // press on them is theirs, not the start of a spin the drag handler consumes.
             GUI.DrawTexture(preview, sandbox.EnsureAvatarPreview(), ScaleMode.ScaleAndCrop, false);
+            if (AvatarCandyButton(new Rect(preview.x + 8f, preview.y + 8f, 30f, 30f), "+", AvatarMagic, avatarPillButtonAccent,
+                "Zoom In — moves the preview camera closer to your hero.")) sandbox.ZoomAvatarPreview(0.85f);
+            if (AvatarCandyButton(new Rect(preview.x + 8f, preview.y + 42f, 30f, 30f), "–", AvatarMagic, avatarPillButtonAccent,
+                "Zoom Out — moves the preview camera farther from your hero.")) sandbox.ZoomAvatarPreview(1.18f);
             HandleAvatarPreviewDrag(preview);
             ShadowedAvatarLabel(new Rect(previewX + 18f, cardTop + 10f, previewWidth - 36f, 24f), "YOUR HERO — DRAG TO SPIN",
                 new GUIStyle(title) { fontSize = 14, alignment = TextAnchor.MiddleCenter, normal = { textColor = Color.white } });
             ShadowedAvatarLabel(new Rect(previewX + 18f, cardTop + cardHeight - 28f, previewWidth - 36f, 22f), "Drag to rotate, scroll or use +/– to zoom.",
                 new GUIStyle(small) { alignment = TextAnchor.MiddleCenter, wordWrap = true, normal = { textColor = Color.white } });
-            if (AvatarCandyButton(new Rect(preview.x + 8f, preview.y + 8f, 30f, 30f), "+", AvatarMagic, avatarPillButtonAccent,
-                "Zoom In — moves the preview camera closer to your hero.")) sandbox.ZoomAvatarPreview(0.85f);
-            if (AvatarCandyButton(new Rect(preview.x + 8f, preview.y + 42f, 30f, 30f), "–", AvatarMagic, avatarPillButtonAccent,
-                "Zoom Out — moves the preview camera farther from your hero.")) sandbox.ZoomAvatarPreview(1.18f);
 
             float optionsX = previewX + previewWidth + 16f;
             GUI.Box(new Rect(optionsX, cardTop, optionsWidth, cardHeight), GUIContent.none, avatarFrostPanel);

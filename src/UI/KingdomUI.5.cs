@@ -459,8 +459,9 @@ private void Update()
             if (!PointerOverUi && Keyboard.current != null && Keyboard.current.digit5Key.wasPressedThisFrame) colorStudioOpen = !colorStudioOpen;
             if (!PointerOverUi && Keyboard.current != null && Keyboard.current.digit1Key.wasPressedThisFrame) statsOverlayOpen = !statsOverlayOpen;
             // Tick gets the pointer-over-UI flag from this frame, so clicks on the chrome are not
-            // also treated as scene input.
-            sandbox.Tick(PointerOverUi);
+            // also treated as scene input. A texture drag counts as over the UI too, or Tick's
+            // drag-the-selection branch would carry the target along under the held button.
+            sandbox.Tick(PointerOverUi || draggingUploadedTexture);
             if (draggingUploadedTexture && Mouse.current != null && Mouse.current.leftButton.wasReleasedThisFrame)
             {
                 // The uploaded texture is applied only when it is released over the scene.

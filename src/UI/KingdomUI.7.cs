@@ -310,6 +310,9 @@ namespace TorreTor.UI
             GUI.Label(new Rect(cx - 180, panelY + 24, 360, 32), signUpMode ? "CREATE YOUR PLAYER" : "WELCOME BACK", new GUIStyle(title) { alignment = TextAnchor.MiddleCenter, fontSize = 22 });
             float y = panelY + 72;
             // ---- Signed-out view: let the player sign in or create an account before entering.
+            // While the modal is open the title controls are disabled: drawn first, they would
+            // otherwise take the clicks meant for the modal's controls over them.
+            GUI.enabled = !(securitySignupOpen || passwordRecoveryOpen);
             GUI.Label(new Rect(cx - 172, y, 344, 20), "USERNAME", loginLabel); GUI.SetNextControlName("AuthUsername");
             authUsername = GUI.TextField(new Rect(cx - 172, y + 24, 344, 40), authUsername, loginField); y += 72;
             if (signUpMode) { GUI.Label(new Rect(cx - 172, y, 344, 20), "DISPLAY NAME", loginLabel); GUI.SetNextControlName("AuthDisplayName"); authDisplayName = GUI.TextField(new Rect(cx - 172, y + 24, 344, 40), authDisplayName, loginField); y += 72; }
@@ -359,6 +362,7 @@ namespace TorreTor.UI
             }
             GUI.Label(new Rect(cx - 320, panelY + panelHeightValue + 14, 640, 40), "Prototype login: try Builder / play123. Accounts are stored only while the game is running.", new GUIStyle(small) { alignment = TextAnchor.MiddleCenter, wordWrap = true });
             // The modal is drawn last so it sits on top of the title panel.
+            GUI.enabled = true;
             if (securitySignupOpen || passwordRecoveryOpen) DrawPasswordSecurityModal();
         }
     }

@@ -107,8 +107,10 @@ namespace TorreTor.UI
                 }
             }
             // The message sits at a fixed spot near the bottom edge, so it shows on either step
-            // and after a failed reset.
-            if (!string.IsNullOrWhiteSpace(recoveryMessage)) GUI.Label(new Rect(x + 48, y + height - 54, width - 96, 36), recoveryMessage, new GUIStyle(small) { alignment = TextAnchor.MiddleCenter, wordWrap = true });
+            // and after a failed reset. At sign-up it shows SignUp's refusal, which the title panel
+            // under the modal would hide.
+            string modalMessage = securitySignupOpen ? authError : recoveryMessage;
+            if (!string.IsNullOrWhiteSpace(modalMessage)) GUI.Label(new Rect(x + 48, y + height - 54, width - 96, 36), modalMessage, new GUIStyle(small) { alignment = TextAnchor.MiddleCenter, wordWrap = true });
         }
 
         private void DrawStatsOverlay()

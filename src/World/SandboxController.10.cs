@@ -274,8 +274,8 @@ namespace TorreTor.World
             Status = pieces.Count > 1 ? $"Copied {pieces.Count} pieces. Press Ctrl+V to paste them." : "Copied. Press Ctrl+V to paste it.";
         }
         /// <summary>
-        /// Re-creates the clipboard as new pieces in one undo step: fresh ids (Initialize makes
-        /// them for a blank id), one fresh group id per copied group so the copy is an asset of its
+        /// Re-creates the clipboard as new pieces in one undo step: fresh ids (an id also keeps a
+        /// custom model's copied pose), one fresh group id per copied group so the copy is an asset of its
         /// own, and a small offset so it does not hide inside the original. The clipboard entries
         /// keep that offset, so pasting again steps on from the last copy instead of stacking.
         /// </summary>
@@ -288,7 +288,7 @@ namespace TorreTor.World
             suppressHistory = true;
             foreach (var data in objectClipboard)
             {
-                data.id = null;
+                data.id = System.Guid.NewGuid().ToString("N");
                 data.position += new Vector3(1f, 0f, 1f);
                 if (!string.IsNullOrEmpty(data.groupId))
                 {

@@ -256,8 +256,9 @@ namespace TorreTor.World
             if (worldExpandHandles == null) return;
             var plot = GameObject.Find("Blank Build Plot"); if (plot == null) return;
             // A handle pushes the ground outward when clicked, so it should always be
-            // in the world's outermost ring rather than remaining near the centre.
-            foreach (var handle in worldExpandHandles.GetComponentsInChildren<WorldExpandHandle>())
+            // in the world's outermost ring rather than remaining near the centre. Hidden arrows
+            // are included, so one comes back once its edge can grow again (after an undo).
+            foreach (var handle in worldExpandHandles.GetComponentsInChildren<WorldExpandHandle>(true))
             {
                 var edgeSize = Mathf.Abs(handle.Direction.x) > .5f ? WorldWidth : WorldDepth;
                 // Each arrow sits 2.4 beyond its edge and slightly above the ground; a width of

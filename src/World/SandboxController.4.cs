@@ -488,7 +488,9 @@ public sealed partial class SandboxController : MonoBehaviour
             modelSourcePath = RoadSplineMeshMarker,
             groupId = groupId
         };
-        CreateImportedPiece(roadMesh, RoadSplineMeshMarker, roadData, null, true);
+        // CreateImportedPiece centres a mesh's bounds on the given position, but the ribbons are
+        // built round the first sample, so each piece is put back on it to lie where it was drawn.
+        CreateImportedPiece(roadMesh, RoadSplineMeshMarker, roadData, null, true).transform.position = roadData.position;
 
         Mesh dashMesh = BuildRoadRibbon(samples, origin, 0.09f, true);
         dashMesh.name = "Editable Curved Road Markings";
@@ -501,7 +503,7 @@ public sealed partial class SandboxController : MonoBehaviour
             modelSourcePath = RoadSplineMarkingMarker,
             groupId = groupId
         };
-        CreateImportedPiece(dashMesh, RoadSplineMarkingMarker, dashData, null, false);
+        CreateImportedPiece(dashMesh, RoadSplineMarkingMarker, dashData, null, false).transform.position = dashData.position;
         // The mask is rebuilt after the new road piece exists, so the grass shader picks up the
         // road just laid.
         RefreshRoadGrassShaderMask();

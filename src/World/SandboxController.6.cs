@@ -667,9 +667,6 @@ namespace TorreTor.World
                     else if (nearbyVehicle != null) EnterVehicle(nearbyVehicle);
                     else if (nearbyPogoBall != null) MountPogoBall(nearbyPogoBall);
                 }
-                // A fall off the edge of the world ends back at the spawn.
-                if (previewPlayer.transform.position.y < -30f)
-                    RespawnPlayer("You fell off the world. Back to spawn!");
                 cameraFocus = previewPlayer.transform.position + Vector3.up * 1.15f;
                 UpdateCamera();
             }

@@ -98,6 +98,9 @@ namespace TorreTor.World
         {
             // Any earlier preview is destroyed first, so only one preview exists at a time.
             CancelPrimitiveDrag();
+            // The old selection is let go, or Tick's drag-the-selection branch would carry it
+            // along under the held button; the placed piece becomes the selection.
+            Select(null);
             primitiveDragShape = shape;
             primitiveDragPreview = GameObject.CreatePrimitive(PrimitiveFor(shape));
             primitiveDragPreview.name = shape + " Placement Preview";
@@ -447,8 +450,9 @@ namespace TorreTor.World
             var bounds=renderer.bounds;
             // This moves the object so its bounds are centred on the requested X/Z and its lowest
             // point sits at the requested Y. Renderer bounds are read after position, rotation and
-            // scale are set, so the offset accounts for them.
-            obj.transform.position+=new Vector3(position.x-bounds.center.x,position.y-bounds.min.y,position.z-bounds.center.z);
+            // scale are set, so the offset accounts for them. A piece rebuilt from a save, an undo
+            // step or a copy has an id and its saved pose already, so it is not moved again.
+            if(data?.id==null)obj.transform.position+=new Vector3(position.x-bounds.center.x,position.y-bounds.min.y,position.z-bounds.center.z);
             var piece=obj.AddComponent<BuildPiece>();piece.Initialize(BuildShape.CustomModel,data?.id,data?.behavior??GameBehavior.None,data?.textureId,sourcePath,data?.meshEdits,data?.colliderMode??ObjectColliderMode.Default,data?.definitionId);piece.SetGroup(data?.groupId);
             // An override material keeps its own colour. Otherwise the saved colour is used, or
             // the current paint colour when there is no saved data.

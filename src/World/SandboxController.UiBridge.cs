@@ -693,9 +693,9 @@ namespace TorreTor.World
             mesh.RecalculateTangents();
             mesh.RecalculateBounds();
             var localBounds = mesh.bounds;
-            // Bounds are grown vertically by 16 so the flat surface is not culled when vertices
-            // are moved or raised above it.
-            localBounds.Expand(new Vector3(0f, 16f, 0f));
+            // Bounds are grown upward by 16 so the flat surface is not culled when vertices are
+            // moved or raised above it. Only upward: the piece is placed by its bounds' bottom.
+            localBounds.Encapsulate(localBounds.max + new Vector3(0f, 16f, 0f));
             mesh.bounds = localBounds;
 
             position = new Vector3(centroid.x, WaterPenDrawHeight, centroid.z);

@@ -9,10 +9,15 @@ namespace TorreTor.World
 {
     /// <summary>
     /// Local world storage: each world is persistentDataPath/TorreTor/Worlds/&lt;id&gt;.json, with its
-    /// thumbnail beside it as &lt;id&gt;.png. Each call reads the files again.
+    /// thumbnail beside it as &lt;id&gt;.png. Each call reads the files again, except that List
+    /// keeps what it parsed while a file is unchanged.
     /// </summary>
     public sealed class WorldSaveService
     {
+        // The Worlds panel lists the saves on every GUI pass, and a world with a starter lawn is
+        // megabytes of JSON: parsing them all each time would stall every frame.
+        private readonly Dictionary<string, ((DateTime, long) file, WorldData world)> listed = new Dictionary<string, ((DateTime, long), WorldData)>();
+
         private static string Folder => Path.Combine(Application.persistentDataPath, "TorreTor", "Worlds");
 
         private static string PathOf(string id, string extension) => Path.Combine(Folder, id + extension);
@@ -43,9 +48,17 @@ namespace TorreTor.World
         public List<WorldData> List(ApplicationIdentity identity = null)
         {
             if (!Directory.Exists(Folder)) return new List<WorldData>();
-            return Directory.GetFiles(Folder, "*.json").Select(path => Load(Path.GetFileNameWithoutExtension(path)))
+            return Directory.GetFiles(Folder, "*.json").Select(Listed)
                 .Where(world => world != null && (identity == null || Owns(world, identity) || world.visibility == WorldVisibility.Public))
                 .OrderByDescending(world => world.savedAt, StringComparer.Ordinal).ToList();
+        }
+
+        private WorldData Listed(string path)
+        {
+            FileInfo info = new FileInfo(path);
+            (DateTime, long) file = (info.LastWriteTimeUtc, info.Length);
+            if (!listed.TryGetValue(path, out var entry) || entry.file != file) listed[path] = entry = (file, Load(Path.GetFileNameWithoutExtension(path)));
+            return entry.world;
         }
 
         /// <summary>

@@ -69,7 +69,8 @@ namespace TorreTor.Player
             return Display.Controls().FirstOrDefault(c => Contains(c.Text, what) || Contains(c.Tooltip, what));
         }
 
-        static bool Contains(string text, string what) => text != null && text.IndexOf(what, StringComparison.OrdinalIgnoreCase) >= 0;
+        // A line break matches a space, as the screen command prints it.
+        static bool Contains(string text, string what) => text != null && text.Replace('\n', ' ').IndexOf(what, StringComparison.OrdinalIgnoreCase) >= 0;
 
         public bool Click(string what)
         {

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading;
 using TorreTor.Social;
 using TorreTor.World;
@@ -9,8 +10,8 @@ using Xunit;
 
 namespace TorreTor.Tests
 {
-    /// <summary>PLAY TOGETHER: two players in this one process, reaching each other over loopback.</summary>
-    public sealed class MultiplayerTests : DataFolderTest
+    /// <summary>PLAY TOGETHER (J30): two players in this one process, reaching each other over loopback.</summary>
+    public sealed class MultiplayerTests : GameTest
     {
         /// <summary>A player as the bootstrap makes one, signed in to a cloud account of its own.</summary>
         static (SandboxController world, RelayMultiplayerService session) NewPlayer(string name)
@@ -46,27 +47,41 @@ namespace TorreTor.Tests
             return (worldA, a, worldB, b);
         }
 
+        /// <summary>Ada plays through the PLAY TOGETHER tab; Bob, another player in this process, joins with the code it shows.</summary>
         [Fact]
         public void TwoPlayersChatVisitEditTheSameWorldSeeEachOtherAndLeave()
         {
-            var (worldA, a, worldB, b) = HostAndJoin();
-            Assert.Matches("join code [A-Z0-9]{6}$", a.Status);
+            SandboxController worldA = Sandbox;
+            SignIn();
+            Assert.True(RunFrames(() => CloudWorldService.SignUpAsync("Ada", "Crystal#42")).ok);
+            Click("Social —");
+            Click("PLAY TOGETHER");
+            Click("Host —");
+            FramesUntil(() => Shows("— join code"));
+            string code = Regex.Match(Shown("— join code").Text, "join code ([A-Z0-9]{6})").Groups[1].Value;
+            var (worldB, b) = NewPlayer("Bob");
+            Assert.True(b.Join(code.ToLowerInvariant(), out _));
+            FramesUntil(() => b.PlayerCount == 2 && Shows("Players visible in session: 2"));
 
             b.SendChat("Hi Ada!");
-            FramesUntil(() => a.SessionMessages.Any(m => m.sender == "Bob" && m.text == "Hi Ada!"));
+            FramesUntil(() => Shows("Bob: Hi Ada!"));
+            TypeInto("SESSION CHAT", "Hi Bob!");
+            Click("posts your message to everyone");
+            FramesUntil(() => b.SessionMessages.Any(m => m.sender == "Crystal Builder" && m.text == "Hi Bob!"));
 
             worldA.Add(BuildShape.Cube);
-            Assert.True(a.SendInvite(worldA.CurrentWorldName));
+            Click("INVITE SESSION TO WORLD");
             FramesUntil(() => worldB.CurrentWorldName == worldA.CurrentWorldName + " (Visit)" && worldB.Pieces.Count == 1);
             // A live edit: the cube Ada adds next appears on Bob's side.
             worldA.Add(BuildShape.Cube, new Vector3(4f, 0f, 0f));
             FramesUntil(() => worldB.Pieces.Count == 2);
             FramesUntil(() => GameObject.Find("Remote Player: Bob") is GameObject bob && bob.transform.position == worldB.LocalPlayerPosition);
 
-            b.StopSession();
-            FramesUntil(() => a.PlayerCount == 1);
+            Click("LEAVE");
+            FramesUntil(() => b.Status == "The host ended the session." && Shows("Players visible in session: 0"));
             Assert.False(b.IsConnected);
             Assert.False(b.SendInvite(worldB.CurrentWorldName));
+            Assert.Empty(Errors());
         }
 
         [Fact]
