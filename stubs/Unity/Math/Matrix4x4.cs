@@ -135,14 +135,6 @@ namespace UnityEngine
             };
         }
 
-        public static Matrix4x4 Ortho(float left, float right, float bottom, float top, float zNear, float zFar) => new Matrix4x4
-        {
-            m00 = 2f / (right - left), m03 = -(right + left) / (right - left),
-            m11 = 2f / (top - bottom), m13 = -(top + bottom) / (top - bottom),
-            m22 = -2f / (zFar - zNear), m23 = -(zFar + zNear) / (zFar - zNear),
-            m33 = 1f
-        };
-
         // A point through the full matrix, divided by the resulting w (for projections).
         public Vector3 MultiplyPoint(Vector3 p)
         {

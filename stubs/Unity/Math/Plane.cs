@@ -15,8 +15,6 @@ namespace UnityEngine
         public Vector3 normal { get => m_Normal; set => m_Normal = value; }
         public float distance { get => m_Distance; set => m_Distance = value; }
 
-        public float GetDistanceToPoint(Vector3 point) => Vector3.Dot(m_Normal, point) + m_Distance;
-
         // 'enter' is the distance along the ray to the plane. Like Unity, a hit behind the origin
         // returns false with a negative 'enter', and a ray parallel to the plane gives 0.
         public bool Raycast(Ray ray, out float enter)

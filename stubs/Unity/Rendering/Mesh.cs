@@ -101,7 +101,6 @@ namespace UnityEngine
             topologies[submesh] = topology;
         }
 
-        public int[] GetTriangles(int submesh) => (int[])subMeshes[submesh].Clone();
         public uint GetIndexCount(int submesh) => (uint)subMeshes[submesh].Length;
 
         public void Clear()

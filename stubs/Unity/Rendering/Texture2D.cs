@@ -61,8 +61,6 @@ namespace UnityEngine
 
         static int Mod(int a, int n) => ((a % n) + n) % n;
 
-        public Color[] GetPixels() => (Color[])pixels.Clone();
-
         public Color GetPixelBilinear(float u, float v)
         {
             float x = u * width - 0.5f, y = v * height - 0.5f;
