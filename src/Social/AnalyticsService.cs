@@ -115,7 +115,6 @@ namespace TorreTor.Social
         /// still open when the game quits keeps no end time or duration.
         /// </summary>
         AnalyticsSession openSession;
-        DateTime openedAt;
 
         void Awake()
         {
@@ -141,8 +140,7 @@ namespace TorreTor.Social
             // A session left open by a sign-in without a log-out is closed first, so its time
             // still counts.
             EndSession();
-            openedAt = DateTime.UtcNow;
-            openSession = new AnalyticsSession { user = user, startedAt = openedAt.ToString("O") };
+            openSession = new AnalyticsSession { user = user, startedAt = Now };
             store.sessions.Add(openSession);
             Save();
         }
@@ -152,7 +150,7 @@ namespace TorreTor.Social
             if (openSession == null) return;
             var now = DateTime.UtcNow;
             openSession.endedAt = now.ToString("O");
-            openSession.durationSeconds = (now - openedAt).TotalSeconds;
+            openSession.durationSeconds = (now - When(openSession.startedAt)).TotalSeconds;
             openSession = null;
             Save();
         }

@@ -612,12 +612,12 @@ namespace TorreTor.UI
         /// <summary>
         /// Rolls every option and colour. Body type stops before Dinosaur, a premade model that
         /// would hide every other roll; skin stays in a light-to-deep skin range, and eyebrows and
-        /// facial hair take the hair colour. The draft is overwritten in place, as LOAD does.
+        /// facial hair take the hair colour.
         /// </summary>
         void RandomizeAvatar()
         {
             Color hair = RandomAvatarColor();
-            AvatarAppearance look = new AvatarAppearance
+            avatarDraft = new AvatarAppearance
             {
                 bodyType = (AvatarBodyType)UnityEngine.Random.Range(0, (int)AvatarBodyType.Dinosaur),
                 headShape = RandomOption<AvatarHeadShape>(), eyeShape = RandomOption<AvatarEyeShape>(), eyebrowShape = RandomOption<AvatarEyebrowShape>(),
@@ -630,7 +630,6 @@ namespace TorreTor.UI
                 hatColor = RandomAvatarColor(), outfitColor = RandomAvatarColor(), outfitTrimColor = RandomAvatarColor(), shoeColor = RandomAvatarColor(),
                 earringsColor = RandomAvatarColor(), necklaceColor = RandomAvatarColor()
             };
-            JsonUtility.FromJsonOverwrite(JsonUtility.ToJson(look), avatarDraft);
             avatarPreviewDirty = true;
         }
 
@@ -674,7 +673,7 @@ namespace TorreTor.UI
                     look.shoeStyle = AvatarShoeStyle.Boots; look.shoeColor = new Color(0.35f, 0.22f, 0.12f);
                     break;
             }
-            JsonUtility.FromJsonOverwrite(JsonUtility.ToJson(look), avatarDraft);
+            avatarDraft = look;
             avatarPreviewDirty = true;
         }
 

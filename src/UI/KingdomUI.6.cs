@@ -266,7 +266,7 @@ namespace TorreTor.UI
         }
 
         /// <summary>
-        /// Builds every IMGUI style, and the textures behind them, in code from the current
+        /// Builds the IMGUI styles the draws use, and their textures, in code from the current
         /// theme's palette. It runs in OnGUI because GUI.skin is only reachable there, and
         /// rebuilds only when CurrentStyleVersion or the theme changed since the last build. Art
         /// the draws cope without (brand and company logos, sky backdrop, clouds, gift card,
@@ -308,15 +308,12 @@ namespace TorreTor.UI
             candyButton = PaletteButton(new GUIStyle { fontSize = 17, fontStyle = FontStyle.Bold }, p, r2);
             candySecondaryButton = Styled(new GUIStyle { fontSize = 14, fontStyle = FontStyle.Bold, alignment = TextAnchor.MiddleCenter },
                 Rounded(p.CardTop, p.CardBottom, r2, p.CardRim), p.TitleText, r2);
-            candyCard = Styled(new GUIStyle { padding = new RectOffset(16, 16, 14, 14), wordWrap = true }, Rounded(p.CardTop, p.CardBottom, r2, p.CardRim), p.CardText, r2);
-            candyShadow = Styled(new GUIStyle(), Rounded(new Color(0f, 0f, 0f, .3f), new Color(0f, 0f, 0f, .18f), r2, clear), clear, r2);
-            candyRim = Styled(new GUIStyle(), Rounded(clear, clear, r2, p.CardRim), clear, r2);
-            loginPanel = Styled(new GUIStyle(), loginGlassTexture = Rounded(Alpha(p.PanelTop, .95f), Alpha(p.PanelBottom, .92f), r2, p.CardRim), p.PanelText, r2);
-            loginPanelShadow = Styled(new GUIStyle(), loginShadowTexture = Rounded(new Color(0f, 0f, 0f, .32f), new Color(0f, 0f, 0f, .2f), r2, clear), clear, r2);
+            loginPanel = Styled(new GUIStyle(), Rounded(Alpha(p.PanelTop, .95f), Alpha(p.PanelBottom, .92f), r2, p.CardRim), p.PanelText, r2);
+            loginPanelShadow = Styled(new GUIStyle(), Rounded(new Color(0f, 0f, 0f, .32f), new Color(0f, 0f, 0f, .2f), r2, clear), clear, r2);
             loginPanelShine = Styled(new GUIStyle(), loginShineTexture = Rounded(new Color(1f, 1f, 1f, .6f), new Color(1f, 1f, 1f, .05f), r, clear), clear, r);
             loginField = Styled(new GUIStyle { fontSize = 17, alignment = TextAnchor.MiddleLeft, padding = new RectOffset(14, 14, 6, 6) },
-                loginRimTexture = Rounded(p.CardTop, p.CardBottom, r, p.CardRim), p.CardText, r);
-            loginField.focused.background = loginFocusedFieldTexture = Rounded(p.CardTop, p.CardTop, r, p.AccentTop);
+                Rounded(p.CardTop, p.CardBottom, r, p.CardRim), p.CardText, r);
+            loginField.focused.background = Rounded(p.CardTop, p.CardTop, r, p.AccentTop);
             loginField.focused.textColor = p.CardText;
             loginLabel = new GUIStyle { fontSize = 12, fontStyle = FontStyle.Bold, normal = { textColor = p.CaptionText } };
             loginAuraTexture = Paint(64, 64, (x, y) => new Color(1f, 1f, 1f, Mathf.Pow(Mathf.Clamp01(1f - Radius(x, y, 64)), 2f)));
@@ -349,22 +346,18 @@ namespace TorreTor.UI
             // full width along its top row.
             vehicleBubbleTailTexture = Paint(26, 15, (x, y) => Mathf.Abs(x + .5f - 13f) <= 13f * (y + 1f) / 15f ? p.PanelBottom : clear);
 
-            // Avatar Creator: frosted panels, white pills the draws tint with GUI.backgroundColor,
-            // and rail buttons that take the accent when selected.
+            // Avatar Creator: a frosted panel and white pills the draws tint with
+            // GUI.backgroundColor.
             avatarLightBackdropTexture = Paint(2, 64, (x, y) => Color.Lerp(Color.Lerp(p.PanelBottom, p.AccentTop, .25f), p.PanelTop, y / 63f));
-            avatarFrostPanel = Styled(new GUIStyle(), avatarFrostPanelTexture = Rounded(Alpha(p.PanelTop, .86f), Alpha(p.PanelBottom, .8f), r2, Alpha(white, .9f)), p.PanelText, r2);
-            avatarGlassPanel = Styled(new GUIStyle(), avatarGlassPanelTexture = Rounded(Alpha(p.PanelTop, .6f), Alpha(p.PanelBottom, .5f), r2, p.CardRim), p.PanelText, r2);
-            avatarPillTexture = Rounded(white, new Color(.9f, .9f, .92f), 16, white);
-            avatarPillButton = Styled(new GUIStyle { fontSize = 13, fontStyle = FontStyle.Bold, alignment = TextAnchor.MiddleCenter }, avatarPillTexture, p.TitleText, 16);
-            avatarPillButtonAccent = Styled(new GUIStyle(avatarPillButton), avatarPillTexture, white, 16);
-            avatarRailButton = Styled(new GUIStyle { fontSize = 12, fontStyle = FontStyle.Bold, alignment = TextAnchor.MiddleCenter }, avatarRailTexture = cardTexture, p.CardText, r);
-            avatarRailButtonSelected = Styled(new GUIStyle(avatarRailButton), avatarRailSelectedTexture = accentTexture, white, r);
-            // Explore: the same glass and rail look over a backdrop that runs from the accent down
-            // to the panel colour.
+            avatarFrostPanel = Styled(new GUIStyle(), Rounded(Alpha(p.PanelTop, .86f), Alpha(p.PanelBottom, .8f), r2, Alpha(white, .9f)), p.PanelText, r2);
+            avatarPillButtonAccent = Styled(new GUIStyle { fontSize = 13, fontStyle = FontStyle.Bold, alignment = TextAnchor.MiddleCenter },
+                Rounded(white, new Color(.9f, .9f, .92f), 16, white), white, 16);
+            // Explore: a glass panel and rail buttons that take the accent when selected, over a
+            // backdrop that runs from the accent down to the panel colour.
             exploreBackdropTexture = Paint(2, 64, (x, y) => Color.Lerp(p.PanelBottom, p.AccentBottom, y / 63f));
-            exploreGlassPanel = Styled(new GUIStyle(), exploreGlassPanelTexture = Rounded(Alpha(p.PanelTop, .9f), Alpha(p.PanelBottom, .85f), r2, p.CardRim), p.PanelText, r2);
-            exploreRailButton = Styled(new GUIStyle(avatarRailButton), exploreRailTexture = cardTexture, p.CardText, r);
-            exploreRailButtonSelected = Styled(new GUIStyle(avatarRailButton), exploreRailSelectedTexture = accentTexture, white, r);
+            exploreGlassPanel = Styled(new GUIStyle(), Rounded(Alpha(p.PanelTop, .9f), Alpha(p.PanelBottom, .85f), r2, p.CardRim), p.PanelText, r2);
+            exploreRailButton = Styled(new GUIStyle { fontSize = 12, fontStyle = FontStyle.Bold, alignment = TextAnchor.MiddleCenter }, cardTexture, p.CardText, r);
+            exploreRailButtonSelected = Styled(new GUIStyle(exploreRailButton), accentTexture, white, r);
             exploreTextColor = p.PanelText;
             exploreMutedTextColor = p.CaptionText;
         }

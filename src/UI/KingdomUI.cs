@@ -95,8 +95,7 @@ namespace TorreTor.UI
         private SandboxController sandbox;
         private RelayMultiplayerService multiplayer;
         private AdminAnalyticsService analytics;
-        // Made in Awake, not here: their constructors read Application.persistentDataPath,
-        // which Unity refuses in field initialisers.
+        // Made in Awake, which says why.
         private LocalAccountService accounts;
         private LocalSocialService social;
         private CrystalWallet wallet;

@@ -341,10 +341,7 @@ namespace TorreTor.World
             // Move and Rotate work on the world axes, as the arrow keys do.
             transformGizmo.transform.SetPositionAndRotation(pivot, Tool == TransformTool.Scale && !EditPolyEnabled ? Selected.transform.rotation : Quaternion.identity);
             // The size stays put during a drag, because the scale drag is measured against it.
-            if (gizmoAxisDragging)
-            {
-                return;
-            }
+            if (gizmoAxisDragging) return;
             // An eighth of the camera distance keeps the handles one size on screen. Outside Edit
             // Poly they also reach past the selection, so their ends stick out to be clicked.
             var bounds = ActiveSelectionBounds();
@@ -398,10 +395,7 @@ namespace TorreTor.World
             var renderer = part.GetComponent<Renderer>();
             renderer.sharedMaterial = material;
             renderer.shadowCastingMode = ShadowCastingMode.Off;
-            if (mesh == null)
-            {
-                return;
-            }
+            if (mesh == null) return;
             // A custom shape replaces the primitive's mesh and its collider too, so the click ray
             // meets what is drawn. The old collider goes at once, not at the end of the frame.
             part.GetComponent<MeshFilter>().sharedMesh = mesh;

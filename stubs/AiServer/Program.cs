@@ -71,23 +71,11 @@ namespace TorreTor.AiServer
             else Reply(context.Response, 404, "application/json", Json("error", "not found"));
         }
 
-        // Reads multipart/form-data (what UnityWebRequest.Post sends for a list of form sections) and,
-        // for convenience, application/x-www-form-urlencoded.
+        // Reads multipart/form-data, what UnityWebRequest.Post sends for a list of form sections.
         static Dictionary<string, string> ReadForm(string contentType, byte[] body)
         {
             var fields = new Dictionary<string, string>(StringComparer.Ordinal);
-            contentType ??= "";
-            if (contentType.StartsWith("application/x-www-form-urlencoded", StringComparison.OrdinalIgnoreCase))
-            {
-                foreach (string pair in Encoding.UTF8.GetString(body).Split('&', StringSplitOptions.RemoveEmptyEntries))
-                {
-                    int eq = pair.IndexOf('=');
-                    string name = WebUtility.UrlDecode(eq < 0 ? pair : pair.Substring(0, eq));
-                    fields[name] = eq < 0 ? "" : WebUtility.UrlDecode(pair.Substring(eq + 1));
-                }
-                return fields;
-            }
-            string boundary = Parameter(contentType, "boundary");
+            string boundary = Parameter(contentType ?? "", "boundary");
             if (boundary == null) return fields;
             // Latin-1 maps each byte to one char, so the text can be cut at the boundaries and each
             // value turned back into its bytes to be read as UTF-8.

@@ -20,31 +20,31 @@ namespace TorreTor.Player
 
         public bool Quit { get; private set; }
 
-        /// <summary>Runs one command line; false when the command is not understood.</summary>
-        public bool Run(string line)
+        /// <summary>Runs one command line; a command not understood is reported on the output.</summary>
+        public void Run(string line)
         {
             int hash = line.IndexOf('#');
             // "#" starts a comment, but "click #3" and "type #3 …" name a control.
             if (hash == 0 || (hash > 0 && !Regex.IsMatch(line, @"^\s*(click|type)\s+#\d"))) line = hash == 0 ? "" : line.Substring(0, hash);
             string[] words = line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
-            if (words.Length == 0) return true;
+            if (words.Length == 0) return;
             string rest = line.Trim().Substring(words[0].Length).Trim();
             switch (words[0].ToLowerInvariant())
             {
-                case "frames": Frames(int.Parse(words[1])); return true;
-                case "screen": PrintScreen(); return true;
-                case "click": return Click(rest);
-                case "type": return Type(rest);
-                case "key": return Key(rest, hold: false);
-                case "hold": return Key(rest, hold: true);
-                case "release": foreach (string k in KeyNames(rest)) InputFeed.Release(k); Frames(1); return true;
-                case "mouse": InputFeed.MoveMouse(F(words[1]), F(words[2])); Frames(1); return true;
-                case "clickat": ClickAt(F(words[1]), F(words[2]), Button(words.ElementAtOrDefault(3))); return true;
-                case "drag": Drag(F(words[1]), F(words[2]), F(words[3]), F(words[4]), Button(words.ElementAtOrDefault(5))); return true;
-                case "scroll": InputFeed.Scroll(F(words[1])); Frames(1); return true;
-                case "scene": PrintScene(rest); return true;
-                case "quit": Quit = true; return true;
-                default: output.WriteLine("unknown command: " + words[0]); return false;
+                case "frames": Frames(int.Parse(words[1])); break;
+                case "screen": PrintScreen(); break;
+                case "click": Click(rest); break;
+                case "type": Type(rest); break;
+                case "key": Key(rest, hold: false); break;
+                case "hold": Key(rest, hold: true); break;
+                case "release": foreach (string k in KeyNames(rest)) InputFeed.Release(k); Frames(1); break;
+                case "mouse": InputFeed.MoveMouse(F(words[1]), F(words[2])); Frames(1); break;
+                case "clickat": ClickAt(F(words[1]), F(words[2]), Button(words.ElementAtOrDefault(3))); break;
+                case "drag": Drag(F(words[1]), F(words[2]), F(words[3]), F(words[4]), Button(words.ElementAtOrDefault(5))); break;
+                case "scroll": InputFeed.Scroll(F(words[1])); Frames(1); break;
+                case "scene": PrintScene(rest); break;
+                case "quit": Quit = true; break;
+                default: output.WriteLine("unknown command: " + words[0]); break;
             }
         }
 
@@ -54,11 +54,10 @@ namespace TorreTor.Player
 
         public void Frames(int count) { for (int i = 0; i < count; i++) Engine.Frame(); }
 
-        public List<ShownControl> PrintScreen()
+        void PrintScreen()
         {
             lastScreen = Display.Controls();
             for (int i = 0; i < lastScreen.Count; i++) output.WriteLine($"#{i} {lastScreen[i]}");
-            return lastScreen;
         }
 
         /// <summary>"#N" is control N of the last screen; any other text is the first control whose text or tooltip contains it.</summary>
@@ -111,13 +110,12 @@ namespace TorreTor.Player
             Frames(2);
         }
 
-        bool Type(string rest)
+        void Type(string rest)
         {
             string[] parts = rest.Split(' ', 2);
             ShownControl control = Find(parts[0]);
-            if (control == null) { output.WriteLine("no control: " + parts[0]); return false; }
-            Type(control, parts.Length > 1 ? parts[1] : "");
-            return true;
+            if (control == null) output.WriteLine("no control: " + parts[0]);
+            else Type(control, parts.Length > 1 ? parts[1] : "");
         }
 
         public void Type(ShownControl control, string text)
@@ -128,17 +126,16 @@ namespace TorreTor.Player
         }
 
         /// <summary>"ctrl+z" presses the modifiers and the key together; key names as the player's README lists them.</summary>
-        public bool Key(string combo, bool hold = false)
+        public void Key(string combo, bool hold = false)
         {
             List<string> keys = KeyNames(combo);
             string unknown = keys.FirstOrDefault(k => !InputFeed.IsKnownKey(k));
-            if (unknown != null) { output.WriteLine("unknown key: " + unknown); return false; }
+            if (unknown != null) { output.WriteLine("unknown key: " + unknown); return; }
             foreach (string k in keys) InputFeed.Press(k);
             Frames(1);
-            if (hold) return true;
+            if (hold) return;
             foreach (string k in keys) InputFeed.Release(k);
             Frames(1);
-            return true;
         }
 
         static List<string> KeyNames(string combo) => combo.Split('+', StringSplitOptions.RemoveEmptyEntries).Select(k => k.Trim().ToLowerInvariant() switch

@@ -9,8 +9,6 @@ namespace TorreTor.Tests
 {
     public class AccountJobTests : GameTest
     {
-        static AdminAnalyticsService Analytics => Object.FindFirstObjectByType<AdminAnalyticsService>();
-
         /// <summary>True when the text is drawn after (so over) the modal's title: a label under the modal is hidden.</summary>
         static bool ShownOnModal(string modalTitle, string text)
         {

@@ -9,21 +9,8 @@ namespace TorreTor.Tests
     /// <summary>The admin dashboard (J32), driven by KingdomAdmin through the screen.</summary>
     public class AdminJobTests : GameTest
     {
-        static ShownControl Exact(string text) => Display.Controls().First(c => c.Text == text);
-
-        void Press(string text) => Player.Click(Exact(text));
-
         /// <summary>The text drawn right after the control whose text is this (a metric card's value).</summary>
         static string After(string text) { var c = Display.Controls(); return c[c.FindIndex(x => x.Text == text) + 1].Text; }
-
-        static AdminAnalyticsService Analytics => UnityEngine.Object.FindFirstObjectByType<AdminAnalyticsService>();
-
-        void OpenAdmin(int scroll = 0)
-        {
-            Click("Admin —");
-            Player.Run("mouse 900 600");
-            Player.Run($"scroll {scroll}");
-        }
 
         /// <summary>Types into the n-th text field after the label whose text is exactly this.</summary>
         void TypeAfter(string label, string text, int n = 0) =>

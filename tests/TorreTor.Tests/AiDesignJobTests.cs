@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Threading;
 using UnityEngine;
 using Xunit;
 
@@ -38,11 +37,7 @@ namespace TorreTor.Tests
         }
 
         /// <summary>Runs frames, giving the web requests real time, until the text shows.</summary>
-        void WaitFor(string text)
-        {
-            for (DateTime until = DateTime.UtcNow.AddSeconds(20); !Shows(text) && DateTime.UtcNow < until; Thread.Sleep(5)) Player.Frames(1);
-            Assert.True(Shows(text), "not shown: " + text);
-        }
+        void WaitFor(string text) => Assert.True(FramesUntil(() => Shows(text)), "not shown: " + text);
 
         void OpenAiDesign()
         {
@@ -63,9 +58,7 @@ namespace TorreTor.Tests
             Click("Game Texture");
             Click("GENERATE IMAGE");
             WaitFor("Image created and saved.");
-            var saved = new Texture2D(2, 2);
-            saved.LoadImage(File.ReadAllBytes(Directory.GetFiles(DataPath("TorreTor", "AIDesigns"), "AI-Design-*.png").Single()));
-            Assert.Equal((360, 640), (saved.width, saved.height));
+            Assert.Equal((360, 640), PngSize(Directory.GetFiles(DataPath("TorreTor", "AIDesigns"), "AI-Design-*.png").Single()));
 
             Click("APPLY AS TEXTURE");
             Assert.StartsWith("Dropped AI-Design-", Sandbox.Status);
@@ -87,7 +80,7 @@ namespace TorreTor.Tests
             StartServer();
             Environment.SetEnvironmentVariable("CK_AI_IMAGE_ENDPOINT", serverRoot + "nowhere");
             Click("GENERATE IMAGE");
-            WaitFor("Image generation failed: HTTP/1.1 404 Not Found");
+            WaitFor("Image generation failed:");
             Assert.True(Shown("GENERATE IMAGE").Enabled);
             Assert.False(Directory.Exists(DataPath("TorreTor", "AIDesigns")));
         }

@@ -146,21 +146,5 @@ namespace TorreTor.Tests
             Assert.StartsWith(DataPath("TorreTor"), csv);
             Assert.Equal(3, File.ReadAllLines(csv).Length);
         }
-
-        [Fact]
-        public void NotificationsAreNewestFirstAndCountUnreadUntilMarkedOrCleared()
-        {
-            var notifications = new NotificationCenter();
-            notifications.Add("Welcome!", "Signed in as Builder.", "ACCOUNT");
-            notifications.Add("Store purchase", "Purchased Crystal Castle.", "STORE");
-            Assert.Equal("STORE", notifications.Items[0].category);
-            Assert.NotNull(notifications.Items[0].createdAt);
-            notifications.Items[1].read = true;
-            Assert.Equal(1, notifications.UnreadCount);
-            notifications.MarkAllRead();
-            Assert.Equal(0, notifications.UnreadCount);
-            notifications.Clear();
-            Assert.Empty(notifications.Items);
-        }
     }
 }

@@ -10,8 +10,6 @@ namespace TorreTor.Tests
     /// <summary>The Avatar Creator, driven through the screen.</summary>
     public class AvatarJobTests : GameTest
     {
-        void Tap(ShownControl c) => Player.ClickAt(c.Rect.center.x, c.Rect.center.y);
-
         [Fact]
         public void HeroIsDressedPreviewedSavedLoadedPlacedUsedAndItsSpawnRemoved()
         {
@@ -35,7 +33,7 @@ namespace TorreTor.Tests
             Click("Body — adjust");
             Rect height = Display.Controls().First(c => c.Kind == "slider").Rect;
             Player.Drag(height.x + 20, height.center.y, height.xMax + 50, height.center.y);
-            Tap(Display.Controls().Where(c => c.Tooltip == "SKIN TONE — use this color.").ElementAt(7));
+            Tap(Display.Controls().Where(c => c.Tooltip == "SKIN TONE — use this color.").ElementAt(7).Rect);
             TypeInto("Drag to rotate", "Sky Kid");
             Click("⇩ SAVE");
             Assert.Contains("Sky Kid", File.ReadAllText(DataPath("TorreTor", "avatar_looks.json")));

@@ -9,27 +9,9 @@ namespace TorreTor.Tests
     /// <summary>Shapes, Edit Poly, the 3D Model studio and the Scene manager, driven through the screen.</summary>
     public class BuildJobTests : GameTest
     {
-        /// <summary>Where a world point shows, in the player's pixels (top-left origin).</summary>
-        static Vector2 At(Vector3 world)
-        {
-            Vector3 s = Sandbox.WorldCamera.WorldToScreenPoint(world);
-            return new Vector2(s.x, Screen.height - s.y);
-        }
-
         static Vector2 At(BuildPiece piece) => At(piece.GetComponent<Renderer>().bounds.center);
 
         void ClickAt(Vector2 p) => Player.ClickAt(p.x, p.y);
-
-        /// <summary>Clicks the control whose text is exactly this (other controls contain the same words).</summary>
-        void ClickExactly(string text) => Player.Click(Display.Controls().First(c => c.Text == text));
-
-        /// <summary>Drags a shape from the Shapes panel to a screen point; gives the piece it placed.</summary>
-        BuildPiece DragIn(string shape, float x, float y)
-        {
-            Rect from = Shown(shape).Rect;
-            Player.Drag(from.center.x, from.center.y, x, y);
-            return Sandbox.Pieces.Last();
-        }
 
         /// <summary>
         /// Opens the pie menu on a piece: the right press selects it and opens the menu round the
@@ -81,7 +63,7 @@ namespace TorreTor.Tests
             DragIn("Cube", 960, 600);
             Click("3D Model");
             Click("EDIT SELECTED");
-            ClickExactly("EDIT POLY");
+            Press("EDIT POLY");
             Click("FACE");
             BuildPiece cube = Sandbox.Selected;
             ClickAt(At(cube.transform.TransformPoint(new Vector3(0.1f, 0.5f, 0.1f))));
@@ -91,10 +73,10 @@ namespace TorreTor.Tests
             Assert.Equal((28, 20), (mesh.vertexCount, mesh.triangles.Length / 3));
             Assert.Equal(0.8f, mesh.bounds.max.y, 3);
             OpenPieMenu(cube);
-            ClickExactly("WIDEN");
+            Press("WIDEN");
             Assert.StartsWith("Geometry edited: WidenTop", Sandbox.Status);
             OpenPieMenu(cube);
-            ClickExactly("DELETE");
+            Press("DELETE");
             Assert.Empty(Sandbox.Pieces);
             Assert.False(Sandbox.ContextMenuOpen);
             Assert.Empty(Errors());
@@ -115,14 +97,14 @@ namespace TorreTor.Tests
             Assert.True(Sandbox.IsolatedModellingActive);
             Assert.False(cube.gameObject.activeSelf);
             Assert.True(sphere.gameObject.activeSelf);
-            ClickExactly("EDIT POLY");
+            Press("EDIT POLY");
             Player.Run("mouse 1200 700");
             Player.Key("4");
             Assert.True(Sandbox.FourViewportMode);
             Camera[] views = Object.FindObjectsByType<Camera>(FindObjectsSortMode.None).Where(c => c.name == "Modelling View Camera").ToArray();
             Assert.Equal(3, views.Count(c => c.enabled));
             Assert.Equal(new Rect(.5f, .5f, .5f, .5f), Sandbox.WorldCamera.rect);
-            ClickExactly("LEFT");
+            Press("LEFT");
             Assert.Equal(CameraViewPreset.Left, Sandbox.FourthViewportView);
             Assert.True(Vector3.Distance(Vector3.left, views.Single(c => c.rect.x == .5f).transform.forward) < 0.01f);
             Click("RETURN LEVEL");

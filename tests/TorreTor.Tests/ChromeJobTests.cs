@@ -11,7 +11,7 @@ namespace TorreTor.Tests
     {
         public ChromeJobTests() => SignIn();
 
-        void ClickButton(string text) => Player.Click(Display.Controls().First(c => c.Kind == "button" && c.Text == text));
+        void ClickButton(string text) => Player.Click(Exact(text, "button"));
 
         [Fact]
         public void NotificationsReadAllAndClear()
@@ -63,7 +63,7 @@ namespace TorreTor.Tests
             Click("Theme —");
             Assert.True(Shows("Theme: Light"));
             Assert.Equal(KingdomUI.UiTheme.Light, Ui.CurrentUiTheme);
-            Assert.Contains("\"UiTheme\":1", File.ReadAllText(DataPath("PlayerPrefs.json")));
+            Assert.Equal(1, PlayerPrefs.GetInt("UiTheme", -1));
 
             Click("Help —");
             Assert.True(Shows("HOW TO PLAY"));

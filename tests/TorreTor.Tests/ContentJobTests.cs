@@ -16,8 +16,8 @@ namespace TorreTor.Tests
         /// <summary>Clicks a world point where the player's pixels show it (top-left origin).</summary>
         void ClickWorld(Vector3 world)
         {
-            Vector3 s = Sandbox.WorldCamera.WorldToScreenPoint(world);
-            Player.ClickAt(s.x, Screen.height - s.y);
+            Vector2 p = At(world);
+            Player.ClickAt(p.x, p.y);
         }
 
         static bool Enabled(string text) => Shown(text).Enabled;

@@ -23,12 +23,19 @@ namespace TorreTor.Tests
 
         protected string DataPath(params string[] parts) => Path.Combine(Application.persistentDataPath, Path.Combine(parts));
 
+        /// <summary>Runs frames, giving background work real time, until done (20 seconds at most); says whether it is.</summary>
+        protected static bool FramesUntil(Func<bool> done)
+        {
+            for (DateTime until = DateTime.UtcNow.AddSeconds(20); !done() && DateTime.UtcNow < until; Thread.Sleep(1)) Engine.Frame();
+            return done();
+        }
+
         /// <summary>Starts the call inside the frame loop and runs frames until it is done, as the game awaits it.</summary>
         protected static T RunFrames<T>(Func<Task<T>> start)
         {
             Engine.Frame();
             Task<T> task = start();
-            for (DateTime until = DateTime.UtcNow.AddSeconds(20); !task.IsCompleted && DateTime.UtcNow < until; Thread.Sleep(1)) Engine.Frame();
+            FramesUntil(() => task.IsCompleted);
             return task.GetAwaiter().GetResult();
         }
 

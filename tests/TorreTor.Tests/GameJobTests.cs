@@ -1,7 +1,6 @@
 using System.Linq;
 using TorreTor.World;
 using UnityEngine;
-using UnityEngine.StandIn;
 using Xunit;
 
 namespace TorreTor.Tests
@@ -15,12 +14,6 @@ namespace TorreTor.Tests
             Player.Frames(frames);
             Player.Run("release " + key);
         }
-
-        void Tap(Rect r) => Player.ClickAt(r.center.x, r.center.y);
-
-        /// <summary>The control whose whole text is this (Click matches any control containing it).</summary>
-        static ShownControl Exactly(string text, string kind = null) =>
-            Display.Controls().First(c => c.Text == text && (kind == null || c.Kind == kind));
 
         void StartGame(string template = null)
         {
@@ -142,7 +135,7 @@ namespace TorreTor.Tests
             GameLogicNode timer = Sandbox.LogicNodes[0], projectile = Sandbox.LogicNodes[1];
             Assert.Equal(GameLogicKind.Projectile, projectile.kind);
             // A block is 190 x 108 around its title; the ports sit 54 down its left and right edges.
-            Rect Block(string title) { Rect t = Exactly(title, "label").Rect; return new Rect(t.x - 10, t.y - 3, 190, 108); }
+            Rect Block(string title) { Rect t = Exact(title, "label").Rect; return new Rect(t.x - 10, t.y - 3, 190, 108); }
             Rect from = Block("T   TIMER"), to = Block("●   PROJECTILE");
             Player.ClickAt(from.xMax, from.y + 54);
             Player.ClickAt(to.x, to.y + 54);
@@ -152,14 +145,14 @@ namespace TorreTor.Tests
             Assert.Equal(y + 200, timer.canvasPosition.y, 1);
             Tap(Block("T   TIMER"));
             Click("+ 10");
-            Player.Click(Exactly("✓  APPLY"));
+            Press("✓  APPLY");
             timer = Sandbox.LogicNodes[0];
             Assert.Equal(70f, timer.timerSeconds);
             Assert.Equal(y + 200, timer.canvasPosition.y, 1);
             Assert.Equal(projectile.id, timer.nextNodeId);
             // Removing the projectile also cuts the wire into it; a new one is dragged in for play.
             Tap(Block("●   PROJECTILE"));
-            Player.Click(Exactly("REMOVE"));
+            Press("REMOVE");
             Assert.Equal(new[] { timer.id }, Sandbox.LogicNodes.Select(n => n.id));
             Assert.Null(timer.nextNodeId);
             Player.Drag(projectileTile.center.x, projectileTile.center.y, 1100, 600);

@@ -1,11 +1,8 @@
-using System;
 using System.Linq;
 using System.Text.RegularExpressions;
-using System.Threading;
 using TorreTor.Social;
 using TorreTor.World;
 using UnityEngine;
-using UnityEngine.StandIn;
 using Xunit;
 
 namespace TorreTor.Tests
@@ -26,24 +23,18 @@ namespace TorreTor.Tests
             return (world, session);
         }
 
-        static void FramesUntil(Func<bool> done)
-        {
-            for (DateTime until = DateTime.UtcNow.AddSeconds(20); !done() && DateTime.UtcNow < until; Thread.Sleep(1)) Engine.Frame();
-            Assert.True(done());
-        }
-
         /// <summary>Ada hosts; Bob finds her game in the public list and joins it.</summary>
         static (SandboxController, RelayMultiplayerService, SandboxController, RelayMultiplayerService) HostAndJoin()
         {
             var (worldA, a) = NewPlayer("Ada");
             Assert.True(a.Host(out _));
-            FramesUntil(() => a.IsConnected);
+            Assert.True(FramesUntil(() => a.IsConnected));
             var (worldB, b) = NewPlayer("Bob");
             b.RefreshLobbies();
-            FramesUntil(() => b.PublicLobbies.Count == 1);
+            Assert.True(FramesUntil(() => b.PublicLobbies.Count == 1));
             Assert.Equal(worldA.CurrentWorldName, b.PublicLobbies[0].WorldName);
             b.JoinLobby(b.PublicLobbies[0]);
-            FramesUntil(() => b.IsConnected && a.PlayerCount == 2 && b.PlayerCount == 2);
+            Assert.True(FramesUntil(() => b.IsConnected && a.PlayerCount == 2 && b.PlayerCount == 2));
             return (worldA, a, worldB, b);
         }
 
@@ -57,28 +48,28 @@ namespace TorreTor.Tests
             Click("Social —");
             Click("PLAY TOGETHER");
             Click("Host —");
-            FramesUntil(() => Shows("— join code"));
+            Assert.True(FramesUntil(() => Shows("— join code")));
             string code = Regex.Match(Shown("— join code").Text, "join code ([A-Z0-9]{6})").Groups[1].Value;
             var (worldB, b) = NewPlayer("Bob");
             Assert.True(b.Join(code.ToLowerInvariant(), out _));
-            FramesUntil(() => b.PlayerCount == 2 && Shows("Players visible in session: 2"));
+            Assert.True(FramesUntil(() => b.PlayerCount == 2 && Shows("Players visible in session: 2")));
 
             b.SendChat("Hi Ada!");
-            FramesUntil(() => Shows("Bob: Hi Ada!"));
+            Assert.True(FramesUntil(() => Shows("Bob: Hi Ada!")));
             TypeInto("SESSION CHAT", "Hi Bob!");
             Click("posts your message to everyone");
-            FramesUntil(() => b.SessionMessages.Any(m => m.sender == "Crystal Builder" && m.text == "Hi Bob!"));
+            Assert.True(FramesUntil(() => b.SessionMessages.Any(m => m.sender == "Crystal Builder" && m.text == "Hi Bob!")));
 
             worldA.Add(BuildShape.Cube);
             Click("INVITE SESSION TO WORLD");
-            FramesUntil(() => worldB.CurrentWorldName == worldA.CurrentWorldName + " (Visit)" && worldB.Pieces.Count == 1);
+            Assert.True(FramesUntil(() => worldB.CurrentWorldName == worldA.CurrentWorldName + " (Visit)" && worldB.Pieces.Count == 1));
             // A live edit: the cube Ada adds next appears on Bob's side.
             worldA.Add(BuildShape.Cube, new Vector3(4f, 0f, 0f));
-            FramesUntil(() => worldB.Pieces.Count == 2);
-            FramesUntil(() => GameObject.Find("Remote Player: Bob") is GameObject bob && bob.transform.position == worldB.LocalPlayerPosition);
+            Assert.True(FramesUntil(() => worldB.Pieces.Count == 2));
+            Assert.True(FramesUntil(() => GameObject.Find("Remote Player: Bob") is GameObject bob && bob.transform.position == worldB.LocalPlayerPosition));
 
             Click("LEAVE");
-            FramesUntil(() => b.Status == "The host ended the session." && Shows("Players visible in session: 0"));
+            Assert.True(FramesUntil(() => b.Status == "The host ended the session." && Shows("Players visible in session: 0")));
             Assert.False(b.IsConnected);
             Assert.False(b.SendInvite(worldB.CurrentWorldName));
             Assert.Empty(Errors());
@@ -92,7 +83,7 @@ namespace TorreTor.Tests
             Assert.Equal("Enter the host's join code first.", message);
 
             Assert.True(b.Join("NOSUCH", out _));
-            FramesUntil(() => b.Status.StartsWith("Could not join"));
+            Assert.True(FramesUntil(() => b.Status.StartsWith("Could not join")));
             Assert.False(b.IsConnected);
 
             CloudWorldService.SignOut();
@@ -108,7 +99,7 @@ namespace TorreTor.Tests
             worldA.NewWorld("Castillo " + string.Concat(Enumerable.Repeat("城堡🏰", 500)));
             for (int i = 0; i < 12; i++) worldA.Add(BuildShape.Cube, new Vector3(i, 0f, 0f));
             Assert.True(a.SendInvite(worldA.CurrentWorldName));
-            FramesUntil(() => worldB.CurrentWorldName == worldA.CurrentWorldName + " (Visit)");
+            Assert.True(FramesUntil(() => worldB.CurrentWorldName == worldA.CurrentWorldName + " (Visit)"));
             Assert.Equal(worldA.Pieces.Select(p => p.transform.position), worldB.Pieces.Select(p => p.transform.position));
         }
     }

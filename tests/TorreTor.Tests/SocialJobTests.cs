@@ -9,10 +9,6 @@ namespace TorreTor.Tests
     /// <summary>The Social Plaza (J28 friends and messages, J29 forums and live chat, J31 feedback and polls), through the screen.</summary>
     public class SocialJobTests : GameTest
     {
-        void Press(string text) => Player.Click(Display.Controls().First(c => c.Text == text));
-
-        static AdminAnalyticsService Analytics => UnityEngine.Object.FindFirstObjectByType<AdminAnalyticsService>();
-
         [Fact]
         public void BuilderFindsAFriendMessagesInvitesAndReadsTheAdminInbox()
         {

@@ -11,24 +11,11 @@ namespace TorreTor.Tests
     /// <summary>Store (J33), Crystal wallet and gift card (J34), Gallery (J35) and bug report (J36), driven through the screen.</summary>
     public class StoreJobTests : GameTest
     {
-        static ShownControl Exact(string text) => Display.Controls().First(c => c.Text == text);
-
-        void Press(string text) => Player.Click(Exact(text));
-
-        static AdminAnalyticsService Analytics => UnityEngine.Object.FindFirstObjectByType<AdminAnalyticsService>();
-
         /// <summary>The store cards' titles: each is drawn just before its "by creator" line.</summary>
         static string[] Titles()
         {
             var c = Display.Controls();
             return c.Where((x, i) => i + 1 < c.Count && c[i + 1].Text?.StartsWith("by ") == true).Select(x => x.Text).ToArray();
-        }
-
-        static (int, int) PngSize(string path)
-        {
-            var t = new Texture2D(2, 2);
-            t.LoadImage(File.ReadAllBytes(path));
-            return (t.width, t.height);
         }
 
         [Fact]
@@ -144,9 +131,7 @@ namespace TorreTor.Tests
 
             Click("Log Out —");
             SignIn("KingdomAdmin", "admin123!");
-            Click("Admin —");
-            Player.Run("mouse 900 600");
-            Player.Run("scroll -10");
+            OpenAdmin(-10);
             Assert.True(Shows("● NEW  BUG: Door stuck") && Shows("World: My First World"));
             Assert.Empty(Errors());
         }

@@ -10,24 +10,12 @@ namespace TorreTor.Tests
     /// <summary>Colour and surface, OBJ import, terrain and the island and water pens, driven through the screen.</summary>
     public class SurfaceJobTests : GameTest
     {
-        /// <summary>The control whose text is exactly this (Click matches tooltips too, and many mention these words).</summary>
-        static ShownControl Exact(string text) => Display.Controls().First(c => c.Text == text);
-
-        void Press(string text) => Player.Click(Exact(text));
-
         void Mouse(float x, float y) => Player.Run($"mouse {x} {y}");
-
-        static Vector2 At(Vector3 world)
-        {
-            Vector3 s = Sandbox.WorldCamera.WorldToScreenPoint(world);
-            return new Vector2(s.x, Screen.height - s.y);
-        }
 
         /// <summary>Drags a cube from the Shapes panel into the world, where it stays selected.</summary>
         BuildPiece DragCube()
         {
-            Rect from = Shown("Cube").Rect;
-            Player.Drag(from.center.x, from.center.y, 960, 600);
+            DragIn("Cube", 960, 600);
             return Sandbox.Selected;
         }
 

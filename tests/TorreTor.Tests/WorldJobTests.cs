@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using TorreTor.Social;
 using TorreTor.World;
 using UnityEngine;
@@ -13,14 +12,8 @@ namespace TorreTor.Tests
     /// <summary>New worlds, save / open / delete, PUBLISH and Explore, driven through the screen.</summary>
     public class WorldJobTests : GameTest
     {
-        static ShownControl Exactly(string text) => Display.Controls().First(c => c.Text == text);
-
         /// <summary>Runs frames until the game shows the result of a background request.</summary>
-        void Until(Func<bool> done)
-        {
-            for (DateTime until = DateTime.UtcNow.AddSeconds(20); !done() && DateTime.UtcNow < until; Thread.Sleep(2)) Player.Frames(1);
-            Assert.True(done(), "waited in vain; status " + Sandbox.Status);
-        }
+        void Until(Func<bool> done) => Assert.True(FramesUntil(done), "waited in vain; status " + Sandbox.Status);
 
         static GroundStyle Ground => Sandbox.CaptureWorldData(null).groundStyle;
 
@@ -72,10 +65,9 @@ namespace TorreTor.Tests
             string[] shapes = { "Cube", "Sphere", "Cylinder" };
             for (int i = 0; i < 3; i++)
             {
-                Rect from = Shown(shapes[i]).Rect;
-                Player.Drag(from.center.x, from.center.y, 900 + i * 150, 600);
+                DragIn(shapes[i], 900 + i * 150, 600);
                 Player.Click(swatches[i + 1]);
-                Player.Click(Exactly("APPLY TO SELECTED"));
+                Press("APPLY TO SELECTED");
                 if (i == 1)
                 {
                     Click("Save — writes");
@@ -91,7 +83,7 @@ namespace TorreTor.Tests
             Assert.Equal("3 objects", Assert.Single(Display.Controls(), c => c.Text?.EndsWith(" objects") == true).Text);
             Click("Start Blank");
             Assert.Empty(Sandbox.Pieces);
-            Player.Click(Exactly("Open"));
+            Press("Open");
             Assert.Equal("Opened My First World — 3 pieces.", Sandbox.Status);
             Assert.Equal(new[] { (BuildShape.Cube, new Color(.65f, .3f, 1)), (BuildShape.Sphere, new Color(1, .35f, .5f)), (BuildShape.Cylinder, new Color(1, .75f, .2f)) },
                 Sandbox.Pieces.Select(p => (p.Shape, p.GetComponent<Renderer>().material.color)));
@@ -117,7 +109,7 @@ namespace TorreTor.Tests
             Assert.Equal((480, 270), (thumbnail.width, thumbnail.height));
             Assert.Equal(WorldVisibility.Public, Sandbox.ListWorlds().Single().visibility);
             Click("Explore");
-            Exactly("Sky Castle");
+            Exact("Sky Castle");
             Player.Key("escape");
             Assert.True(Shows("MY WORLDS"));
 
@@ -154,7 +146,7 @@ namespace TorreTor.Tests
             TypeInto("CONFIRM PASSWORD", "Tower$99");
             Click("CREATE CLOUD ACCOUNT");
             Until(() => Shows("Signed in as rex") && Shows("by Crystal Builder  •  21 objects"));
-            Player.Click(Exactly("Open"));
+            Press("Open");
             Assert.Equal(("Joined City World — 21 shared pieces loaded.", "City World (Visit)", 21), (Sandbox.Status, Sandbox.CurrentWorldName, Sandbox.Pieces.Count));
             Assert.True(Shows("MY WORLDS"));
             Assert.Empty(Errors());
@@ -169,7 +161,7 @@ namespace TorreTor.Tests
             Click("☁ CLOUD");
             TypeInto("USERNAME", "nova");
             TypeInto("PASSWORD", "Crystal#42");
-            Player.Click(Exactly("SIGN IN"));
+            Press("SIGN IN");
             Until(() => Shows("Invalid username or password."));
             Click("NEW HERE?");
             TypeInto("PASSWORD", "Crystal#42");

@@ -14,11 +14,9 @@ namespace UnityEngine
         public GameObject gameObject => gameObjectRef;
         public Transform transform => gameObjectRef.transform;
         public override string name { get => gameObjectRef?.name ?? base.name; set { if (gameObjectRef != null) gameObjectRef.name = value; else base.name = value; } }
-        public string tag { get => gameObject.tag; set => gameObject.tag = value; }
         public bool CompareTag(string value) => gameObject.CompareTag(value);
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
-        public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
@@ -99,28 +97,29 @@ namespace UnityEngine
 
         static readonly Dictionary<(Type, string), MethodInfo> messages = new Dictionary<(Type, string), MethodInfo>();
 
-        internal bool Has(string message) => Find(GetType(), message) != null;
+        internal bool Has(string message) => Find(GetType(), message, null) != null;
 
-        internal void Send(string message)
+        /// <summary>Calls the message method, if the behaviour has one (with the one argument, when given).</summary>
+        internal void Send(string message, object argument = null)
         {
-            MethodInfo method = Find(GetType(), message);
+            MethodInfo method = Find(GetType(), message, argument?.GetType());
             if (method == null) return;
             try
             {
-                object result = method.Invoke(this, null);
+                object result = method.Invoke(this, argument == null ? null : new[] { argument });
                 if (result is IEnumerator routine && this is MonoBehaviour mb) mb.StartCoroutine(routine);
             }
             catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
         }
 
-        static MethodInfo Find(Type type, string message)
+        static MethodInfo Find(Type type, string message, Type argument)
         {
             lock (messages)
             {
                 if (messages.TryGetValue((type, message), out MethodInfo m)) return m;
                 for (Type t = type; t != null && t != typeof(Behaviour); t = t.BaseType)
                 {
-                    m = t.GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
+                    m = t.GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, argument == null ? Type.EmptyTypes : new[] { argument }, null);
                     if (m != null) break;
                 }
                 messages[(type, message)] = m;
@@ -132,7 +131,6 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
         public Coroutine StartCoroutine(IEnumerator routine) => Engine.StartCoroutine(this, routine);
-        public void StopCoroutine(Coroutine routine) => Engine.StopCoroutine(routine);
         public void StopAllCoroutines() => Engine.StopCoroutines(this);
     }
 

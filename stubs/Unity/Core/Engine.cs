@@ -27,7 +27,6 @@ namespace UnityEngine.StandIn
 
         /// <summary>Every log line, for tests that look for errors.</summary>
         public static readonly List<string> Log = new List<string>();
-        public static int FrameCount { get; private set; }
 
         internal static void Register(GameObject go) => scene.Add(go);
         internal static void Unregister(GameObject go) => scene.Remove(go);
@@ -76,7 +75,6 @@ namespace UnityEngine.StandIn
             coroutines.Clear();
             endOfFrame.Clear();
             Log.Clear();
-            FrameCount = 0;
             Time.Reset();
             context.Clear();
             InputFeed.Reset();
@@ -86,7 +84,6 @@ namespace UnityEngine.StandIn
         public static void Frame()
         {
             SynchronizationContext.SetSynchronizationContext(context);
-            FrameCount++;
             Time.Advance(FrameStep);
             InputFeed.BeginFrame();
 
@@ -143,7 +140,6 @@ namespace UnityEngine.StandIn
             return c;
         }
 
-        internal static void StopCoroutine(Coroutine c) { if (c != null) c.done = true; }
         internal static void StopCoroutines(MonoBehaviour owner) { foreach (Coroutine c in coroutines.Where(c => c.owner == (object)owner)) c.done = true; }
 
         /// <summary>Runs the routine until it yields something that is not yet done.</summary>

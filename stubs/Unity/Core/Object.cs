@@ -1,17 +1,16 @@
 // Stand-in for Unity's engine: the base object with Unity's null rule, destruction and cloning.
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine.StandIn;
 
 namespace UnityEngine
 {
-    public enum FindObjectsSortMode { None, InstanceID }
+    public enum FindObjectsSortMode { None }
 
     public class Object
     {
         static int nextInstanceId;
-        readonly int instanceId = ++nextInstanceId;
+        int instanceId = ++nextInstanceId;
         string objectName = "";
         internal bool destroyed;
 
@@ -50,7 +49,7 @@ namespace UnityEngine
         internal virtual Object CloneObject()
         {
             var copy = (Object)MemberwiseClone();
-            typeof(Object).GetField(nameof(instanceId), System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(copy, ++nextInstanceId);
+            copy.instanceId = ++nextInstanceId;
             copy.name = name + "(Clone)";
             return copy;
         }

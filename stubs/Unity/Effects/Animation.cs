@@ -16,24 +16,17 @@ namespace UnityEngine
     public sealed class Animation : Behaviour
     {
         Dictionary<string, AnimationClip> clips = new Dictionary<string, AnimationClip>();
-        string playing;
 
         public AnimationClip clip { get; set; }
         public WrapMode wrapMode { get; set; }
         public bool playAutomatically { get; set; } = true;
-        public bool isPlaying => playing != null;
 
         public void AddClip(AnimationClip clip, string newName) => clips[newName] = clip;
 
-        /// <summary>Starts the named clip; false when the component holds no clip of that name.</summary>
-        public bool Play(string animation)
-        {
-            if (!clips.ContainsKey(animation)) return false;
-            playing = animation;
-            return true;
-        }
+        /// <summary>Nothing moves here: true when the component holds a clip of that name, as Unity's answer.</summary>
+        public bool Play(string animation) => clips.ContainsKey(animation);
 
-        public void Stop() => playing = null;
+        public void Stop() { }
 
         internal override Component CloneComponent()
         {

@@ -3,13 +3,11 @@ namespace UnityEngine
 {
     public sealed class AudioClip : Object
     {
-        AudioClip(string name, int samples, int frequency) { this.name = name; this.samples = samples; this.frequency = frequency; }
-        public int samples { get; }
-        public int frequency { get; }
-        public float length => samples / (float)frequency;
+        AudioClip(string name, float length) { this.name = name; this.length = length; }
+        public float length { get; }
 
         /// <summary>The placeholder for a sound the build does not carry: a few seconds of silence.</summary>
-        internal static AudioClip Silence(string name, float seconds = 3f) => new AudioClip(name, (int)(seconds * 44100), 44100);
+        internal static AudioClip Silence(string name) => new AudioClip(name, 3f);
     }
 
     public sealed class AudioSource : Behaviour

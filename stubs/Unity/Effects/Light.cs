@@ -2,7 +2,7 @@
 namespace UnityEngine
 {
     public enum LightType { Spot = 0, Directional = 1, Point = 2 }
-    public enum LightShadows { None = 0, Hard = 1, Soft = 2 }
+    public enum LightShadows { None = 0, Soft = 2 }
 
     public sealed class Light : Behaviour
     {

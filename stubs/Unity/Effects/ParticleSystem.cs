@@ -27,9 +27,9 @@ namespace UnityEngine
         public SizeOverLifetimeModule sizeOverLifetime { get; private set; } = new SizeOverLifetimeModule();
         public ColorOverLifetimeModule colorOverLifetime { get; private set; } = new ColorOverLifetimeModule();
         public RotationOverLifetimeModule rotationOverLifetime { get; private set; } = new RotationOverLifetimeModule();
-        public bool isPlaying { get; private set; }
 
-        public void Play() => isPlaying = true;
+        /// <summary>No particles are simulated here.</summary>
+        public void Play() { }
 
         internal override Component CloneComponent()
         {

@@ -3,8 +3,8 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum FogMode { Linear = 1, Exponential = 2, ExponentialSquared = 3 }
-    public enum ShadowQuality { Disable = 0, HardOnly = 1, All = 2 }
+    public enum FogMode { ExponentialSquared = 3 }
+    public enum ShadowQuality { All = 2 }
 
     public static class RenderSettings
     {

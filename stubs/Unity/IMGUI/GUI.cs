@@ -7,7 +7,7 @@ using UnityEngine.StandIn;
 
 namespace UnityEngine
 {
-    public enum EventType { MouseDown, MouseUp, MouseMove, MouseDrag, KeyDown, KeyUp, ScrollWheel, Repaint, Layout, Used }
+    public enum EventType { MouseDown, MouseUp, MouseMove, MouseDrag, KeyDown, KeyUp, ScrollWheel, Repaint, Used }
     public enum KeyCode { None, Return, KeypadEnter, Escape }
 
     public sealed class Event
@@ -17,7 +17,6 @@ namespace UnityEngine
         public EventType type;
         public int button;
         public KeyCode keyCode;
-        public char character;
         public Vector2 delta;
         /// <summary>Top-left screen pixels; read through the current GUI.matrix, group and scroll view.</summary>
         internal Vector2 screenPosition;
@@ -62,16 +61,11 @@ namespace UnityEngine
         }
 
         static GUIContent Content(string text) => new GUIContent(text ?? "");
-        static GUIContent Content(Texture image) => new GUIContent(image);
 
         // ----- labels and boxes: drawn only, they take no input -----
-        public static void Label(Rect position, string text) => Label(position, Content(text), skin.label);
         public static void Label(Rect position, string text, GUIStyle style) => Label(position, Content(text), style);
-        public static void Label(Rect position, GUIContent content) => Label(position, content, skin.label);
-        public static void Label(Rect position, Texture image) => Label(position, Content(image), skin.label);
         public static void Label(Rect position, GUIContent content, GUIStyle style) => Show("label", position, content);
 
-        public static void Box(Rect position, string text) => Box(position, Content(text), skin.box);
         public static void Box(Rect position, string text, GUIStyle style) => Box(position, Content(text), style);
         public static void Box(Rect position, GUIContent content) => Box(position, content, skin.box);
         public static void Box(Rect position, GUIContent content, GUIStyle style) => Show("box", position, content);
@@ -91,8 +85,6 @@ namespace UnityEngine
         public static bool Button(Rect position, string text) => Button(position, Content(text), skin.button);
         public static bool Button(Rect position, string text, GUIStyle style) => Button(position, Content(text), style);
         public static bool Button(Rect position, GUIContent content) => Button(position, content, skin.button);
-        public static bool Button(Rect position, Texture image) => Button(position, Content(image), skin.button);
-        public static bool Button(Rect position, Texture image, GUIStyle style) => Button(position, Content(image), style);
 
         public static bool Button(Rect position, GUIContent content, GUIStyle style)
         {
@@ -124,7 +116,6 @@ namespace UnityEngine
 
         public static bool Toggle(Rect position, bool value, string text) => Toggle(position, value, Content(text), skin.toggle);
         public static bool Toggle(Rect position, bool value, GUIContent content) => Toggle(position, value, content, skin.toggle);
-        public static bool Toggle(Rect position, bool value, string text, GUIStyle style) => Toggle(position, value, Content(text), style);
 
         public static bool Toggle(Rect position, bool value, GUIContent content, GUIStyle style)
         {
@@ -135,15 +126,13 @@ namespace UnityEngine
 
         // ----- text fields -----
         public static string TextField(Rect position, string text) => TextField(position, text, skin.textField);
-        public static string TextField(Rect position, string text, int maxLength) => Edit(position, text, maxLength, skin.textField, "textfield", null);
-        public static string TextField(Rect position, string text, GUIStyle style) => Edit(position, text, -1, style, "textfield", null);
-        public static string TextField(Rect position, string text, int maxLength, GUIStyle style) => Edit(position, text, maxLength, style, "textfield", null);
+        public static string TextField(Rect position, string text, GUIStyle style) => Edit(position, text, "textfield", null);
         public static string PasswordField(Rect position, string password, char maskChar) => PasswordField(position, password, maskChar, skin.textField);
-        public static string PasswordField(Rect position, string password, char maskChar, GUIStyle style) => Edit(position, password, -1, style, "password", maskChar);
+        public static string PasswordField(Rect position, string password, char maskChar, GUIStyle style) => Edit(position, password, "password", maskChar);
         public static string TextArea(Rect position, string text) => TextArea(position, text, skin.textArea);
-        public static string TextArea(Rect position, string text, GUIStyle style) => Edit(position, text, -1, style, "textarea", null);
+        public static string TextArea(Rect position, string text, GUIStyle style) => Edit(position, text, "textarea", null);
 
-        static string Edit(Rect position, string text, int maxLength, GUIStyle style, string kind, char? mask)
+        static string Edit(Rect position, string text, string kind, char? mask)
         {
             int id = NextId();
             text ??= "";
@@ -159,16 +148,12 @@ namespace UnityEngine
                 GUIUtility.keyboardControl = id;
                 e.Use();
             }
-            if (maxLength >= 0 && text.Length > maxLength) text = text.Substring(0, maxLength);
             GuiPump.Record(kind, position, mask.HasValue ? new string(mask.Value, text.Length) : text, null, takesInput: true);
             return text;
         }
 
         // ----- sliders -----
-        public static float HorizontalSlider(Rect position, float value, float leftValue, float rightValue) =>
-            HorizontalSlider(position, value, leftValue, rightValue, skin.horizontalSlider, skin.horizontalSliderThumb);
-
-        public static float HorizontalSlider(Rect position, float value, float leftValue, float rightValue, GUIStyle slider, GUIStyle thumb)
+        public static float HorizontalSlider(Rect position, float value, float leftValue, float rightValue)
         {
             int id = NextId();
             Event e = Event.current;
@@ -337,7 +322,7 @@ namespace UnityEngine.StandIn
             {
                 Kind = kind,
                 Rect = v,
-                Text = System.Text.RegularExpressions.Regex.Replace(text ?? "", "<[^>]+>", "").Replace('\n', ' '),
+                Text = GUIStyle.Plain(text).Replace('\n', ' '),
                 Tooltip = tip,
                 Enabled = GUI.enabled,
             });

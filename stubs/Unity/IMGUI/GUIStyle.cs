@@ -4,24 +4,18 @@ using System;
 
 namespace UnityEngine
 {
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
+    public enum TextAnchor { UpperLeft, UpperCenter, MiddleLeft, MiddleCenter, MiddleRight }
+    public enum FontStyle { Normal, Bold }
     public enum ScaleMode { StretchToFill, ScaleAndCrop, ScaleToFit }
 
     public class GUIContent
     {
         public static readonly GUIContent none = new GUIContent("");
         public string text;
-        public Texture image;
         public string tooltip;
 
-        public GUIContent() : this("") { }
         public GUIContent(string text) { this.text = text; tooltip = ""; }
         public GUIContent(string text, string tooltip) { this.text = text; this.tooltip = tooltip; }
-        public GUIContent(Texture image) : this("") => this.image = image;
-        public GUIContent(Texture image, string tooltip) : this("", tooltip) => this.image = image;
-        public GUIContent(string text, Texture image) : this(text) => this.image = image;
-        public GUIContent(string text, Texture image, string tooltip) : this(text, tooltip) => this.image = image;
     }
 
     public sealed class RectOffset
@@ -45,14 +39,11 @@ namespace UnityEngine
         public static GUIStyle none => new GUIStyle();
 
         public GUIStyleState normal = new GUIStyleState(), hover = new GUIStyleState(), active = new GUIStyleState(), focused = new GUIStyleState();
-        public GUIStyleState onNormal = new GUIStyleState(), onHover = new GUIStyleState(), onActive = new GUIStyleState(), onFocused = new GUIStyleState();
-        public RectOffset padding = new RectOffset(), margin = new RectOffset(), border = new RectOffset(), overflow = new RectOffset();
+        public RectOffset padding = new RectOffset(), border = new RectOffset();
         public int fontSize;
         public FontStyle fontStyle;
         public TextAnchor alignment;
-        public bool wordWrap, richText = true, clipping;
-        public float fixedWidth, fixedHeight;
-        public Vector2 contentOffset;
+        public bool wordWrap;
 
         public GUIStyle() { }
 
@@ -60,21 +51,17 @@ namespace UnityEngine
         {
             if (other == null) return;
             normal = other.normal.Copy(); hover = other.hover.Copy(); active = other.active.Copy(); focused = other.focused.Copy();
-            onNormal = other.onNormal.Copy(); onHover = other.onHover.Copy(); onActive = other.onActive.Copy(); onFocused = other.onFocused.Copy();
             padding = new RectOffset(other.padding.left, other.padding.right, other.padding.top, other.padding.bottom);
-            margin = new RectOffset(other.margin.left, other.margin.right, other.margin.top, other.margin.bottom);
             border = new RectOffset(other.border.left, other.border.right, other.border.top, other.border.bottom);
-            overflow = new RectOffset(other.overflow.left, other.overflow.right, other.overflow.top, other.overflow.bottom);
-            fontSize = other.fontSize; fontStyle = other.fontStyle; alignment = other.alignment;
-            wordWrap = other.wordWrap; richText = other.richText; clipping = other.clipping;
-            fixedWidth = other.fixedWidth; fixedHeight = other.fixedHeight; contentOffset = other.contentOffset;
+            fontSize = other.fontSize; fontStyle = other.fontStyle; alignment = other.alignment; wordWrap = other.wordWrap;
         }
 
         float Size => fontSize > 0 ? fontSize : 13f;
         float LineHeight => Mathf.Ceil(Size * 1.25f);
-        float CharWidth => Size * (fontStyle == FontStyle.Bold || fontStyle == FontStyle.BoldAndItalic ? 0.6f : 0.55f);
+        float CharWidth => Size * (fontStyle == FontStyle.Bold ? 0.6f : 0.55f);
 
-        static string Plain(string text) => System.Text.RegularExpressions.Regex.Replace(text ?? "", "<[^>]+>", "");
+        /// <summary>The text without rich-text tags, as it shows.</summary>
+        internal static string Plain(string text) => System.Text.RegularExpressions.Regex.Replace(text ?? "", "<[^>]+>", "");
 
         /// <summary>Width of the longest line and height of all lines, plus padding.</summary>
         public Vector2 CalcSize(GUIContent content)
@@ -104,7 +91,5 @@ namespace UnityEngine
         public GUIStyle textField = new GUIStyle();
         public GUIStyle textArea = new GUIStyle { wordWrap = true };
         public GUIStyle toggle = new GUIStyle();
-        public GUIStyle horizontalSlider = new GUIStyle();
-        public GUIStyle horizontalSliderThumb = new GUIStyle();
     }
 }

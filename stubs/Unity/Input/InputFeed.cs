@@ -18,8 +18,8 @@ namespace UnityEngine.StandIn
         /// <summary>The mouse in top-left screen pixels, as IMGUI sees it.</summary>
         public static Vector2 GuiMouse => mouse;
 
-        /// <summary>Key names are the Keyboard's (lower case): "w", "space", "return", "leftctrl", "f5" …; false for an unknown name.</summary>
-        public static bool Press(string key) { if (!Keyboard.current.keys.ContainsKey(key)) return false; held.Add(key); return true; }
+        /// <summary>Key names are the Keyboard's (lower case): "w", "space", "return", "leftctrl", "f5" …; an unknown name presses nothing.</summary>
+        public static void Press(string key) => held.Add(key);
         public static void Release(string key) => held.Remove(key);
         public static bool IsKnownKey(string key) => Keyboard.current.keys.ContainsKey(key);
         public static void MoveMouse(float x, float y) => mouse = new Vector2(x, y);
@@ -48,7 +48,7 @@ namespace UnityEngine.StandIn
             foreach (KeyControl key in kb.keys.Values)
             {
                 key.Apply(held.Contains(key.keyName));
-                if (key.wasPressedThisFrame) frameEvents.Add(new Event { type = EventType.KeyDown, keyCode = ToKeyCode(key.keyName), character = ToCharacter(key.keyName), screenPosition = mouse });
+                if (key.wasPressedThisFrame) frameEvents.Add(new Event { type = EventType.KeyDown, keyCode = ToKeyCode(key.keyName), screenPosition = mouse });
                 if (key.wasReleasedThisFrame) frameEvents.Add(new Event { type = EventType.KeyUp, keyCode = ToKeyCode(key.keyName), screenPosition = mouse });
             }
             kb.ctrlKey.Update();
@@ -81,7 +81,5 @@ namespace UnityEngine.StandIn
             "escape" => KeyCode.Escape,
             _ => KeyCode.None,
         };
-
-        static char ToCharacter(string key) => key.Length == 1 ? key[0] : key == "space" ? ' ' : '\0';
     }
 }

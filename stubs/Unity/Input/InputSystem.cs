@@ -1,5 +1,4 @@
 // Stand-in for Unity's Input System package: Keyboard.current and Mouse.current, fed by the player.
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine.InputSystem.Controls;
@@ -13,7 +12,7 @@ namespace UnityEngine.InputSystem.Controls
         public bool wasPressedThisFrame => pressedThisFrame;
         public bool wasReleasedThisFrame => releasedThisFrame;
 
-        internal virtual void Apply(bool wanted)
+        internal void Apply(bool wanted)
         {
             pressedThisFrame = wanted && !down;
             releasedThisFrame = !wanted && down;

@@ -1,6 +1,4 @@
 // Part of the stand-in for Unity's engine: Random (one shared System.Random).
-using System;
-
 namespace UnityEngine
 {
     public static class Random

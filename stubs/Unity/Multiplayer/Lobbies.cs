@@ -1,9 +1,7 @@
 // Stand-in for Unity Lobby (Unity.Services.Lobbies): the lobbies are kept in one file in the services folder; as with Lobby, a lobby whose host has not pinged it for 30 seconds is not listed or joined.
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Unity.Services.Authentication;
@@ -49,7 +47,7 @@ namespace Unity.Services.Lobbies
 
         static bool Live(JToken entry) => DateTime.UtcNow - (DateTime)entry["heartbeat"] < Timeout;
 
-        static Task<T> Change<T>(Func<JObject, T> change) => Task.Run(() => ServicesFile.Change(File, change));
+        static Task<T> Change<T>(Func<JObject, T> change) => Task.Run(() => ServicesFolder.Change(File, change));
 
         static JObject Find(JObject lobbies, string id) => lobbies[id] as JObject ?? throw new LobbyServiceException("Lobby not found.");
 
@@ -140,7 +138,7 @@ namespace Unity.Services.Lobbies.Models
     /// <summary>The game keeps only public data in its lobbies, so visibility is kept but not applied.</summary>
     public class DataObject
     {
-        public enum VisibilityOptions { Public, Member, Private }
+        public enum VisibilityOptions { Public }
         public DataObject(VisibilityOptions visibility, string value = default) { Visibility = visibility; Value = value; }
         public VisibilityOptions Visibility { get; }
         public string Value { get; }
@@ -149,34 +147,5 @@ namespace Unity.Services.Lobbies.Models
     public class QueryResponse
     {
         public List<Lobby> Results { get; set; }
-    }
-}
-
-namespace UnityEngine.StandIn
-{
-    internal static class ServicesFile
-    {
-        /// <summary>
-        /// Reads a services file, applies the change and writes it back, one change at a time across
-        /// every player on this machine: a change read before another's write would undo that write
-        /// (a host deleting its lobby while its players leave it).
-        /// </summary>
-        internal static T Change<T>(string file, Func<JObject, T> change)
-        {
-            Directory.CreateDirectory(ServicesFolder.Path);
-            for (int tries = 0; ; tries++)
-            {
-                FileStream gate;
-                try { gate = new FileStream(System.IO.Path.Combine(ServicesFolder.Path, file + ".lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None); }
-                catch (IOException) when (tries < 500) { Thread.Sleep(10); continue; }
-                using (gate)
-                {
-                    JObject data = ServicesFolder.Read(file);
-                    T result = change(data);
-                    ServicesFolder.Write(file, data);
-                    return result;
-                }
-            }
-        }
     }
 }

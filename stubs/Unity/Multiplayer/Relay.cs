@@ -59,7 +59,7 @@ namespace Unity.Services.Relay
         {
             RequireSignIn();
             if (!allocations.TryGetValue(allocationId, out RelayServer server)) throw new RelayServiceException("Allocation not found.");
-            return await Task.Run(() => ServicesFile.Change(File, codes =>
+            return await Task.Run(() => ServicesFolder.Change(File, codes =>
             {
                 string code;
                 do code = new string(Enumerable.Range(0, 6).Select(_ => Letters[RandomNumberGenerator.GetInt32(Letters.Length)]).ToArray());

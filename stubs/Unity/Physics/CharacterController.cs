@@ -1,7 +1,6 @@
 // Stand-in for Unity's engine: CharacterController (a capsule collider that Move walks over the scene's colliders), CollisionFlags, ControllerColliderHit.
 using System;
 using System.Collections.Generic;
-using System.Reflection;
 
 namespace UnityEngine
 {
@@ -14,7 +13,6 @@ namespace UnityEngine
         public float skinWidth { get; set; } = 0.08f;
         public float minMoveDistance { get; set; } = 0.001f;
         public bool isGrounded { get; private set; }
-        public Vector3 velocity { get; private set; }
 
         internal override Bounds LocalBox => CapsuleBox(center, radius, height, 1);
         internal override bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, out RaycastHit hit) => CapsuleRaycast(center, radius, height, 1, origin, direction, maxDistance, out hit);
@@ -96,25 +94,12 @@ namespace UnityEngine
 
             transform.position += mid - start;
             isGrounded = (flags & CollisionFlags.Below) != 0;
-            velocity = Time.deltaTime > 0f ? (mid - start) / Time.deltaTime : Vector3.zero;
-            foreach (RaycastHit hit in touched) Report(new ControllerColliderHit(hit, motion));
-            return flags;
-        }
-
-        void Report(ControllerColliderHit hit)
-        {
-            foreach (MonoBehaviour b in GetComponents<MonoBehaviour>())
+            foreach (RaycastHit touch in touched)
             {
-                if (!b.isActiveAndEnabled) continue;
-                for (Type t = b.GetType(); t != null && t != typeof(MonoBehaviour); t = t.BaseType)
-                {
-                    MethodInfo m = t.GetMethod("OnControllerColliderHit", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, new[] { typeof(ControllerColliderHit) }, null);
-                    if (m == null) continue;
-                    try { m.Invoke(b, new object[] { hit }); }
-                    catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
-                    break;
-                }
+                var hit = new ControllerColliderHit(touch, motion);
+                foreach (MonoBehaviour b in GetComponents<MonoBehaviour>()) if (b.isActiveAndEnabled) b.Send("OnControllerColliderHit", hit);
             }
+            return flags;
         }
     }
 
@@ -131,7 +116,6 @@ namespace UnityEngine
         }
 
         public Collider collider { get; }
-        public Rigidbody rigidbody => collider.attachedRigidbody;
         public Vector3 moveDirection { get; }
     }
 }

@@ -17,8 +17,6 @@ namespace UnityEngine
         List<int[]> subMeshes = new List<int[]> { Array.Empty<int>() };
         List<MeshTopology> topologies = new List<MeshTopology> { MeshTopology.Triangles };
 
-        public Mesh() { }
-
         public IndexFormat indexFormat { get; set; }
         public Bounds bounds { get; set; }
         /// <summary>Every mesh here keeps its data on the CPU.</summary>

@@ -13,8 +13,8 @@ namespace UnityEngine
 
     public class Texture : Object
     {
-        public virtual int width { get; protected set; }
-        public virtual int height { get; protected set; }
+        public int width { get; protected set; }
+        public int height { get; protected set; }
         public TextureWrapMode wrapMode { get; set; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
     }
@@ -33,7 +33,7 @@ namespace UnityEngine
             {
                 if (white != null) return white;
                 white = new Texture2D(4, 4);
-                white.SetPixels(Array.ConvertAll(new Color[16], _ => Color.white));
+                white.Fill(0, 0, 4, 4, Color.white);
                 return white;
             }
         }

@@ -1,6 +1,7 @@
 // Stand-in for Unity Gaming Services Core (Unity.Services.Core): start-up and the base service error; the services' data lives in a local folder, TORRETOR_SERVICES or ".torretor-services" beside the data folder.
 using System;
 using System.IO;
+using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 
@@ -51,6 +52,29 @@ namespace UnityEngine.StandIn
             string temp = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
             File.WriteAllText(temp, data.ToString());
             File.Move(temp, path, true);
+        }
+
+        /// <summary>
+        /// Reads a services file, applies the change and writes it back, one change at a time across
+        /// every player on this machine: a change read before another's write would undo that write
+        /// (a host deleting its lobby while its players leave it).
+        /// </summary>
+        internal static T Change<T>(string file, Func<JObject, T> change)
+        {
+            Directory.CreateDirectory(Path);
+            for (int tries = 0; ; tries++)
+            {
+                FileStream gate;
+                try { gate = new FileStream(System.IO.Path.Combine(Path, file + ".lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None); }
+                catch (IOException) when (tries < 500) { Thread.Sleep(10); continue; }
+                using (gate)
+                {
+                    JObject data = Read(file);
+                    T result = change(data);
+                    Write(file, data);
+                    return result;
+                }
+            }
         }
     }
 }
