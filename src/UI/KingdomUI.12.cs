@@ -19,10 +19,13 @@ namespace TorreTor.UI
                 "Change any selected road, wall, roof, tree, water piece, or shape.", small);
 
             Color color = sandbox.SelectedColor;
-            // Reseed the HSV fields only when the selection changes. Converting back from RGB
-            // every frame would lose the hue whenever saturation or value hits zero, because a
-            // grey has no hue to recover.
-            if (colorPickerPieceId != sandbox.Selected.Id)
+            // Reseed the HSV fields only when the selection changes or its colour was set
+            // elsewhere (a swatch, a texture). Converting back from RGB every frame would lose the
+            // hue whenever saturation or value hits zero, because a grey has no hue to recover;
+            // a grey the fields already give is not reseeded.
+            Color seeded = Color.HSVToRGB(pickerHue, pickerSaturation, pickerValue);
+            if (colorPickerPieceId != sandbox.Selected.Id
+                || Mathf.Abs(seeded.r - color.r) + Mathf.Abs(seeded.g - color.g) + Mathf.Abs(seeded.b - color.b) > 0.001f)
             {
                 colorPickerPieceId = sandbox.Selected.Id;
                 Color.RGBToHSV(color, out pickerHue, out pickerSaturation, out pickerValue);
@@ -191,6 +194,9 @@ namespace TorreTor.UI
             float y = Mathf.Clamp(source.y, 174f, Screen.height - 174);
             GUI.DrawTexture(new Rect(x - 166f, y - 166f, 332f, 332f), wheelRingTexture);
             // Every pie action also closes the menu, so one click both chooses and dismisses.
+            // IMGUI buttons answer any mouse button, so the right-click that opened the menu is
+            // kept from choosing its centre button on release.
+            if (Event.current.isMouse && Event.current.button != 0) return;
             if (PieButton(x, y - 124f, 70f, "W\nMOVE", "Move (W) — drag the selected object along an axis."))
             { sandbox.Tool = TransformTool.Move; sandbox.CloseContextMenu(); }
             if (PieButton(x + 89.28001f, y - 89.28001f, 70f, "E\nTURN", "Rotate (E) — drag to spin the selected object around an axis."))

@@ -146,6 +146,9 @@ namespace TorreTor.UI
                     accounts.Logout();
                     notificationPanel = false;
                     panel = Panel.Worlds;
+                    // Update stops refreshing the chrome while nobody is signed in, so it is hidden
+                    // here; the next sign-in's RefreshToolkitChrome shows it again.
+                    toolkitRoot.style.display = DisplayStyle.None;
                 });
 
                 giftCardButton = toolkitRoot.Q<Button>("btn-gift-card");
@@ -459,9 +462,9 @@ private void Update()
             if (!PointerOverUi && Keyboard.current != null && Keyboard.current.digit5Key.wasPressedThisFrame) colorStudioOpen = !colorStudioOpen;
             if (!PointerOverUi && Keyboard.current != null && Keyboard.current.digit1Key.wasPressedThisFrame) statsOverlayOpen = !statsOverlayOpen;
             // Tick gets the pointer-over-UI flag from this frame, so clicks on the chrome are not
-            // also treated as scene input. A texture drag counts as over the UI too, or Tick's
-            // drag-the-selection branch would carry the target along under the held button.
-            sandbox.Tick(PointerOverUi || draggingUploadedTexture);
+            // also treated as scene input. A texture or picture-card drag counts as over the UI too,
+            // or Tick's drag-the-selection branch would carry the target along under the held button.
+            sandbox.Tick(PointerOverUi || draggingUploadedTexture || (draggingBehavior != GameBehavior.None && Mouse.current?.leftButton.isPressed == true));
             if (draggingUploadedTexture && Mouse.current != null && Mouse.current.leftButton.wasReleasedThisFrame)
             {
                 // The uploaded texture is applied only when it is released over the scene.

@@ -626,7 +626,7 @@ namespace TorreTor.UI
         bool IsPointerOverInterface(Vector2 point)
         {
             // Modal overlays cover the whole screen.
-            if (aboutModalOpen || giftCardModalOpen || walletModalOpen) return true;
+            if (aboutModalOpen || giftCardModalOpen || walletModalOpen || bugReportOpen) return true;
             // In Model Studio the whole screen counts as interface, except the viewport right of
             // 442 px and below the top bar during isolated modelling.
             if (panel == Panel.ModelStudio) return sandbox == null || !sandbox.IsolatedModellingActive || point.x < 442f || point.y < 68f;

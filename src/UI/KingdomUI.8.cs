@@ -93,6 +93,9 @@ namespace TorreTor.UI
                             // The wallet is loaded for the new user before analytics and the
                             // welcome notice, and all of them read accounts.Current.
                             wallet.LoadForUser(accounts.Current.username); analytics?.RecordSignup(accounts.Current.username); analytics?.StartSession(accounts.Current.username); securitySignupOpen = false; notifications.Add("Welcome!", "Signed in as " + accounts.Current.displayName + ".", "ACCOUNT");
+                            // As on sign-in, the password fields are cleared so a return to the
+                            // title screen does not show them filled in.
+                            authPassword = authConfirm = "";
                         }
                     }
                     else if (accounts.ResetPassword(recoveryUsername, securityAnswers, recoveryPassword, recoveryConfirm, out recoveryMessage))

@@ -53,6 +53,8 @@ namespace TorreTor.Tests
             Assert.Equal("Nova", Assert.Single(Analytics.Sessions).user);
             Assert.Equal(1, Analytics.SignupsLast7Days);
             Assert.True(new LocalAccountService().Login("nova", "secret1", out _));
+            Click("Log Out");
+            Assert.All(Display.Controls().Where(c => c.Kind == "password"), c => Assert.Equal("", c.Text));
         }
 
         [Fact]
@@ -118,9 +120,15 @@ namespace TorreTor.Tests
             Click("Log Out");
             Assert.True(Shows("ENTER MY KINGDOM"));
             Assert.False(Shows("MY WORLDS"));
+            // The editor's chrome goes with the account and comes back with the next one.
+            Assert.False(Shows("Crystals"));
+            Assert.DoesNotContain(Display.Controls(), c => c.Text == "PLAY" || c.Text == "PUBLISH");
             AnalyticsSession session = Assert.Single(Analytics.Sessions);
             Assert.NotNull(session.endedAt);
             Assert.True(session.durationSeconds > 0);
+            SignIn("KingdomAdmin", "admin123!");
+            Press("PLAY");
+            Assert.True(Sandbox.IsPlaytesting);
             Assert.Empty(Errors());
         }
     }

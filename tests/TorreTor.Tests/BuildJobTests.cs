@@ -13,15 +13,13 @@ namespace TorreTor.Tests
 
         void ClickAt(Vector2 p) => Player.ClickAt(p.x, p.y);
 
-        /// <summary>
-        /// Opens the pie menu on a piece: the right press selects it and opens the menu round the
-        /// pointer, and the release off the menu's centre button leaves it open.
-        /// </summary>
+        /// <summary>Opens the pie menu on a piece: a right-click selects it and opens the menu round the pointer.</summary>
         void OpenPieMenu(BuildPiece piece)
         {
             Vector2 p = At(piece);
-            Player.Drag(p.x, p.y, p.x + 65, p.y, 1);
+            Player.ClickAt(p.x, p.y, 1);
             Assert.True(Sandbox.ContextMenuOpen);
+            Assert.True(Shows("WIDEN"));
         }
 
         [Fact]

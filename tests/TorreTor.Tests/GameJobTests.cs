@@ -37,9 +37,15 @@ namespace TorreTor.Tests
             Assert.Equal(GameBehavior.Collectible, star.Behavior);
             Assert.Equal(0.6f, star.transform.position.y, 2);
             Assert.True(Shows("Pick a picture above"));
+            // A card dragged onto the world places its piece and carries nothing else along.
+            Vector3 starAt = star.transform.position;
+            Rect card = Shown("OUCH!").Rect;
+            Player.Drag(card.center.x, card.center.y, 900, 700);
+            Assert.Equal(GameBehavior.Hazard, Sandbox.Pieces.Last().Behavior);
+            Assert.Equal(starAt, star.transform.position);
             Click("MAKE ONE FOR ME");
             Assert.Equal(new[] { GameBehavior.PlayerSpawn, GameBehavior.Collectible, GameBehavior.Collectible, GameBehavior.Collectible, GameBehavior.Hazard, GameBehavior.Goal },
-                Sandbox.Pieces.Skip(1).Select(p => p.Behavior));
+                Sandbox.Pieces.Skip(2).Select(p => p.Behavior));
             Assert.Equal("Your first game is ready! Press Play, get the stars, and reach the trophy.", Sandbox.Status);
             Assert.Empty(Errors());
         }

@@ -120,6 +120,10 @@ namespace TorreTor.Tests
         {
             SignIn();
             Click("Report a bug");
+            // The modal keeps its typing and clicks from the editor: O would switch to orthographic.
+            Player.Run("mouse 960 600");
+            Player.Key("o");
+            Assert.False(Sandbox.WorldCamera.orthographic);
             TypeInto("SHORT TITLE", "Door stuck");
             TypeInto("WHAT HAPPENED", "Walk into the door");
             Press("TAKE SCREENSHOT"); Player.Frames(3);

@@ -58,9 +58,13 @@ namespace TorreTor.Tests
             Click("Shapes");
             BuildPiece cube = DragCube();
             Material material() => cube.GetComponent<Renderer>().material;
-            Player.Click(Display.Controls().Where(c => c.Tooltip != null && c.Tooltip.StartsWith("Paint Color")).ElementAt(2));
-            Press("APPLY TO SELECTED");
-            Near(new Color(1, .35f, .5f), material().color);
+            void ApplySwatch()
+            {
+                Player.Click(Display.Controls().Where(c => c.Tooltip != null && c.Tooltip.StartsWith("Paint Color")).ElementAt(2));
+                Press("APPLY TO SELECTED");
+                Near(new Color(1, .35f, .5f), material().color);
+            }
+            ApplySwatch();
 
             OpenColorStudio();
             float left = Shown("COLOR STUDIO").Rect.x;
@@ -73,6 +77,10 @@ namespace TorreTor.Tests
             Rect r = Display.Controls().First(c => c.Kind == "slider").Rect;
             Player.Drag(r.x + r.width * .75f, r.center.y, r.x - 20, r.center.y);
             Near(new Color(0, .375f, .375f), material().color);
+            // A swatch applied while the studio is open stays: the studio follows it.
+            ApplySwatch();
+            Player.Frames(2);
+            Near(new Color(1, .35f, .5f), material().color);
 
             Press("Brick");
             Assert.Equal("Brick", cube.TextureId);

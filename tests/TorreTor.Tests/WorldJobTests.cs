@@ -135,7 +135,8 @@ namespace TorreTor.Tests
             TypeInto("PASSWORD", "Crystal#42");
             TypeInto("CONFIRM PASSWORD", "Crystal#42");
             Click("CREATE CLOUD ACCOUNT");
-            Until(() => Shows("Signed in as nova"));
+            // The library loads after sign-in; PUBLISH waits for it, disabled.
+            Until(() => Shows("Signed in as nova") && Shown("PUBLISH THIS WORLD").Enabled);
             Click("⇪ PUBLISH THIS WORLD");
             Click("PUBLISH TO CLOUD");
             Until(() => Shows("Published! Everyone can find it in Explore → Cloud.") && Shows("by Crystal Builder"));

@@ -22,6 +22,7 @@ namespace UnityEngine
         internal Vector2 screenPosition;
 
         public Vector2 mousePosition => GuiPump.ToGui(screenPosition);
+        public bool isMouse => type is EventType.MouseDown or EventType.MouseUp or EventType.MouseMove or EventType.MouseDrag;
         public void Use() => type = EventType.Used;
     }
 
