@@ -363,6 +363,10 @@ namespace TorreTor.World
             BuildPiece created = CreateImportedPiece(mesh, IslandMeshMarker, data, groundMat, select: true);
             if (created != null)
             {
+                // CreateImportedPiece centres the mesh's bounds on the given position, but the
+                // mesh is built round the outline's average point, so the piece is put back on it
+                // to lie where it was drawn.
+                created.transform.position = data.position;
                 // Grass already lying under the new island is cleared before any new grass is
                 // scattered. The fresh patches are therefore not removed by this step.
                 ClearGrassUnderPiece(created);
@@ -393,6 +397,8 @@ namespace TorreTor.World
 
             int count = 0;
             const float step = 2.6f;
+            // The island's undo step was recorded before it was created, so the patches record none.
+            suppressHistory = true;
             // This walks the outline's bounding box in a grid, so the number of candidates grows
             // with the box area. Points outside the polygon are discarded below.
             for (float x = minX; x <= maxX; x += step)
@@ -405,12 +411,12 @@ namespace TorreTor.World
                     float sx = x + Random.Range(-0.91f, 0.91f);
                     float sz = z + Random.Range(-0.91f, 0.91f);
                     if (!PointInPolygonXZ(outline, sx, sz, 0.6f)) continue;
-                    // select: false, because the island itself was saved and the undo snapshot was
-                    // taken before this point. Each patch is not recorded separately.
+                    // select: false, because the island itself is the selection.
                     AddStylizedGrassPiece(new Vector3(sx, surfaceY, sz), null, select: false);
                     count++;
                 }
             }
+            suppressHistory = false;
             return count;
         }
 

@@ -568,8 +568,12 @@ namespace TorreTor.World
             WaterPenActive = false;
             waterPenPoints.Clear();
             DestroyWaterPenPreview();
-            if (CreateImportedPiece(mesh, OrganicWaterMeshMarker, data, BuildWaterMaterial(8f, CurrentWaterPreset), true) != null)
+            BuildPiece water = CreateImportedPiece(mesh, OrganicWaterMeshMarker, data, BuildWaterMaterial(8f, CurrentWaterPreset), true);
+            if (water != null)
             {
+                // The mesh is built round the outline's average point, and CreateImportedPiece
+                // centres its bounds instead, so it is put back to lie where it was drawn.
+                water.transform.position = data.position;
                 Status = $"Organic water rendered from {pointCount} shoreline points. It uses the current {WaterPresetName(CurrentWaterPreset)} style.";
             }
         }

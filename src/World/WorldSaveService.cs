@@ -25,8 +25,11 @@ namespace TorreTor.World
         public void Save(string id, string worldName, string description, string category, string creator, float worldWidth, float worldDepth, Vector3 groundCenter, GroundStyle groundStyle, WorldVisibility visibility, List<BuildPiece> pieces, List<GameLogicNode> logicNodes, Vector3 cameraFocus, float yaw, float pitch, float distance, EnvironmentSettings environment, ApplicationIdentity identity)
         {
             // Built as CaptureWorldData builds a snapshot, so a saved world reopens like an undo
-            // step restores one. The saving identity becomes the owner; none leaves it unowned.
-            WorldData data = new WorldData { id = id, worldName = worldName, description = description, category = category, creator = creator ?? "", worldWidth = worldWidth, worldDepth = worldDepth, groundCenter = groundCenter, groundStyle = groundStyle, visibility = visibility, savedAt = DateTime.UtcNow.ToString("O"), cameraFocus = cameraFocus, cameraYaw = yaw, cameraPitch = pitch, cameraDistance = distance, environment = environment?.Clone(), ownerIdentityId = identity?.identityId, ownerProvider = identity?.provider };
+            // step restores one. A world keeps the owner it has; the saving identity becomes the
+            // owner only of a world that has none, and no identity leaves it unowned.
+            WorldData saved = Load(id);
+            bool owned = !string.IsNullOrEmpty(saved?.ownerIdentityId);
+            WorldData data = new WorldData { id = id, worldName = worldName, description = description, category = category, creator = creator ?? "", worldWidth = worldWidth, worldDepth = worldDepth, groundCenter = groundCenter, groundStyle = groundStyle, visibility = visibility, savedAt = DateTime.UtcNow.ToString("O"), cameraFocus = cameraFocus, cameraYaw = yaw, cameraPitch = pitch, cameraDistance = distance, environment = environment?.Clone(), ownerIdentityId = owned ? saved.ownerIdentityId : identity?.identityId, ownerProvider = owned ? saved.ownerProvider : identity?.provider };
             foreach (BuildPiece piece in pieces.Where(piece => piece != null)) data.pieces.Add(piece.Capture());
             foreach (GameLogicNode node in logicNodes) data.logicNodes.Add(node.Clone());
             Write(id, ".json", path => File.WriteAllText(path, JsonUtility.ToJson(data, true)));

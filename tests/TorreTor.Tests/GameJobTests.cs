@@ -170,6 +170,8 @@ namespace TorreTor.Tests
             Assert.Equal("⏱ 68   ● Click to shoot", Sandbox.LogicHudText);
             Player.Drag(1100, 500, 1110, 500);
             Assert.NotNull(GameObject.Find("Game Logic Projectile"));
+            Click("STOP");
+            Assert.Null(GameObject.Find("Game Logic Projectile"));
             Assert.Empty(Errors());
         }
     }

@@ -209,6 +209,19 @@ namespace TorreTor.Tests
             Assert.Empty(Errors());
         }
 
+        /// <summary>The piece lies where it was drawn: its smoothed outline passes through each point clicked on the ground.</summary>
+        static void LiesOn((float x, float y)[] points, BuildPiece piece)
+        {
+            Vector3[] corners = piece.GetComponent<MeshFilter>().sharedMesh.vertices.Select(v => piece.transform.TransformPoint(v)).ToArray();
+            foreach ((float x, float y) in points)
+            {
+                Ray ray = Sandbox.WorldCamera.ScreenPointToRay(new Vector3(x, Screen.height - y));
+                new Plane(Vector3.up, Vector3.zero).Raycast(ray, out float d);
+                Vector3 clicked = ray.GetPoint(d);
+                Assert.Contains(corners, c => new Vector2(c.x - clicked.x, c.z - clicked.z).magnitude < 0.1f);
+            }
+        }
+
         [Fact]
         public void IslandPenAndWaterPenBuildWhatWasTraced()
         {
@@ -217,10 +230,12 @@ namespace TorreTor.Tests
             Mouse(300, 600);
             Player.Run("scroll -20");
             Click("DRAW ISLAND");
-            foreach ((float x, float y) in new[] { (800f, 400f), (1100f, 400f), (1100f, 700f), (800f, 700f) }) Player.ClickAt(x, y);
+            var triangle = new[] { (800f, 400f), (1200f, 400f), (800f, 750f) };
+            foreach ((float x, float y) in triangle) Player.ClickAt(x, y);
             Click("Finish");
-            Assert.StartsWith("Island created from 4 points with", Sandbox.Status);
+            Assert.StartsWith("Island created from 3 points with", Sandbox.Status);
             BuildPiece island = Sandbox.Pieces.First(p => p.ModelSourcePath == "Procedural:Island");
+            LiesOn(triangle, island);
             // The walkable top sits just above the ground, where the grass patches stand.
             Assert.Equal(0.03f, island.GetComponent<Renderer>().bounds.max.y, 2);
             Assert.Contains(Sandbox.Pieces, p => p.ModelSourcePath == "Procedural:Grass");
@@ -231,12 +246,17 @@ namespace TorreTor.Tests
             Mouse(200, 600);
             Player.Run("scroll -40");
             Click("DRAW ORGANIC WATER");
-            foreach ((float x, float y) in new[] { (800f, 400f), (1100f, 400f), (950f, 700f) }) Player.ClickAt(x, y);
+            foreach ((float x, float y) in triangle) Player.ClickAt(x, y);
             Player.Key("return");
             Assert.StartsWith("Organic water rendered from 3 shoreline points.", Sandbox.Status);
             BuildPiece water = Sandbox.Pieces.Single(p => p.ModelSourcePath == "Procedural:OrganicWater");
+            LiesOn(triangle, water);
             // The surface lies on the draw height, not lifted by its culling margin.
             Assert.Equal(0.06f, water.GetComponent<Renderer>().bounds.min.y, 3);
+            // One undo step each: the water, then the island with all its grass.
+            Player.Key("ctrl+z");
+            Player.Key("ctrl+z");
+            Assert.Empty(Sandbox.Pieces);
             Assert.Empty(Errors());
         }
 

@@ -116,6 +116,10 @@ namespace TorreTor.Tests
             Click("Log Out");
             SignIn("KingdomAdmin", "admin123!");
             Click("Worlds — create");
+            // Another account's save keeps the world its owner's.
+            Press("Open");
+            Click("Save — writes");
+            Click("Worlds — create");
             Click("🗑 Delete");
             Click("Confirm?");
             Assert.Equal("You can only delete a world you own.", Sandbox.Status);

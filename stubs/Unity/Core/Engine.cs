@@ -125,10 +125,13 @@ namespace UnityEngine.StandIn
             return list;
         }
 
+        // A later call can bring a timed destroy forward (Destroy(obj) after Destroy(obj, 8f)), never put it off.
         internal static void ScheduleDestroy(Object target, float delay)
         {
-            if (pendingDestroys.Any(d => ReferenceEquals(d.target, target))) return;
-            pendingDestroys.Add((target, Time.time + delay));
+            float at = Time.time + delay;
+            if (pendingDestroys.Any(d => ReferenceEquals(d.target, target) && d.at <= at)) return;
+            pendingDestroys.RemoveAll(d => ReferenceEquals(d.target, target));
+            pendingDestroys.Add((target, at));
         }
 
         internal static Coroutine StartCoroutine(MonoBehaviour owner, IEnumerator routine)
