@@ -146,6 +146,11 @@ namespace TorreTor.UI
                     accounts.Logout();
                     notificationPanel = false;
                     panel = Panel.Worlds;
+                    // Update refreshes nothing while signed out, so the chrome is hidden here
+                    // (RefreshToolkitChrome shows it after the next sign-in), and the Worlds list is
+                    // rebuilt for whoever signs in next.
+                    toolkitRoot.style.display = DisplayStyle.None;
+                    worldsListDirty = true;
                 });
 
                 giftCardButton = toolkitRoot.Q<Button>("btn-gift-card");
@@ -177,7 +182,9 @@ namespace TorreTor.UI
                     saveButton.text = "✓\nSave";
                     saveButton.AddToClassList("btn-pink");
                     RegisterTooltip(saveButton, "Save — writes your current world to local storage.");
-                    saveButton.clicked += () => sandbox.Save(accounts.Current?.displayName, accounts.CurrentIdentity);
+                    // Marks the list dirty, as the new-world buttons do, so the toolkit Worlds list
+                    // shows the saved world at once.
+                    saveButton.clicked += () => { sandbox.Save(accounts.Current?.displayName, accounts.CurrentIdentity); worldsListDirty = true; };
                 }
 
                 // The document and the ready flag are set last, so any exception before this point

@@ -115,12 +115,16 @@ namespace TorreTor.Tests
         public void LogOutEndsTheSessionAndShowsTheTitleScreen()
         {
             SignIn();
+            Click("Save — writes");
             Click("Log Out");
             Assert.True(Shows("ENTER MY KINGDOM"));
             Assert.False(Shows("MY WORLDS"));
             AnalyticsSession session = Assert.Single(Analytics.Sessions);
             Assert.NotNull(session.endedAt);
             Assert.True(session.durationSeconds > 0);
+            // The next account sees its own worlds, not the private one saved before.
+            SignIn("KingdomAdmin", "admin123!");
+            Assert.True(Shows("No saved worlds yet."));
             Assert.Empty(Errors());
         }
     }

@@ -3,6 +3,7 @@ using System.Linq;
 using TorreTor.UI;
 using UnityEngine;
 using UnityEngine.StandIn;
+using UnityEngine.UIElements;
 using Xunit;
 
 namespace TorreTor.Tests
@@ -64,11 +65,14 @@ namespace TorreTor.Tests
             Assert.True(Shows("Theme: Light"));
             Assert.Equal(KingdomUI.UiTheme.Light, Ui.CurrentUiTheme);
             Assert.Equal(1, PlayerPrefs.GetInt("UiTheme", -1));
+            // The chrome wears the layout and the new theme's sheet only.
+            Assert.Equal(new[] { "Layout", "Theme-Light" }, Ui.GetComponent<UIDocument>().rootVisualElement.styleSheets.Select(s => s.name));
 
             Click("Help —");
-            Assert.True(Shows("HOW TO PLAY"));
+            Assert.True(Shows("HOW TO PLAY") && Shows("12. SAVE YOUR WORK"));
             Click("Learning Center —");
-            Assert.True(Shows("GOOD 3D PRACTICES"));
+            Assert.True(Shows("GOOD 3D PRACTICES") && Shows("SAVE BEFORE YOU EXPERIMENT"));
+            Assert.False(Shows("HOW TO PLAY"));
 
             ClickButton("TOP");
             Assert.Equal("TOP", Sandbox.CameraViewLabel);

@@ -97,6 +97,6 @@ namespace TorreTor.Tests
         }
 
         /// <summary>Log lines of errors and exceptions the game wrote.</summary>
-        protected static string[] Errors() => Engine.Log.Where(l => l.StartsWith("Exception") || (l.StartsWith("Error") && !l.Contains("Staying on the old IMGUI"))).ToArray();
+        protected static string[] Errors() => Engine.Log.Where(l => l.StartsWith("Exception") || l.StartsWith("Error")).ToArray();
     }
 }

@@ -49,10 +49,16 @@ namespace TorreTor.Tests
             }
             // With no name typed, a template is named after itself and a plain world "Untitled World".
             TypeInto("Create as many worlds", "");
-            Click("Race");
+            // Popped out (↗), My Worlds floats over the other panels; docked again (↘), it shows on Worlds only.
+            Click("Pop out —");
+            Click("Shapes — place");
+            Assert.True(Shows("MY WORLDS — FLOATING"));
+            Press("🏎 Race");
             Assert.Equal("Racecar Rally", Sandbox.CurrentWorldName);
             Click("Start Blank");
             Assert.Equal("Untitled World", Sandbox.CurrentWorldName);
+            Click("Dock —");
+            Assert.False(Shows("MY WORLDS"));
             Assert.Empty(Errors());
         }
 
@@ -76,10 +82,10 @@ namespace TorreTor.Tests
                     Click("Shapes — place");
                 }
             }
-            // Saved again, the world is listed once, as it is now.
+            // Saved again from the Worlds panel, the world is listed once, as it is now.
+            Click("Worlds — create");
             Click("Save — writes");
             Assert.Equal("My First World saved (3 pieces, 0 logic icons, Private).", Sandbox.Status);
-            Click("Worlds — create");
             Assert.Equal("3 objects", Assert.Single(Display.Controls(), c => c.Text?.EndsWith(" objects") == true).Text);
             Click("Start Blank");
             Assert.Empty(Sandbox.Pieces);
@@ -108,7 +114,7 @@ namespace TorreTor.Tests
             Texture2D thumbnail = Sandbox.LoadWorldThumbnail(id);
             Assert.Equal((480, 270), (thumbnail.width, thumbnail.height));
             Assert.Equal(WorldVisibility.Public, Sandbox.ListWorlds().Single().visibility);
-            Click("Explore");
+            Click("Explore — browse");
             Exact("Sky Castle");
             Player.Key("escape");
             Assert.True(Shows("MY WORLDS"));

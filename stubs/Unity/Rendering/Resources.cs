@@ -1,4 +1,4 @@
-// Stand-in for Unity's engine: Resources reads the build's Resources folder (UXML views, PNG textures); missing art comes back as a blank placeholder.
+// Stand-in for Unity's engine: Resources reads the build's Resources folder (UXML views, USS style sheets, PNG textures); missing art comes back as a blank placeholder.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -37,6 +37,13 @@ namespace UnityEngine
                 VisualTreeAsset view = VisualTreeAsset.FromUxml(File.ReadAllText(file + ".uxml"));
                 view.name = name;
                 return view;
+            }
+            if (type == typeof(StyleSheet))
+            {
+                if (!File.Exists(file + ".uss")) return null;
+                StyleSheet sheet = StyleSheet.FromUss(File.ReadAllText(file + ".uss"));
+                sheet.name = name;
+                return sheet;
             }
             if (type == typeof(Texture2D))
             {
