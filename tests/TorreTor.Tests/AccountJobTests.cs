@@ -117,6 +117,7 @@ namespace TorreTor.Tests
         public void LogOutEndsTheSessionAndShowsTheTitleScreen()
         {
             SignIn();
+            Click("Save — writes");
             Click("Log Out");
             Assert.True(Shows("ENTER MY KINGDOM"));
             Assert.False(Shows("MY WORLDS"));
@@ -126,7 +127,9 @@ namespace TorreTor.Tests
             AnalyticsSession session = Assert.Single(Analytics.Sessions);
             Assert.NotNull(session.endedAt);
             Assert.True(session.durationSeconds > 0);
+            // The next account sees its own worlds, not the private one saved before.
             SignIn("KingdomAdmin", "admin123!");
+            Assert.True(Shows("No saved worlds yet."));
             Press("PLAY");
             Assert.True(Sandbox.IsPlaytesting);
             Assert.Empty(Errors());
