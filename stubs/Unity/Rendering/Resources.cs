@@ -38,13 +38,7 @@ namespace UnityEngine
                 view.name = name;
                 return view;
             }
-            if (type == typeof(StyleSheet))
-            {
-                if (!File.Exists(file + ".uss")) return null;
-                StyleSheet sheet = StyleSheet.FromUss(File.ReadAllText(file + ".uss"));
-                sheet.name = name;
-                return sheet;
-            }
+            if (type == typeof(StyleSheet)) return File.Exists(file + ".uss") ? new StyleSheet { name = name } : null;
             if (type == typeof(Texture2D))
             {
                 var texture = new Texture2D(4, 4) { name = name };

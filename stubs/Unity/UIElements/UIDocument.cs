@@ -2,7 +2,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using UnityEngine.StandIn;
 
@@ -15,24 +14,8 @@ namespace UnityEngine.UIElements
         public PanelScaleMode scaleMode;
     }
 
-    /// <summary>A style sheet asset (.uss): its rules, each a selector and its properties as written. Nothing applies them: there is no layout engine.</summary>
-    public class StyleSheet : ScriptableObject
-    {
-        internal readonly List<(string selector, Dictionary<string, string> properties)> rules = new List<(string, Dictionary<string, string>)>();
-
-        internal static StyleSheet FromUss(string text)
-        {
-            var sheet = new StyleSheet();
-            foreach (Match rule in Regex.Matches(Regex.Replace(text, @"/\*.*?\*/", "", RegexOptions.Singleline), @"([^{}]+)\{([^{}]*)\}"))
-            {
-                var properties = new Dictionary<string, string>();
-                foreach (string[] p in rule.Groups[2].Value.Split(';').Select(p => p.Split(':', 2)).Where(p => p.Length == 2))
-                    properties[p[0].Trim()] = p[1].Trim();
-                sheet.rules.Add((rule.Groups[1].Value.Trim(), properties));
-            }
-            return sheet;
-        }
-    }
+    /// <summary>A style sheet asset (.uss), known by its name. Nothing applies its rules: there is no layout engine.</summary>
+    public class StyleSheet : ScriptableObject { }
 
     /// <summary>A UXML view: element types (Button, Label, TextField, anything else a VisualElement) with their name, text and class.</summary>
     public class VisualTreeAsset : ScriptableObject
