@@ -35,6 +35,10 @@ namespace TorreTor.Economy
     {
         string activeUser;
         /// <summary>
+        /// Set when the user's wallet file exists but could not be read; Save then leaves it as it is.
+        /// </summary>
+        bool storeUnreadable;
+        /// <summary>
         /// Each user has a separate wallet file named from the sanitized user name.
         /// </summary>
         string StorePath => Path.Combine(Application.persistentDataPath, "TorreTor", "Wallets", SafeFileName(activeUser) + ".json");
@@ -43,11 +47,12 @@ namespace TorreTor.Economy
 
         /// <summary>
         /// Blank names map to "guest". Resets balance and history before loading so nothing leaks
-        /// between users.
+        /// between users. A stored wallet that cannot be read is not overwritten by this session.
         /// </summary>
         public void LoadForUser(string username)
         {
             activeUser = string.IsNullOrWhiteSpace(username) ? "guest" : username.Trim();
+            storeUnreadable = false;
             Balance = 7500;
             Transactions.Clear();
             try
@@ -63,7 +68,7 @@ namespace TorreTor.Economy
                 }
                 else Record(CrystalTransactionType.Purchase, 7500, "Welcome balance", "Starter Crystals");
             }
-            catch (Exception ex) { Debug.LogWarning("Wallet load failed: " + ex.Message); }
+            catch (Exception ex) { storeUnreadable = true; Debug.LogWarning("Wallet load failed: " + ex.Message); }
         }
         /// <summary>
         /// Non-positive amounts are ignored; no overflow check on the addition.
@@ -98,8 +103,8 @@ namespace TorreTor.Economy
         }
         void Save()
         {
-            // Nothing is saved before LoadForUser sets a user.
-            if (string.IsNullOrEmpty(activeUser)) return;
+            // Nothing is saved before LoadForUser sets a user, nor over a wallet it could not read.
+            if (string.IsNullOrEmpty(activeUser) || storeUnreadable) return;
             try
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(StorePath));

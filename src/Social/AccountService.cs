@@ -97,11 +97,16 @@ namespace TorreTor.Social
         /// account and sign-up cannot create both.
         /// </summary>
         readonly Dictionary<string, PlayerAccount> accounts = new(StringComparer.OrdinalIgnoreCase);
+        /// <summary>
+        /// Set when the accounts file exists but could not be read; Save then leaves it as it is.
+        /// </summary>
+        bool storeUnreadable;
 
         public LocalAccountService()
         {
             // A missing, unreadable or malformed file leaves the dictionary empty instead of
-            // failing construction; the seeded accounts below are then recreated.
+            // failing construction; the seeded accounts below are then recreated. A file that
+            // exists but cannot be read is never overwritten, so its accounts are not lost.
             try
             {
                 if (File.Exists(PathName))
@@ -114,7 +119,7 @@ namespace TorreTor.Social
 
                 
             }
-            catch { }
+            catch { storeUnreadable = true; }
             string now = DateTime.UtcNow.ToString("O");
             // Seed accounts are added only when absent, so a stored account with the same name
             // keeps its own password and flags.
@@ -212,12 +217,13 @@ namespace TorreTor.Social
             for (int i = 0; i < a.Length; i++) diff |= a[i] ^ b[i];
             return diff == 0;
         }
-        void Save()
+        bool Save()
         {
-            // Write failures are swallowed; in-memory changes stay but are lost on restart, and
-            // callers still report success.
-            try { Directory.CreateDirectory(Path.GetDirectoryName(PathName)); File.WriteAllText(PathName, JsonUtility.ToJson(new AccountStore { accounts = new List<PlayerAccount>(accounts.Values) }, true)); }
-            catch { }
+            // Says whether the file was written; sign-up, password reset, ban and delete report a
+            // failure, while a sign-in keeps going without its last-login time on disk.
+            if (storeUnreadable) return false;
+            try { Directory.CreateDirectory(Path.GetDirectoryName(PathName)); File.WriteAllText(PathName, JsonUtility.ToJson(new AccountStore { accounts = new List<PlayerAccount>(accounts.Values) }, true)); return true; }
+            catch { return false; }
         }
         public bool Login(string username, string password, out string error)
         {
@@ -282,7 +288,9 @@ namespace TorreTor.Social
                 createdAt = now,
                 lastLoginAt = now
             };
-            accounts[username] = Current; Save(); error = ""; return true;
+            accounts[username] = Current;
+            if (!Save()) { accounts.Remove(username); Current = null; error = "Your account could not be saved. Try again."; return false; }
+            error = ""; return true;
         }
         public string[] GetSecurityQuestions(string username, out string error)
         {
@@ -308,7 +316,10 @@ namespace TorreTor.Social
                 account.securityAnswerHashes = answers.Select(answer => Hash((answer ?? "").Trim().ToLowerInvariant())).ToArray();
             // On success the error text carries a confirmation message, not an empty string as the
             // other methods return.
-            account.passwordHash = Hash(password); Save(); error = "Password changed. You can now sign in."; return true;
+            string previousHash = account.passwordHash;
+            account.passwordHash = Hash(password);
+            if (!Save()) { account.passwordHash = previousHash; error = "The new password could not be saved. Try again."; return false; }
+            error = "Password changed. You can now sign in."; return true;
         }
 
                 public bool SetBan(string username, bool banned, string reason, out string error)
@@ -322,7 +333,7 @@ namespace TorreTor.Social
             // Unbanning clears the time and reason to empty strings, not null.
             account.bannedAt = banned ? DateTime.UtcNow.ToString("O") : "";
             account.banReason = banned ? (reason ?? "").Trim() : "";
-            Save();
+            if (!Save()) { error = "Changed for this session only: the accounts file could not be saved."; return false; }
             error = "";
             return true;
         }
@@ -339,7 +350,7 @@ namespace TorreTor.Social
             account.isBanned = false;
             account.bannedAt = "";
             account.banReason = "";
-            Save();
+            if (!Save()) { error = "Changed for this session only: the accounts file could not be saved."; return false; }
             error = "";
             return true;
         }

@@ -26,6 +26,10 @@ namespace TorreTor.World
         /// Resolves to persistentDataPath/TorreTor/avatar_looks.json.
         /// </summary>
         private string PathName => Path.Combine(Application.persistentDataPath, "TorreTor", "avatar_looks.json");
+        /// <summary>
+        /// Set by the last List when the file exists but could not be read; Persist then leaves it as it is.
+        /// </summary>
+        private bool storeUnreadable;
 
         /// <summary>
         /// A missing file, unreadable file or bad JSON gives an empty list. Only a read failure is
@@ -33,6 +37,7 @@ namespace TorreTor.World
         /// </summary>
         public List<SavedAvatarLook> List()
         {
+            storeUnreadable = false;
             try
             {
                 if (File.Exists(PathName))
@@ -41,14 +46,14 @@ namespace TorreTor.World
                     if (store?.looks != null) return store.looks;
                 }
             }
-            catch (Exception exception) { Debug.LogWarning("Could not load saved avatar looks: " + exception.Message); }
+            catch (Exception exception) { storeUnreadable = true; Debug.LogWarning("Could not load saved avatar looks: " + exception.Message); }
             return new List<SavedAvatarLook>();
         }
 
         public void Save(string name, AvatarAppearance appearance)
         {
-            // If loading fails, the list starts empty, so this write replaces the file with only
-            // the new look.
+            // If loading fails, the list starts empty and the write below is skipped, so the
+            // stored looks are not replaced by only the new look.
             List<SavedAvatarLook> looks = List();
             // The newest look goes first. A blank name becomes "My Look". savedAt is UTC in
             // round-trip "O" format. A null appearance throws here.
@@ -65,10 +70,12 @@ namespace TorreTor.World
         }
 
         /// <summary>
-        /// Write failures are only logged; callers get no signal.
+        /// Write failures are only logged, as is the read failure that skips the write; callers get
+        /// no signal.
         /// </summary>
         private void Persist(List<SavedAvatarLook> looks)
         {
+            if (storeUnreadable) return;
             try
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(PathName));

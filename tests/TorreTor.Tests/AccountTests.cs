@@ -1,3 +1,4 @@
+using System.IO;
 using TorreTor.Social;
 using Xunit;
 
@@ -34,6 +35,12 @@ namespace TorreTor.Tests
 
             // The new account is on disk: a fresh service signs it in.
             Assert.True(new LocalAccountService().Login("nova", "secret1", out _));
+
+            // A file that can't be read is kept as it is, and a sign-up that can't be saved is refused.
+            string path = DataPath("TorreTor", "accounts.json"), broken = File.ReadAllText(path).Substring(0, 40);
+            File.WriteAllText(path, broken);
+            Assert.False(SignUp(new LocalAccountService(), "Lyra", "", "secret1", "secret1", Questions, out error));
+            Assert.Equal(broken, File.ReadAllText(path));
         }
 
         [Fact]

@@ -1,3 +1,4 @@
+using System.IO;
 using TorreTor.World;
 using UnityEngine;
 using Xunit;
@@ -24,6 +25,13 @@ namespace TorreTor.Tests
             var left = saves.List();
             Assert.Single(left);
             Assert.Equal("Party", left[0].name);
+
+            // A looks file that can't be read is not replaced by a save or a delete.
+            string path = DataPath("TorreTor", "avatar_looks.json"), broken = File.ReadAllText(path).Substring(0, 40);
+            File.WriteAllText(path, broken);
+            saves.Save("Other", look);
+            saves.Delete(left[0].id);
+            Assert.Equal(broken, File.ReadAllText(path));
         }
     }
 }

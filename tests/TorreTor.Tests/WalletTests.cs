@@ -33,6 +33,13 @@ namespace TorreTor.Tests
             var again = new CrystalWallet();
             again.LoadForUser("Builder");
             Assert.Equal(1, again.Transactions[0].receiptResendCount);
+
+            // A wallet file that can't be read is not overwritten by the next transaction.
+            string path = DataPath("TorreTor", "Wallets", "Builder.json"), broken = File.ReadAllText(path).Substring(0, 40);
+            File.WriteAllText(path, broken);
+            again.LoadForUser("Builder");
+            again.Credit(100, CrystalTransactionType.Purchase, "Crystals");
+            Assert.Equal(broken, File.ReadAllText(path));
         }
     }
 }
