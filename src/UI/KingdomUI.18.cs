@@ -127,49 +127,57 @@ namespace TorreTor.UI
             // The camera pose is saved so it can be restored once the flyby ends; the override
             // flag keeps other camera control from moving it in the meantime.
             Vector3 originalPosition = camera.transform.position; Quaternion originalRotation = camera.transform.rotation; float originalFov = camera.fieldOfView;
-            // Each export gets its own timestamped folder, so repeated exports never overwrite
-            // earlier frames. The folder is created only when exporting.
-            string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyVideos), "TorreTor", "Cinematics", DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss"));
-            if (exportFrames) Directory.CreateDirectory(folder);
-            // At least two frames are forced so the divisor (totalFrames - 1) in the progress
-            // formula is never zero. Example: 10 seconds at 24 fps gives 240 frames.
-            int fps = 24; int totalFrames = Mathf.Max(2, Mathf.RoundToInt(duration * fps));
-            // UI is hidden for the whole run so exported frames and the preview show only the
-            // world; it is restored only after the loop ends.
-            hideUIForScreenshot = true;
-            for (int frame = 0; frame < totalFrames; frame++)
+            // From here on a failure (a full disk, a denied folder) still gives back the UI, the
+            // camera and the buttons: the finally runs when the export throws as well.
+            try
             {
-                // Progress runs from 0 on the first frame to (waypoint count - 1) on the last, so
-                // the integer part picks the segment. Example: 3 waypoints and 49 frames give
-                // frame 24 a progress of 24/48*2 = 1.0, the start of segment 1.
-                float progress = frame / (float)(totalFrames - 1) * (cinemaWaypoints.Count - 1);
-                // On the last frame progress equals count - 1, which would index past the final
-                // pair; clamping to count - 2 keeps segment + 1 in range and yields t = 1 at the
-                // last waypoint.
-                int segment = Mathf.Min(cinemaWaypoints.Count - 2, Mathf.FloorToInt(progress));
-                // SmoothStep eases in and out of every waypoint, so the camera briefly slows at
-                // each point instead of moving at constant speed across segment joins.
-                float t = Mathf.SmoothStep(0, 1, progress - segment);
-                CinemaWaypoint a = cinemaWaypoints[segment], b = cinemaWaypoints[segment + 1];
-                camera.transform.SetPositionAndRotation(Vector3.Lerp(a.position, b.position, t), Quaternion.Slerp(a.rotation, b.rotation, t));
-                camera.fieldOfView = Mathf.Lerp(a.fieldOfView, b.fieldOfView, t);
-                // Capture waits for end of frame so the screenshot shows the camera pose set above
-                // and is taken after rendering has finished.
-                yield return new WaitForEndOfFrame();
-                if (exportFrames)
+                // Each export gets its own timestamped folder, so repeated exports never overwrite
+                // earlier frames. The folder is created only when exporting.
+                string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyVideos), "TorreTor", "Cinematics", DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss"));
+                if (exportFrames) Directory.CreateDirectory(folder);
+                // At least two frames are forced so the divisor (totalFrames - 1) in the progress
+                // formula is never zero. Example: 10 seconds at 24 fps gives 240 frames.
+                int fps = 24; int totalFrames = Mathf.Max(2, Mathf.RoundToInt(duration * fps));
+                // UI is hidden for the whole run so exported frames and the preview show only the
+                // world; it is restored only after the loop ends (or fails).
+                hideUIForScreenshot = true;
+                for (int frame = 0; frame < totalFrames; frame++)
                 {
-                    Texture2D shot = ScreenCapture.CaptureScreenshotAsTexture();
-                    // Five-digit zero padding keeps the files in frame order when sorted by name,
-                    // which editing tools need for image sequences.
-                    File.WriteAllBytes(Path.Combine(folder, "frame_" + frame.ToString("D5") + ".png"), shot.EncodeToPNG());
-                    // The captured texture is destroyed each frame; otherwise every frame of the
-                    // export would leave a full-screen texture in memory.
-                    Destroy(shot); cinemaExportedFrames = frame + 1;
+                    // Progress runs from 0 on the first frame to (waypoint count - 1) on the last, so
+                    // the integer part picks the segment. Example: 3 waypoints and 49 frames give
+                    // frame 24 a progress of 24/48*2 = 1.0, the start of segment 1.
+                    float progress = frame / (float)(totalFrames - 1) * (cinemaWaypoints.Count - 1);
+                    // On the last frame progress equals count - 1, which would index past the final
+                    // pair; clamping to count - 2 keeps segment + 1 in range and yields t = 1 at the
+                    // last waypoint.
+                    int segment = Mathf.Min(cinemaWaypoints.Count - 2, Mathf.FloorToInt(progress));
+                    // SmoothStep eases in and out of every waypoint, so the camera briefly slows at
+                    // each point instead of moving at constant speed across segment joins.
+                    float t = Mathf.SmoothStep(0, 1, progress - segment);
+                    CinemaWaypoint a = cinemaWaypoints[segment], b = cinemaWaypoints[segment + 1];
+                    camera.transform.SetPositionAndRotation(Vector3.Lerp(a.position, b.position, t), Quaternion.Slerp(a.rotation, b.rotation, t));
+                    camera.fieldOfView = Mathf.Lerp(a.fieldOfView, b.fieldOfView, t);
+                    // Capture waits for end of frame so the screenshot shows the camera pose set above
+                    // and is taken after rendering has finished.
+                    yield return new WaitForEndOfFrame();
+                    if (exportFrames)
+                    {
+                        Texture2D shot = ScreenCapture.CaptureScreenshotAsTexture();
+                        // Five-digit zero padding keeps the files in frame order when sorted by name,
+                        // which editing tools need for image sequences.
+                        File.WriteAllBytes(Path.Combine(folder, "frame_" + frame.ToString("D5") + ".png"), shot.EncodeToPNG());
+                        // The captured texture is destroyed each frame; otherwise every frame of the
+                        // export would leave a full-screen texture in memory.
+                        Destroy(shot); cinemaExportedFrames = frame + 1;
+                    }
                 }
             }
-            hideUIForScreenshot = false;
-            camera.transform.SetPositionAndRotation(originalPosition, originalRotation); camera.fieldOfView = originalFov;
-            sandbox.CinematicCameraOverride = false; cinemaBusy = false;
+            finally
+            {
+                hideUIForScreenshot = false;
+                camera.transform.SetPositionAndRotation(originalPosition, originalRotation); camera.fieldOfView = originalFov;
+                sandbox.CinematicCameraOverride = false; cinemaBusy = false;
+            }
             ShowToast(exportFrames ? "Exported " + cinemaExportedFrames + " frames to Videos / TorreTor / Cinematics." : "Flyby preview complete.");
         }
         void OpenGiftCardPurchase()
@@ -195,7 +203,7 @@ namespace TorreTor.UI
             GUI.Label(new Rect(x + 24, y + 18, width - 90, 32), "CRYSTAL WALLET", title);
             if (GUI.Button(new Rect(x + width - 54, y + 14, 36, 34), "X")) walletModalOpen = false;
             GUI.Box(new Rect(x + 24, y + 62, width - 48, 78), "◆ " + Crystals.ToString("N0") + "\nAVAILABLE CRYSTALS", selectedButton);
-            GUI.Label(new Rect(x + 24, y + 154, width - 48, 22), "TRANSACTION HISTORY", new GUIStyle(title) { fontSize = CurrentStyleVersion });
+            GUI.Label(new Rect(x + 24, y + 154, width - 48, 22), "TRANSACTION HISTORY", new GUIStyle(title) { fontSize = 16 });
             Rect viewport = new Rect(x + 24, y + 184, width - 48, height - 266);
             float rowHeight = 112f;
             float contentHeight = Mathf.Max(viewport.height, wallet.Transactions.Count * rowHeight + 8f);
@@ -266,7 +274,7 @@ namespace TorreTor.UI
             else GUI.Box(imageRect, "TORRETOR WORLD\nDIGITAL GIFT CARD", selectedButton);
 
             float controlX = imageRect.xMax + 22, controlWidth = x + width - controlX - 24;
-            GUI.Label(new Rect(controlX, y + 70, controlWidth, 24), "CHOOSE AN AMOUNT", new GUIStyle(title) { fontSize = CurrentStyleVersion });
+            GUI.Label(new Rect(controlX, y + 70, controlWidth, 24), "CHOOSE AN AMOUNT", new GUIStyle(title) { fontSize = 16 });
             decimal[] amounts = { 25m, 50m, 100m };
             for (int i = 0; i < amounts.Length; i++)
             {

@@ -209,6 +209,27 @@ namespace TorreTor.Tests
         }
 
         [Fact]
+        public void CinemaExportThatCannotWriteGivesTheEditorBack()
+        {
+            // A file stands where the export's folder would go, so the frames cannot be written.
+            string videos = Path.Combine(Root, "videos");
+            Directory.CreateDirectory(videos);
+            File.WriteAllText(Path.Combine(videos, "TorreTor"), "");
+            Environment.SetEnvironmentVariable("XDG_VIDEOS_DIR", videos);
+            try
+            {
+                Click("Cinema —");
+                Click("ADD CAMERA POINT");
+                Click("ADD CAMERA POINT");
+                Click("EXPORT FRAMES");
+                Player.Frames(5);
+                Assert.True(Enabled("EXPORT FRAMES") && Enabled("ADD CAMERA POINT"));
+                Assert.False(Sandbox.CinematicCameraOverride);
+            }
+            finally { Environment.SetEnvironmentVariable("XDG_VIDEOS_DIR", null); }
+        }
+
+        [Fact]
         public void CinemaNeedsTwoPointsAndADurationFrom2To30()
         {
             Click("Cinema —");
