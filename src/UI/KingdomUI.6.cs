@@ -152,7 +152,8 @@ namespace TorreTor.UI
                 if (panel == Panel.Worlds) { if (!worldsPanelReady) DrawWorldsPanel(); }
                 else if (panel == Panel.Build) DrawBuildPanel();
                 else if (panel == Panel.City) DrawCityPanel();
-                else DrawGamePanel();
+                // Game only: Help, Learning, Social or Market with their column collapsed reach here too.
+                else if (panel == Panel.Game) DrawGamePanel();
 
                 GUI.matrix = toolTransform;
             }
@@ -238,7 +239,7 @@ namespace TorreTor.UI
                     PlayerPrefs.Save();
                 }
             }
-            if (panel != Panel.Market && panel != Panel.Avatar && panel != Panel.Admin && panel != Panel.Social && panel != Panel.Explore && panel != Panel.ModelBrowser)
+            if (panel != Panel.Market && panel != Panel.Avatar && panel != Panel.Admin && panel != Panel.Social && panel != Panel.Explore && panel != Panel.ModelBrowser && panel != Panel.ModelStudio && panel != Panel.SceneManager && panel != Panel.Environment && panel != Panel.Lighting && panel != Panel.Cinema && panel != Panel.Gallery)
                 GUI.Label(new Rect(panelWidth + 24, 78, 760, 22), sandbox.IsPlaytesting ? "PLAYTEST: WASD move  •  Space jump  •  Reach the green goal!" : "3D: Alt+MMB orbit • MMB pan • Fast wheel zoom • W/E/R tools • F frame • O ortho • Numpad 1/3/7 views • 1 scene stats • 5 color studio • 7 street lamps", small);
             // The toast is centred, 320 px wide, and shown until the toastUntil time passes.
             if (Time.time < toastUntil) GUI.Box(new Rect(Screen.width / 2 - 160, 84, 320, 42), toast, selectedButton);

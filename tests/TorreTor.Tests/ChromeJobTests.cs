@@ -70,6 +70,9 @@ namespace TorreTor.Tests
 
             Click("Help —");
             Assert.True(Shows("HOW TO PLAY") && Shows("12. SAVE YOUR WORK"));
+            // A collapsed Help column leaves the view clear: no Game panel in its place.
+            Press("›");
+            Assert.False(Shows("HOW TO PLAY") || Shows("MAKE A GAME"));
             Click("Learning Center —");
             Assert.True(Shows("GOOD 3D PRACTICES") && Shows("SAVE BEFORE YOU EXPERIMENT"));
             Assert.False(Shows("HOW TO PLAY"));
