@@ -347,6 +347,8 @@ namespace TorreTor.UI
                 aiModelStatus = "No AI model provider is configured yet. Set CK_AI_MODEL_ENDPOINT to your image-to-3D service adapter.";
                 yield break;
             }
+            // The reference image is read below; without one the job stops here, before the flag.
+            if (!File.Exists(aiModelImagePath)) { aiModelStatus = "Choose a reference image first."; yield break; }
             aiModelGenerating = true;
             aiModelStatus = "Uploading reference and starting generation…";
             var form = new List<IMultipartFormSection>
@@ -373,9 +375,11 @@ namespace TorreTor.UI
                     aiModelGenerating = false;
                     yield break;
                 }
-                var response = JsonUtility.FromJson<AiModelResponse>(request.downloadHandler.text);
+                AiModelResponse response = null;
+                try { response = JsonUtility.FromJson<AiModelResponse>(request.downloadHandler.text); } catch (Exception) { }
                 // The adapter must return JSON with a model_url field. JsonUtility fills fields by
-                // name, so a different key leaves model_url empty.
+                // name, so a different key leaves model_url empty, and a body that is not JSON
+                // leaves response null.
                 if (response == null || string.IsNullOrWhiteSpace(response.model_url))
                 {
                     aiModelStatus = "The provider did not return a model_url. Configure the adapter to return { model_url: ... }.";

@@ -67,8 +67,11 @@ namespace TorreTor.UI
                 // chrome draws at constant pixel size either way.
                 panelSettings.scaleMode = PanelScaleMode.ConstantPixelSize;
 
-                // Reuse a UIDocument already on this object instead of adding a second one.
-                createdDocument = gameObject.GetComponent<UIDocument>() ?? gameObject.AddComponent<UIDocument>();
+                // Reuse a UIDocument already on this object instead of adding a second one. The
+                // engine's == is used, not ??, which would take the Editor's stand-in for a
+                // missing component as a real one.
+                createdDocument = gameObject.GetComponent<UIDocument>();
+                if (createdDocument == null) createdDocument = gameObject.AddComponent<UIDocument>();
                 createdDocument.panelSettings = panelSettings;
                 // A high sorting order keeps this panel drawn above other UI Toolkit documents
                 // with lower orders.

@@ -364,7 +364,7 @@ namespace TorreTor.UI
                 int cloud = Mathf.Abs(variant) % 4;
                 int column = cloud % 2;
                 int row = cloud / 2;
-                var uv = new Rect(column * 0.5f, (1 - row) * 0.5f - 0.5f, 0.5f, 0.5f);
+                var uv = new Rect(column * 0.5f, (1 - row) * 0.5f, 0.5f, 0.5f);
                 GUI.DrawTextureWithTexCoords(new Rect(x - width * 0.5f, y - height * 0.5f, width, height), cloudSpriteSheet, uv, true);
             }
             else if (realisticCloudTextures != null && realisticCloudTextures.Length > 0)
@@ -462,10 +462,10 @@ namespace TorreTor.UI
             // Save is pinned near the bottom, and the nav buttons are spread in the space above
             // it.
             float saveY = Screen.height - 60f - IslandOverlayHeight;
-            // Twelve buttons share the height from y = 80 down to 12 px above Save, eight steps in
-            // that span. Each step is kept between 40 and 52 px. On short screens the lower
-            // buttons can reach past Save.
-            float step = Mathf.Clamp((saveY - 12f - 80f) / 8f, 40f, 52f);
+            // Twelve buttons share the height from y = 80 down to 12 px above Save, eleven steps
+            // and the last button's height in that span. Each step is kept between 40 and 52 px.
+            // On short screens the lower buttons can reach past Save.
+            float step = Mathf.Clamp((saveY - 12f - 80f - IslandOverlayHeight) / 11f, 40f, 52f);
             float startY = 80f;
             NavButton(new Rect(24f, startY, 108f, IslandOverlayHeight), "◫\nWorlds", Panel.Worlds, new Color(0.29f, 0.56f, 0.85f), "Worlds — create, open, and delete your saved worlds.");
             startY += step;
