@@ -170,9 +170,8 @@ namespace TorreTor.UI {
                 GUI.backgroundColor=oldColor;
             }
             int skyboxRows=Mathf.CeilToInt(skyboxCatalog.Length/2f);
-            // CurrentStyleVersion is added to the water section's y position, so its value shifts
-            // every control below it.
-            int waterY=1248+skyboxRows*46+CurrentStyleVersion;
+            // The water section starts 16 px below the last skybox row.
+            int waterY=1248+skyboxRows*46+16;
             GUI.Label(new Rect(8,waterY,212,22),"🌊 WATER STYLE",small);
             var waterPresets=new[]{SandboxController.WaterPreset.Ocean,SandboxController.WaterPreset.Tropical,SandboxController.WaterPreset.Lagoon,SandboxController.WaterPreset.Murky,SandboxController.WaterPreset.Moonlit,SandboxController.WaterPreset.OpenSea,SandboxController.WaterPreset.RoughSea};
             var waterNames=new[]{"Ocean","Tropical","Lagoon","Murky","Moonlit","Open Sea","Rough Sea"};

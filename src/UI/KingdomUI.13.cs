@@ -134,6 +134,7 @@ namespace TorreTor.UI
                 {
                     avatarCategory = tab.category;
                     avatarLooksOpen = false;
+                    avatarSpawnsOpen = false;
                 }
                 GUI.backgroundColor = previousBg;
                 tabY += tabSpacing;

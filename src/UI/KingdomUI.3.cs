@@ -93,8 +93,9 @@ namespace TorreTor.UI
             if (request.result != UnityWebRequest.Result.Success) { aiDesignStatus = "Image generation failed: " + request.error; aiDesignGenerating = false; yield break; }
             // JsonUtility fills fields by exact name, so the response must carry a top-level
             // "image_url" string. If that field is absent, image_url stays empty and the check
-            // below catches it.
-            AiImageResponse result = JsonUtility.FromJson<AiImageResponse>(request.downloadHandler.text);
+            // below catches it; a body that is not JSON at all leaves result null for it.
+            AiImageResponse result = null;
+            try { result = JsonUtility.FromJson<AiImageResponse>(request.downloadHandler.text); } catch (Exception) { }
             if (result == null || string.IsNullOrWhiteSpace(result.image_url)) { aiDesignStatus = "The provider adapter must return { image_url: ... }."; aiDesignGenerating = false; yield break; }
             using UnityWebRequest image = UnityWebRequest.Get(result.image_url);
             yield return image.SendWebRequest();
@@ -103,8 +104,10 @@ namespace TorreTor.UI
             // native memory that is not freed by dropping the reference.
             if (aiDesignPreview != null) Destroy(aiDesignPreview);
             // The 2×2 size is only a starting size. LoadImage resizes the texture to the
-            // downloaded PNG or JPG's real dimensions.
-            aiDesignPreview = new Texture2D(2, 2); aiDesignPreview.LoadImage(image.downloadHandler.data);
+            // downloaded PNG or JPG's real dimensions; bytes it cannot decode are neither saved
+            // nor offered.
+            aiDesignPreview = new Texture2D(2, 2);
+            if (!aiDesignPreview.LoadImage(image.downloadHandler.data)) { Destroy(aiDesignPreview); aiDesignPreview = null; aiDesignStatus = "The provider's image is not a PNG or JPG."; aiDesignGenerating = false; yield break; }
             string folder = Path.Combine(Application.persistentDataPath, "TorreTor", "AIDesigns");
             // CreateDirectory does nothing if the folder already exists, so it is safe to call on
             // every generation.

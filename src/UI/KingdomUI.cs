@@ -388,6 +388,8 @@ namespace TorreTor.UI
             if (!File.Exists(path) && thumbnail) path = PhotoPath(photo);
             try
             {
+                // Read first, so a file deleted or locked since the index loaded leaves no texture.
+                byte[] bytes = File.ReadAllBytes(path);
                 // The 2x2 size is only a placeholder; LoadImage resizes the texture to the decoded
                 // PNG.
                 var texture = new Texture2D(2, 2, TextureFormat.RGBA32, false)
@@ -395,7 +397,7 @@ namespace TorreTor.UI
                 texture.wrapMode = TextureWrapMode.Clamp; texture.filterMode = FilterMode.Bilinear;
                 // A failed decode destroys the placeholder so no empty texture stays alive, and
                 // nothing is cached for it.
-                if (!texture.LoadImage(File.ReadAllBytes(path))) { UnityEngine.Object.Destroy(texture); return null; }
+                if (!texture.LoadImage(bytes)) { UnityEngine.Object.Destroy(texture); return null; }
                 galleryTextures[key] = texture;
                 return texture;
             }
