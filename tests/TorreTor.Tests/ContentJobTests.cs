@@ -204,23 +204,13 @@ namespace TorreTor.Tests
                 Click("CLEAR");
                 Assert.True(Shows("0 POINTS"));
                 Assert.Empty(Errors());
-            }
-            finally { Environment.SetEnvironmentVariable("XDG_VIDEOS_DIR", null); }
-        }
 
-        [Fact]
-        public void CinemaExportThatCannotWriteGivesTheEditorBack()
-        {
-            // A file stands where the export's folder would go, so the frames cannot be written.
-            string videos = Path.Combine(Root, "videos");
-            Directory.CreateDirectory(videos);
-            File.WriteAllText(Path.Combine(videos, "TorreTor"), "");
-            Environment.SetEnvironmentVariable("XDG_VIDEOS_DIR", videos);
-            try
-            {
-                Click("Cinema —");
+                // An export that cannot write (a file stands where its folder goes) still gives
+                // the camera and the buttons back.
                 Click("ADD CAMERA POINT");
                 Click("ADD CAMERA POINT");
+                Directory.Delete(Path.Combine(videos, "TorreTor"), true);
+                File.WriteAllText(Path.Combine(videos, "TorreTor"), "");
                 Click("EXPORT FRAMES");
                 Player.Frames(5);
                 Assert.True(Enabled("EXPORT FRAMES") && Enabled("ADD CAMERA POINT"));
