@@ -442,6 +442,8 @@ namespace TorreTor.World
                 // A new session id is generated so a visited world never overwrites the host's
                 // saved world under its own id.
                 Clear(); CurrentWorldId = "session-" + System.Guid.NewGuid().ToString("N"); CurrentWorldName = data.worldName + " (Visit)"; Visibility = data.visibility; GroundCenter = data.groundCenter; groundStyle = data.groundStyle; SetWorldDimensions(SavedWidth(data),SavedDepth(data)); ApplyEnvironmentSettings(data.environment);
+                LogicNodes.Clear();
+                if (data.logicNodes != null) LogicNodes.AddRange(data.logicNodes.Where(node => node != null).Select(node => node.Clone()));
                 // History is suppressed while pieces are added, then both undo stacks are cleared,
                 // so the load itself cannot be undone.
                 suppressHistory = true; foreach (var pieceData in data.pieces ?? new List<BuildPieceData>()) Add(pieceData.shape, default, pieceData, true); suppressHistory = false; undoHistory.Clear(); redoHistory.Clear();

@@ -98,9 +98,11 @@ namespace TorreTor.Tests
             // Multi-byte letters make the pieces' edges fall inside characters.
             worldA.NewWorld("Castillo " + string.Concat(Enumerable.Repeat("城堡🏰", 500)));
             for (int i = 0; i < 12; i++) worldA.Add(BuildShape.Cube, new Vector3(i, 0f, 0f));
+            worldA.AddLogicNode(GameLogicKind.Timer, new Vector2(80f, 80f));
             Assert.True(a.SendInvite(worldA.CurrentWorldName));
             Assert.True(FramesUntil(() => worldB.CurrentWorldName == worldA.CurrentWorldName + " (Visit)"));
             Assert.Equal(worldA.Pieces.Select(p => p.transform.position), worldB.Pieces.Select(p => p.transform.position));
+            Assert.Equal(worldA.LogicNodes.Select(n => n.id), worldB.LogicNodes.Select(n => n.id));
         }
     }
 }
