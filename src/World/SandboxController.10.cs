@@ -41,10 +41,9 @@ namespace TorreTor.World
             foreach (int tri in logical)
                 for (int i = 0; i < 3; i++)
                     tris[tri * 3 + i] = extrudedVertices[tris[tri * 3 + i]];
-            // Count each ordered triangle edge. Shared internal edges may
-            // be traversed in either direction, but their unordered edge
-            // occurs twice. A boundary edge occurs once and therefore gets a
-            // side wall.
+            // Count each triangle edge, keyed in the direction it is first met. Shared internal
+            // edges may be traversed in either direction, but they occur twice. A boundary edge
+            // occurs once and therefore gets a side wall; its key keeps the face's winding.
             Dictionary<(int A, int B), int> edgeCounts = new Dictionary<(int A, int B), int>();
             foreach (int tri in logical)
             {
@@ -56,13 +55,13 @@ namespace TorreTor.World
                 {
                     int a = source[tri * 3 + i];
                     int b = source[tri * 3 + (i + 1) % 3];
-                    var key = a < b ? (a, b) : (b, a);
+                    var key = edgeCounts.ContainsKey((b, a)) ? (b, a) : (a, b);
                     edgeCounts[key] = edgeCounts.TryGetValue(key, out int count) ? count + 1 : 1;
                 }
             }
             // Each boundary edge becomes a quad of two triangles between the original edge a-b and
-            // its raised copy. For a quad face this adds four walls, eight triangles and no new
-            // vertices.
+            // its raised copy, wound a to b as the face runs, so each wall faces outward. For a
+            // quad face this adds four walls, eight triangles and no new vertices.
             foreach (var pair in edgeCounts.Where(pair => pair.Value == 1))
             {
                 int a = pair.Key.A, b = pair.Key.B;

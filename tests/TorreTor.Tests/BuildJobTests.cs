@@ -70,6 +70,11 @@ namespace TorreTor.Tests
             Mesh mesh = cube.GetComponent<MeshFilter>().sharedMesh;
             Assert.Equal((28, 20), (mesh.vertexCount, mesh.triangles.Length / 3));
             Assert.Equal(0.8f, mesh.bounds.max.y, 3);
+            // Every triangle, the new side walls too, faces out of the box.
+            Vector3[] v = mesh.vertices;
+            int[] t = mesh.triangles;
+            for (int i = 0; i < t.Length; i += 3)
+                Assert.True(Vector3.Dot(Vector3.Cross(v[t[i + 1]] - v[t[i]], v[t[i + 2]] - v[t[i]]), v[t[i]] + v[t[i + 1]] + v[t[i + 2]] - mesh.bounds.center * 3) > 0, "triangle " + i / 3 + " faces inward");
             OpenPieMenu(cube);
             Press("WIDEN");
             Assert.StartsWith("Geometry edited: WidenTop", Sandbox.Status);
