@@ -184,14 +184,15 @@ namespace TorreTor.World
             if (data != null) root.transform.rotation = Quaternion.Euler(data.rotation);
             else
             {
-                // New text faces the camera horizontally. If the camera is straight overhead, the
-                // flattened vector is near zero, so it falls back to the camera's forward
+                // New text faces the camera horizontally, so its +z (where the depth copies stack
+                // behind the face) points away from the camera. If the camera is straight overhead,
+                // the flattened vector is near zero, so it falls back to the camera's forward
                 // direction and then to world forward.
                 Vector3 facing = worldCamera.transform.position - root.transform.position;
                 facing.y = 0;
                 if (facing.sqrMagnitude < .0001f) { facing = -worldCamera.transform.forward; facing.y = 0; }
                 if (facing.sqrMagnitude < .0001f) facing = Vector3.forward;
-                root.transform.rotation = Quaternion.LookRotation(facing.normalized, Vector3.up);
+                root.transform.rotation = Quaternion.LookRotation(-facing.normalized, Vector3.up);
             }
             root.transform.localScale = data != null ? data.scale : Vector3.one;
 

@@ -253,6 +253,10 @@ namespace TorreTor.Tests
             TypeInto("3D TEXT", "HELLO");
             Click("ADD 3D TEXT TO LEVEL");
             Assert.Equal("HELLO", Sandbox.Pieces.Last().GetComponentInChildren<TMPro.TextMeshPro>().text);
+            // The face is read from the camera's side, its depth copies behind it.
+            Vector3 eye = Sandbox.WorldCamera.transform.position;
+            Transform text = Sandbox.Pieces.Last().transform;
+            Assert.True(Vector3.Distance(eye, text.Find("Text Face").position) < Vector3.Distance(eye, text.Find("Text Depth 1").position));
 
             Click("Build — opens");
             Click("CK 3D AI");
