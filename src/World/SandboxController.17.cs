@@ -66,9 +66,9 @@ namespace TorreTor.World
                 return;
             }
 
-            // Renderers are enabled before measuring so parts that came from inactive children are
-            // visible and counted.
-            foreach (Renderer candidate in bodyRenderers) candidate.enabled = true;
+            // Renderers, and the objects that hold them, are enabled before measuring so parts that
+            // came from inactive children are visible and counted.
+            foreach (Renderer candidate in bodyRenderers) { candidate.enabled = true; for (Transform part = candidate.transform; part != null; part = part.parent) part.gameObject.SetActive(true); }
             Bounds localBounds = default;
             bool foundBounds = false;
             // Bounds are merged while the model is still unparented at its import transform, so
@@ -103,9 +103,9 @@ namespace TorreTor.World
 
             importedBody.transform.SetParent(root, false);
             importedBody.transform.localPosition = Vector3.zero;
-            // The import rotation is kept and the correction is applied on top of it, matching the
-            // axes measured in its frame.
-            importedBody.transform.localRotation = importedRotation * resourceCorrection;
+            // The import rotation is kept and the correction is applied after it, about the axes
+            // the bounds were measured along (the model unparented, at its import rotation).
+            importedBody.transform.localRotation = resourceCorrection * importedRotation;
             importedBody.transform.localScale = importedScale * normalizeScale;
             // Colliders are destroyed so the model adds no physics shapes under root.
             foreach (Collider collider in importedBody.GetComponentsInChildren<Collider>()) UnityEngine.Object.Destroy(collider);
