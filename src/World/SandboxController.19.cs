@@ -119,15 +119,15 @@ namespace TorreTor.World
                     {
                         Add(BuildShape.Cube, new Vector3(x,1.9f,-2.58f), new Vector3(1.18f,1.12f,.16f), parchment);
                         Add(BuildShape.Cube, new Vector3(x,1.9f,-2.76f), new Vector3(.92f,.86f,.08f), window);
-                        Add(BuildShape.Cube, new Vector3(x,1.9f,-2.84f), new Vector3(.08f,.9f,WaterPenDrawHeight), parchment);
-                        Add(BuildShape.Cube, new Vector3(x,1.9f,-2.84f), new Vector3(.95f,.08f,WaterPenDrawHeight), parchment);
+                        Add(BuildShape.Cube, new Vector3(x,1.9f,-2.84f), new Vector3(.08f,.9f,.06f), parchment);
+                        Add(BuildShape.Cube, new Vector3(x,1.9f,-2.84f), new Vector3(.95f,.08f,.06f), parchment);
                         Add(BuildShape.Cube, new Vector3(x,1.22f,-2.72f), new Vector3(1.4f,.18f,.38f), secondary);
                     }
                     Add(BuildShape.Cube, new Vector3(1.8f,4.65f,.9f), new Vector3(.7f,1.8f,.7f), new Color(.5f,.28f,.16f));
                     Add(BuildShape.Cube, new Vector3(1.8f,5.58f,.9f), new Vector3(.9f,.18f,.9f), parchment);
                     if (complexity >= 2) for (int side=-1; side<=1; side+=2)
                     {
-                        Add(BuildShape.Sphere, new Vector3(side*PogoIdleBounceVelocity,.55f,-2.65f), new Vector3(.72f,.55f,.72f), new Color(.22f,.68f,.3f));
+                        Add(BuildShape.Sphere, new Vector3(side*3.25f,.55f,-2.65f), new Vector3(.72f,.55f,.72f), new Color(.22f,.68f,.3f));
                         Add(BuildShape.Sphere, new Vector3(side*2.75f,.38f,-2.9f), Vector3.one*.34f, accent);
                     }
                 }
