@@ -290,7 +290,8 @@ namespace TorreTor.World
             }
             // If clustering left no triangle, the original vertices are kept and the index list is
             // cut to at most targetTriangles*3 entries. This keeps the mesh from being empty.
-            if (simplifiedTriangles.Count<3)
+            bool keptSource = simplifiedTriangles.Count<3;
+            if (keptSource)
             {
                 simplified=new List<Vector3>(vertices);
                 simplifiedTriangles=new List<int>(triangles.Take(Mathf.Min(triangles.Length, targetTriangles*3)));
@@ -307,9 +308,10 @@ namespace TorreTor.World
             else if (source.uv!=null && source.uv.Length==vertices.Length)
             {
                 Vector2[] averaged=new Vector2[simplified.Count]; int[] counts=new int[simplified.Count];
-                // Each source vertex's UV is added to the cluster it fell into and then divided by
-                // the count. Cells with no vertices keep a zero UV.
-                for(int i=0;i<vertices.Length;i++){ int c=clusterIndex[vertexCells[i]]; averaged[c]+=source.uv[i]; counts[c]++; }
+                // Each source vertex's UV is added to the cluster it fell into (or, when the source
+                // vertices were kept, to itself) and then divided by the count. Cells with no
+                // vertices keep a zero UV.
+                for(int i=0;i<vertices.Length;i++){ int c=keptSource ? i : clusterIndex[vertexCells[i]]; averaged[c]+=source.uv[i]; counts[c]++; }
                 for(int i=0;i<averaged.Length;i++) if(counts[i]>0) averaged[i]/=counts[i];
                 result.uv=averaged;
             }
