@@ -156,7 +156,7 @@ namespace TorreTor.World
             var filter = piece.GetComponent<MeshFilter>();
             if (filter == null || filter.sharedMesh == null) return;
             // The mesh is copied first, so shared assets used by other pieces are not deformed.
-            Mesh mesh = Instantiate(filter.sharedMesh); mesh.name = filter.sharedMesh.name + " (Edited)";
+            Mesh previous = filter.sharedMesh, mesh = Instantiate(previous); mesh.name = previous.name + " (Edited)";
             Vector3[] vertices = mesh.vertices; Bounds bounds = mesh.bounds;
             // The minimum height of 0.001 keeps the blend finite for a flat mesh.
             float height = Mathf.Max(.001f, bounds.size.y);
@@ -172,6 +172,9 @@ namespace TorreTor.World
                 vertices[i] = v;
             }
             mesh.vertices = vertices; mesh.RecalculateBounds(); mesh.RecalculateNormals(); mesh.RecalculateTangents(); filter.sharedMesh = mesh;
+            // The copy a previous operation made belongs to this piece alone, so it goes now,
+            // unless Edit Poly still picks against it.
+            if (previous.name.EndsWith(" (Edited)") && (editPolyPickingCollider == null || editPolyPickingCollider.sharedMesh != previous)) Destroy(previous);
             var collider = piece.GetComponent<MeshCollider>();
             // The collider mesh is cleared before it is set again so the collider recooks.
             if (collider != null) { collider.sharedMesh = null; collider.sharedMesh = mesh; }
