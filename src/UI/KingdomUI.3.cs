@@ -65,7 +65,7 @@ namespace TorreTor.UI
             // disk, because ApplyTextureFile works from the saved path.
             if (aiDesignPreview != null && !string.IsNullOrWhiteSpace(aiDesignSavedPath))
             {
-                if (GUI.Button(new Rect(controlsX, y + 514, controlsW * .5f - 5, 36), "APPLY AS TEXTURE")) { sandbox.ApplyTextureFile(aiDesignSavedPath); ShowToast("AI design applied to the selected object."); }
+                if (GUI.Button(new Rect(controlsX, y + 514, controlsW * .5f - 5, 36), "APPLY AS TEXTURE")) { if (sandbox.ApplyTextureFile(aiDesignSavedPath)) ShowToast("AI design applied to the selected object."); }
                 if (GUI.Button(new Rect(controlsX + controlsW * .5f + 5, y + 514, controlsW * .5f - 5, 36), "OPEN FOLDER")) aiDesignStatus = "Saved to: " + Path.GetDirectoryName(aiDesignSavedPath);
             }
             GUI.Label(new Rect(controlsX, y + 560, controlsW, 62), aiDesignStatus, new GUIStyle(small) { wordWrap = true });

@@ -183,7 +183,7 @@ namespace TorreTor.World
         public void ApplyTexture(string textureId)
         {
             if (Selected == null) { Status = "Select a mesh before applying a texture."; return; }
-            ApplyTexture(Selected, textureId); Status = textureId + " texture applied.";
+            if (ApplyTexture(Selected, textureId)) Status = textureId + " texture applied.";
         }
         public bool ApplyTextureFile(string path)
         {
@@ -203,17 +203,17 @@ namespace TorreTor.World
                 // when the cache is empty.
                 string id = "Uploaded:" + path;
                 textures[id] = texture;
-                ApplyTexture(Selected, id);
+                if (!ApplyTexture(Selected, id)) return false;
                 Selected.SetTexture(id);
                 Status = $"Dropped {System.IO.Path.GetFileName(path)} onto {Selected.Shape}.";
                 return true;
             }
             catch (System.Exception exception) { Status = "Texture import failed: " + exception.Message; return false; }
         }
-        void ApplyTexture(BuildPiece piece, string textureId)
+        bool ApplyTexture(BuildPiece piece, string textureId)
         {
             var renderer = piece.GetComponentInChildren<Renderer>();
-            if (renderer == null) { Status = "This object doesn't support textures."; return; }
+            if (renderer == null) { Status = "This object doesn't support textures."; return false; }
             // Renderer.material makes a per-renderer copy, so a texture change affects only this
             // piece.
             Material material = renderer.material;
@@ -225,6 +225,7 @@ namespace TorreTor.World
             // 3x3.
             material.mainTextureScale = textureId == "Road" ? new Vector2(1, 3) : new Vector2(3, 3);
             piece.SetTexture(textureId);
+            return true;
         }
         Texture2D GetTexture(string id)
         {
