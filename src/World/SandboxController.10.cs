@@ -41,10 +41,9 @@ namespace TorreTor.World
             foreach (int tri in logical)
                 for (int i = 0; i < 3; i++)
                     tris[tri * 3 + i] = extrudedVertices[tris[tri * 3 + i]];
-            // Count each ordered triangle edge. Shared internal edges may
-            // be traversed in either direction, but their unordered edge
-            // occurs twice. A boundary edge occurs once and therefore gets a
-            // side wall.
+            // Count each triangle edge, keyed in the direction it is first met. Shared internal
+            // edges may be traversed in either direction, but they occur twice. A boundary edge
+            // occurs once and therefore gets a side wall; its key keeps the face's winding.
             Dictionary<(int A, int B), int> edgeCounts = new Dictionary<(int A, int B), int>();
             foreach (int tri in logical)
             {
@@ -56,13 +55,13 @@ namespace TorreTor.World
                 {
                     int a = source[tri * 3 + i];
                     int b = source[tri * 3 + (i + 1) % 3];
-                    var key = a < b ? (a, b) : (b, a);
+                    var key = edgeCounts.ContainsKey((b, a)) ? (b, a) : (a, b);
                     edgeCounts[key] = edgeCounts.TryGetValue(key, out int count) ? count + 1 : 1;
                 }
             }
             // Each boundary edge becomes a quad of two triangles between the original edge a-b and
-            // its raised copy. For a quad face this adds four walls, eight triangles and no new
-            // vertices.
+            // its raised copy, wound a to b as the face runs, so each wall faces outward. For a
+            // quad face this adds four walls, eight triangles and no new vertices.
             foreach (var pair in edgeCounts.Where(pair => pair.Value == 1))
             {
                 int a = pair.Key.A, b = pair.Key.B;
@@ -157,7 +156,7 @@ namespace TorreTor.World
             var filter = piece.GetComponent<MeshFilter>();
             if (filter == null || filter.sharedMesh == null) return;
             // The mesh is copied first, so shared assets used by other pieces are not deformed.
-            Mesh mesh = Instantiate(filter.sharedMesh); mesh.name = filter.sharedMesh.name + " (Edited)";
+            Mesh previous = filter.sharedMesh, mesh = Instantiate(previous); mesh.name = previous.name + " (Edited)";
             Vector3[] vertices = mesh.vertices; Bounds bounds = mesh.bounds;
             // The minimum height of 0.001 keeps the blend finite for a flat mesh.
             float height = Mathf.Max(.001f, bounds.size.y);
@@ -173,6 +172,9 @@ namespace TorreTor.World
                 vertices[i] = v;
             }
             mesh.vertices = vertices; mesh.RecalculateBounds(); mesh.RecalculateNormals(); mesh.RecalculateTangents(); filter.sharedMesh = mesh;
+            // The copy a previous operation made belongs to this piece alone, so it goes now,
+            // unless Edit Poly still picks against it.
+            if (previous.name.EndsWith(" (Edited)") && (editPolyPickingCollider == null || editPolyPickingCollider.sharedMesh != previous)) Destroy(previous);
             var collider = piece.GetComponent<MeshCollider>();
             // The collider mesh is cleared before it is set again so the collider recooks.
             if (collider != null) { collider.sharedMesh = null; collider.sharedMesh = mesh; }
@@ -181,7 +183,7 @@ namespace TorreTor.World
         public void ApplyTexture(string textureId)
         {
             if (Selected == null) { Status = "Select a mesh before applying a texture."; return; }
-            ApplyTexture(Selected, textureId); Status = textureId + " texture applied.";
+            if (ApplyTexture(Selected, textureId)) Status = textureId + " texture applied.";
         }
         public bool ApplyTextureFile(string path)
         {
@@ -201,17 +203,17 @@ namespace TorreTor.World
                 // when the cache is empty.
                 string id = "Uploaded:" + path;
                 textures[id] = texture;
-                ApplyTexture(Selected, id);
+                if (!ApplyTexture(Selected, id)) return false;
                 Selected.SetTexture(id);
                 Status = $"Dropped {System.IO.Path.GetFileName(path)} onto {Selected.Shape}.";
                 return true;
             }
             catch (System.Exception exception) { Status = "Texture import failed: " + exception.Message; return false; }
         }
-        void ApplyTexture(BuildPiece piece, string textureId)
+        bool ApplyTexture(BuildPiece piece, string textureId)
         {
             var renderer = piece.GetComponentInChildren<Renderer>();
-            if (renderer == null) { Status = "This object doesn't support textures."; return; }
+            if (renderer == null) { Status = "This object doesn't support textures."; return false; }
             // Renderer.material makes a per-renderer copy, so a texture change affects only this
             // piece.
             Material material = renderer.material;
@@ -223,6 +225,7 @@ namespace TorreTor.World
             // 3x3.
             material.mainTextureScale = textureId == "Road" ? new Vector2(1, 3) : new Vector2(3, 3);
             piece.SetTexture(textureId);
+            return true;
         }
         Texture2D GetTexture(string id)
         {
@@ -442,6 +445,8 @@ namespace TorreTor.World
                 // A new session id is generated so a visited world never overwrites the host's
                 // saved world under its own id.
                 Clear(); CurrentWorldId = "session-" + System.Guid.NewGuid().ToString("N"); CurrentWorldName = data.worldName + " (Visit)"; Visibility = data.visibility; GroundCenter = data.groundCenter; groundStyle = data.groundStyle; SetWorldDimensions(SavedWidth(data),SavedDepth(data)); ApplyEnvironmentSettings(data.environment);
+                LogicNodes.Clear();
+                if (data.logicNodes != null) LogicNodes.AddRange(data.logicNodes.Where(node => node != null).Select(node => node.Clone()));
                 // History is suppressed while pieces are added, then both undo stacks are cleared,
                 // so the load itself cannot be undone.
                 suppressHistory = true; foreach (var pieceData in data.pieces ?? new List<BuildPieceData>()) Add(pieceData.shape, default, pieceData, true); suppressHistory = false; undoHistory.Clear(); redoHistory.Clear();

@@ -119,15 +119,15 @@ namespace TorreTor.World
                     {
                         Add(BuildShape.Cube, new Vector3(x,1.9f,-2.58f), new Vector3(1.18f,1.12f,.16f), parchment);
                         Add(BuildShape.Cube, new Vector3(x,1.9f,-2.76f), new Vector3(.92f,.86f,.08f), window);
-                        Add(BuildShape.Cube, new Vector3(x,1.9f,-2.84f), new Vector3(.08f,.9f,WaterPenDrawHeight), parchment);
-                        Add(BuildShape.Cube, new Vector3(x,1.9f,-2.84f), new Vector3(.95f,.08f,WaterPenDrawHeight), parchment);
+                        Add(BuildShape.Cube, new Vector3(x,1.9f,-2.84f), new Vector3(.08f,.9f,.06f), parchment);
+                        Add(BuildShape.Cube, new Vector3(x,1.9f,-2.84f), new Vector3(.95f,.08f,.06f), parchment);
                         Add(BuildShape.Cube, new Vector3(x,1.22f,-2.72f), new Vector3(1.4f,.18f,.38f), secondary);
                     }
                     Add(BuildShape.Cube, new Vector3(1.8f,4.65f,.9f), new Vector3(.7f,1.8f,.7f), new Color(.5f,.28f,.16f));
                     Add(BuildShape.Cube, new Vector3(1.8f,5.58f,.9f), new Vector3(.9f,.18f,.9f), parchment);
                     if (complexity >= 2) for (int side=-1; side<=1; side+=2)
                     {
-                        Add(BuildShape.Sphere, new Vector3(side*PogoIdleBounceVelocity,.55f,-2.65f), new Vector3(.72f,.55f,.72f), new Color(.22f,.68f,.3f));
+                        Add(BuildShape.Sphere, new Vector3(side*3.25f,.55f,-2.65f), new Vector3(.72f,.55f,.72f), new Color(.22f,.68f,.3f));
                         Add(BuildShape.Sphere, new Vector3(side*2.75f,.38f,-2.9f), Vector3.one*.34f, accent);
                     }
                 }
@@ -290,7 +290,8 @@ namespace TorreTor.World
             }
             // If clustering left no triangle, the original vertices are kept and the index list is
             // cut to at most targetTriangles*3 entries. This keeps the mesh from being empty.
-            if (simplifiedTriangles.Count<3)
+            bool keptSource = simplifiedTriangles.Count<3;
+            if (keptSource)
             {
                 simplified=new List<Vector3>(vertices);
                 simplifiedTriangles=new List<int>(triangles.Take(Mathf.Min(triangles.Length, targetTriangles*3)));
@@ -307,9 +308,10 @@ namespace TorreTor.World
             else if (source.uv!=null && source.uv.Length==vertices.Length)
             {
                 Vector2[] averaged=new Vector2[simplified.Count]; int[] counts=new int[simplified.Count];
-                // Each source vertex's UV is added to the cluster it fell into and then divided by
-                // the count. Cells with no vertices keep a zero UV.
-                for(int i=0;i<vertices.Length;i++){ int c=clusterIndex[vertexCells[i]]; averaged[c]+=source.uv[i]; counts[c]++; }
+                // Each source vertex's UV is added to the cluster it fell into (or, when the source
+                // vertices were kept, to itself) and then divided by the count. Cells with no
+                // vertices keep a zero UV.
+                for(int i=0;i<vertices.Length;i++){ int c=keptSource ? i : clusterIndex[vertexCells[i]]; averaged[c]+=source.uv[i]; counts[c]++; }
                 for(int i=0;i<averaged.Length;i++) if(counts[i]>0) averaged[i]/=counts[i];
                 result.uv=averaged;
             }
