@@ -674,6 +674,8 @@ namespace TorreTor.World
             // neighbours. The mesh grows by 3 vertices per triangle and becomes four triangles per
             // original triangle.
             for(int i=0;i<tris.Length;i+=3){int a=tris[i],b=tris[i+1],c=tris[i+2];int ab=ids.Count;ids.Add((verts[a]+verts[b])*.5f);uvs.Add((uvs[a]+uvs[b])*.5f);int bc=ids.Count;ids.Add((verts[b]+verts[c])*.5f);uvs.Add((uvs[b]+uvs[c])*.5f);int ca=ids.Count;ids.Add((verts[c]+verts[a])*.5f);uvs.Add((uvs[c]+uvs[a])*.5f);next.AddRange(new[]{a,ab,ca,ab,b,bc,ca,bc,c,ab,bc,ca});}
+            // Past 65535 vertices 16-bit indices cannot address them all, so 32-bit ones are used.
+            if(ids.Count>65535)mesh.indexFormat=UnityEngine.Rendering.IndexFormat.UInt32;
             // Clear comes first so that the new vertex count never conflicts with the old index
             // buffer. Normals and any other UV channels are dropped at this point.
             mesh.Clear();mesh.SetVertices(ids);mesh.SetTriangles(next,0);mesh.SetUVs(0,uvs);

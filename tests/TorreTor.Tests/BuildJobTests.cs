@@ -73,6 +73,10 @@ namespace TorreTor.Tests
             OpenPieMenu(cube);
             Press("WIDEN");
             Assert.StartsWith("Geometry edited: WidenTop", Sandbox.Status);
+            // Each subdivide adds 3 vertices a face and quarters the faces: the sixth passes 65535.
+            for (int i = 0; i < 6; i++) Press("SUBDIVIDE MESH");
+            mesh = cube.GetComponent<MeshFilter>().sharedMesh;
+            Assert.Equal((81928, 81920), (mesh.vertexCount, mesh.triangles.Length / 3));
             OpenPieMenu(cube);
             Press("DELETE");
             Assert.Empty(Sandbox.Pieces);

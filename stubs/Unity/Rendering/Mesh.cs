@@ -67,6 +67,8 @@ namespace UnityEngine
         void SetVertices(Vector3[] data)
         {
             data = (Vector3[])(data ?? Array.Empty<Vector3>()).Clone();
+            // Unity refuses more vertices than 16-bit indices can address and keeps the old ones.
+            if (indexFormat == IndexFormat.UInt16 && data.Length > 65535) { Debug.LogError("Mesh.vertices is too large. A mesh may not have more than 65000 vertices."); return; }
             // A new vertex count resizes the other channels, as Unity's vertex buffer does.
             if (data.Length != vertexArray.Length)
             {
