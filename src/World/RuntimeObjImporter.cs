@@ -77,7 +77,9 @@ namespace TorreTor.World
             // Checked after the cache lookup, but a bad key can never be cached because this
             // throws before insertion.
             if (pi < 0 || pi >= sp.Count) throw new FormatException("A face uses a missing vertex.");
-            int outIndex = v.Count; v.Add(sp[pi]); uv.Add(ti >= 0 && ti < st.Count ? st[ti] : Vector2.zero); n.Add(ni >= 0 && ni < sn.Count ? sn[ni] : Vector3.zero);
+            // A corner without a normal adds none, so the normals list then falls short of the
+            // vertices and normals are computed.
+            int outIndex = v.Count; v.Add(sp[pi]); uv.Add(ti >= 0 && ti < st.Count ? st[ti] : Vector2.zero); if (ni >= 0 && ni < sn.Count) n.Add(sn[ni]);
             map[key] = outIndex; return outIndex;
         }
         /// <summary>

@@ -39,9 +39,10 @@ namespace TorreTor.World
             }
             // Pieces are added without history, then undo and redo are cleared, so a freshly
             // opened world has nothing to undo.
+            // The finally block turns history back on even if adding a piece throws.
             suppressHistory = true; // opening a world isn't an undoable edit
-            foreach (BuildPieceData piece in data.pieces) Add(piece.shape, null, piece, false);
-            suppressHistory = false;
+            try { foreach (BuildPieceData piece in data.pieces) Add(piece.shape, null, piece, false); }
+            finally { suppressHistory = false; }
             undoHistory.Clear();
             redoHistory.Clear();
             Select(null);

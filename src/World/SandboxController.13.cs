@@ -417,6 +417,8 @@ namespace TorreTor.World
             CurrentWaterPreset = preset;
             EnsureOceanPlane();
             MeshRenderer renderer = oceanPlane.GetComponent<MeshRenderer>();
+            // Each style builds fresh materials, so the ones they replace are destroyed.
+            Destroy(renderer.sharedMaterial);
             renderer.material = BuildWaterMaterial(1, preset);
             oceanPlane.transform.position = new Vector3(GroundCenter.x, OceanSurfaceY(preset), GroundCenter.z);
             oceanPlane.SetActive(true);
@@ -430,6 +432,7 @@ namespace TorreTor.World
                 var r = p.GetComponent<MeshRenderer>();
                 if (r != null)
                 {
+                    Destroy(r.sharedMaterial);
                     r.material = BuildWaterMaterial(8, preset);
                 }
             }
@@ -443,13 +446,19 @@ namespace TorreTor.World
             // A hidden ocean is not rebuilt here. It gets the new flag the next time ToggleOcean
             // or SetWaterPreset builds its material.
             if (oceanPlane != null && OceanEnabled)
+            {
+                Destroy(oceanPlane.GetComponent<MeshRenderer>().sharedMaterial);
                 oceanPlane.GetComponent<MeshRenderer>().material = BuildWaterMaterial(1, CurrentWaterPreset);
+            }
             IEnumerable<BuildPiece> waters = Pieces.Where(p => p != null && p.ModelSourcePath == OrganicWaterMeshMarker);
             foreach (var p in waters)
             {
                 var r = p.GetComponent<MeshRenderer>();
                 if (r != null)
+                {
+                    Destroy(r.sharedMaterial);
                     r.material = BuildWaterMaterial(8, CurrentWaterPreset);
+                }
             }
             Status = enabled ? "Sky reflections enabled on ocean water." : "Sky reflections disabled on ocean water.";
         }

@@ -432,6 +432,7 @@ namespace TorreTor.World
             foreach (Renderer part in parts)
             {
                 part.enabled = true;
+                part.gameObject.SetActive(true);
                 // Off-screen updating keeps the bounds and the pose current while the camera looks
                 // away.
                 if (part is SkinnedMeshRenderer skinned) skinned.updateWhenOffscreen = true;

@@ -370,7 +370,6 @@ namespace TorreTor.World
         public BuildPiece AddChibiAvatar(AvatarAppearance appearance)
         {
             var hadSpawn = Pieces.FirstOrDefault(p => p != null && p.Behavior == GameBehavior.PlayerSpawn) != null;
-            if (hadSpawn) Status = "A new playable avatar was added. Playtest will start at the first Player Spawn in the world.";
             var piece = Add(BuildShape.Capsule, new Vector3(cameraFocus.x, 0.75f, cameraFocus.z));
             piece.Initialize(BuildShape.Capsule, piece.Id, GameBehavior.PlayerSpawn, null, null, null, ObjectColliderMode.Default, null);
             piece.SetAvatarAppearance(appearance);
@@ -379,6 +378,7 @@ namespace TorreTor.World
             BuildAvatarBody(piece.transform, piece.Avatar, true);
             GroundObject(piece.transform, 0f);
             Status = "Your Mii-style hero is placed! Move it with W, then press Playtest Game to walk as this character.";
+            if (hadSpawn) Status = "A new playable avatar was added. Playtest will start at the first Player Spawn in the world.";
             return piece;
         }
 

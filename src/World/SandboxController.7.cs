@@ -854,10 +854,10 @@ namespace TorreTor.World
             }
 
             Pieces.Add(piece);
-            Select(piece);
+            if (select) Select(piece);
             Status = $"Added {shape}. Use arrow keys to edit it.";
 
-            // Saved mesh edits are replayed in order after the piece is registered and selected.
+            // Saved mesh edits are replayed in order after the piece is registered.
             if (data?.meshEdits != null)
             {
                 foreach (var operation in data.meshEdits)

@@ -589,6 +589,8 @@ namespace TorreTor.World
                 if (survivors.Count == blades.Count) continue;
                 if (survivors.Count > 0)
                 {
+                    // The clump's old mesh is its own, so it goes when the rebuilt one replaces it.
+                    Destroy(clump.GetComponent<MeshFilter>().sharedMesh);
                     clump.GetComponent<MeshFilter>().sharedMesh = BuildGrassMeshFromBlades(survivors);
                     grassBladeCache[clump] = survivors;
                 }

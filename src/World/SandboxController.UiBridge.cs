@@ -402,12 +402,12 @@ namespace TorreTor.World
 
             var vertices = mesh.vertices;
             var colors = mesh.colors;
-            // When the mesh has no usable vertex colours, every vertex starts as red, the same
-            // weight Paint Grass uses.
+            // When the mesh has no usable vertex colours, every vertex starts as red with zero
+            // alpha, the same weight Paint Grass uses.
             if (colors.Length != vertices.Length)
             {
                 colors = new Color[vertices.Length];
-                for (var i = 0; i < colors.Length; i++) colors[i] = Color.red;
+                for (var i = 0; i < colors.Length; i++) colors[i] = new Color(1f, 0f, 0f, 0f);
             }
 
             var center = terrainTransform.InverseTransformPoint(terrainHit.point);
