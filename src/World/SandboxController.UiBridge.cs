@@ -416,9 +416,9 @@ namespace TorreTor.World
             // larger horizontal scale. A size of 4 on terrain scaled by 2 becomes a local radius
             // of 2. The 0.001 floor avoids dividing by zero.
             var radius = TerrainBrushSize / Mathf.Max(0.001f, Mathf.Max(Mathf.Abs(scale.x), Mathf.Abs(scale.z)));
-            // The time step never goes below 0.033, so at high frame rates each frame applies at
-            // least a 30 fps step.
-            var deltaTime = Mathf.Max(Time.deltaTime, 0.033f);
+            // The time step never goes above 0.033, so a long frame applies at most a 30 fps step
+            // while the brush strength per second stays the same at any frame rate.
+            var deltaTime = Mathf.Min(Time.deltaTime, 0.033f);
             var changed = false;
             var averageHeight = 0f;
             var totalWeight = 0f;

@@ -202,7 +202,8 @@ namespace TorreTor.Tests
             Player.Drag(middle.x, middle.y, middle.x + 2, middle.y);
             Assert.True(mesh().vertices.Sum(v => v.y) > height + 1f, "not raised");
             Press("Snow");
-            Player.Drag(middle.x, middle.y, middle.x + 2, middle.y);
+            // Two short strokes: about a quarter second of painting at 60 frames a second.
+            for (int i = 0; i < 2; i++) Player.Drag(middle.x, middle.y, middle.x + 2, middle.y);
             Assert.Contains(mesh().colors, c => c.a > 0.3f);
             Press("DONE");
             Assert.False(Sandbox.TerrainBrushActive);
