@@ -129,6 +129,8 @@ namespace TorreTor.World
             // Pieces without saved edited vertices keep their original mesh untouched.
             if (data == null || data.editedVertices == null || data.editedVertices.Count == 0) return;
             Mesh mesh = new Mesh { name = "Saved Editable Mesh" };
+            // Past 65535 vertices 16-bit indices cannot address them all, so 32-bit ones are used.
+            if (data.editedVertices.Count > 65535) mesh.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
             mesh.SetVertices(data.editedVertices);
             mesh.SetTriangles(data.editedTriangles, 0);
             // UVs and colors are applied only when there is one per vertex, because the mesh would
@@ -453,7 +455,7 @@ namespace TorreTor.World
                 Status = $"Joined {data.worldName} — {Pieces.Count} shared pieces loaded.";
                 return true;
             }
-            catch (System.Exception exception) { Status = "Could not load shared world: " + exception.Message; return false; }
+            catch (System.Exception exception) { suppressHistory = false; Status = "Could not load shared world: " + exception.Message; return false; }
         }
         public bool ApplyRemoteWorldSync(string json)
         {
@@ -468,7 +470,7 @@ namespace TorreTor.World
                 suppressHistory = true; foreach (var pieceData in data.pieces ?? new List<BuildPieceData>()) Add(pieceData.shape, default, pieceData, true); suppressHistory = false; undoHistory.Clear(); redoHistory.Clear();
                 return true;
             }
-            catch (System.Exception) { return false; }
+            catch (System.Exception) { suppressHistory = false; return false; }
         }
 
         /// <summary>

@@ -82,6 +82,11 @@ namespace TorreTor.Tests
             for (int i = 0; i < 6; i++) Press("SUBDIVIDE MESH");
             mesh = cube.GetComponent<MeshFilter>().sharedMesh;
             Assert.Equal((81928, 81920), (mesh.vertexCount, mesh.triangles.Length / 3));
+            // Undo and redo rebuild the piece from its saved mesh, every vertex of it.
+            Player.Key("ctrl+z");
+            Player.Key("ctrl+y");
+            cube = Sandbox.Pieces.Single();
+            Assert.Equal(81928, cube.GetComponent<MeshFilter>().sharedMesh.vertexCount);
             OpenPieMenu(cube);
             Press("DELETE");
             Assert.Empty(Sandbox.Pieces);
