@@ -603,9 +603,12 @@ namespace TorreTor.World
         {
             // Destroying the root also removes every dome, glow and cloud child. Their materials,
             // textures and the dome mesh were made for them alone, so they go too.
-            if (skyDecorations != null) foreach (var renderer in skyDecorations.GetComponentsInChildren<Renderer>(true)) { Destroy(renderer.sharedMaterial.mainTexture); Destroy(renderer.sharedMaterial); }
-            if (skyDecorations != null && skyDecorations.transform.Find("Sky Dome") is Transform dome) Destroy(dome.GetComponent<MeshFilter>().sharedMesh);
-            if (skyDecorations != null) Destroy(skyDecorations);
+            if (skyDecorations != null)
+            {
+                foreach (var renderer in skyDecorations.GetComponentsInChildren<Renderer>(true)) { Destroy(renderer.sharedMaterial.mainTexture); Destroy(renderer.sharedMaterial); }
+                if (skyDecorations.transform.Find("Sky Dome") is Transform dome) Destroy(dome.GetComponent<MeshFilter>().sharedMesh);
+                Destroy(skyDecorations);
+            }
             skyDecorations = null;
         }
 

@@ -37,8 +37,7 @@ namespace TorreTor.Tests
             Assert.True(new LocalAccountService().Login("nova", "secret1", out _));
 
             // A file that can't be read is kept as it is, and a sign-up that can't be saved is refused.
-            string path = DataPath("TorreTor", "accounts.json"), broken = File.ReadAllText(path).Substring(0, 40);
-            File.WriteAllText(path, broken);
+            string path = DataPath("TorreTor", "accounts.json"), broken = Truncate(path);
             Assert.False(SignUp(new LocalAccountService(), "Lyra", "", "secret1", "secret1", Questions, out error));
             Assert.Equal(broken, File.ReadAllText(path));
         }

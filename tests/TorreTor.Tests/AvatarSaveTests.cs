@@ -27,8 +27,7 @@ namespace TorreTor.Tests
             Assert.Equal("Party", left[0].name);
 
             // A looks file that can't be read is not replaced by a save or a delete.
-            string path = DataPath("TorreTor", "avatar_looks.json"), broken = File.ReadAllText(path).Substring(0, 40);
-            File.WriteAllText(path, broken);
+            string path = DataPath("TorreTor", "avatar_looks.json"), broken = Truncate(path);
             saves.Save("Other", look);
             saves.Delete(left[0].id);
             Assert.Equal(broken, File.ReadAllText(path));

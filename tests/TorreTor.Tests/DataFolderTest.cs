@@ -23,6 +23,14 @@ namespace TorreTor.Tests
 
         protected string DataPath(params string[] parts) => Path.Combine(Application.persistentDataPath, Path.Combine(parts));
 
+        /// <summary>Cuts a stored JSON file short, so it can no longer be read; gives what it now holds.</summary>
+        protected static string Truncate(string path)
+        {
+            string broken = File.ReadAllText(path).Substring(0, 40);
+            File.WriteAllText(path, broken);
+            return broken;
+        }
+
         /// <summary>Runs frames, giving background work real time, until done (20 seconds at most); says whether it is.</summary>
         protected static bool FramesUntil(Func<bool> done)
         {

@@ -35,8 +35,7 @@ namespace TorreTor.Tests
             Assert.Equal(1, again.Transactions[0].receiptResendCount);
 
             // A wallet file that can't be read is not overwritten by the next transaction.
-            string path = DataPath("TorreTor", "Wallets", "Builder.json"), broken = File.ReadAllText(path).Substring(0, 40);
-            File.WriteAllText(path, broken);
+            string path = DataPath("TorreTor", "Wallets", "Builder.json"), broken = Truncate(path);
             again.LoadForUser("Builder");
             again.Credit(100, CrystalTransactionType.Purchase, "Crystals");
             Assert.Equal(broken, File.ReadAllText(path));
